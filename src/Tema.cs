@@ -43,7 +43,7 @@ namespace NorroVex
                     uint c = 0;
                     // Also registers the same memory with GDI so TextRenderer, which draws through
                     // GDI rather than GDI+, can find the bundled faces.
-                    AddFontMemResourceEx(p, (uint)bytes.Length, IntPtr.Zero, ref c);
+                    try { AddFontMemResourceEx(p, (uint)bytes.Length, IntPtr.Zero, ref c); } catch (EntryPointNotFoundException) { } // Mono: gdi32 -> libgdiplus
                 }
             // Each list is tried in order; the first family found among the bundled fonts or the
             // installed ones wins.
@@ -108,7 +108,7 @@ namespace NorroVex
 
         /// <summary>Estilo oscuro para controles nativos. Se aplica cuando el control ya existe.</summary>
         public static void Oscuro(Control c, string tema = "DarkMode_Explorer") =>
-            c.HandleCreated += (_, _) => SetWindowTheme(c.Handle, tema, null);
+            c.HandleCreated += (_, _) => { try { SetWindowTheme(c.Handle, tema, null); } catch (DllNotFoundException) { } }; // no uxtheme under Mono
 
         /// <summary>El fondo real de donde está el control: subimos por los padres hasta uno opaco.</summary>
         public static Color FondoDe(Control c)

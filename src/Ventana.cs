@@ -52,7 +52,7 @@ namespace NorroVex
             {
                 // Hands the drag to the system as if the press were on a native caption. The
                 // second click of a double click is skipped so DoubleClick still fires.
-                if (e.Button == MouseButtons.Left && e.Clicks == 1) { ReleaseCapture(); SendMessage(Handle, WM_NCLBUTTONDOWN, (IntPtr)HTCAPTION, IntPtr.Zero); }
+                if (e.Button == MouseButtons.Left && e.Clicks == 1 && !EnMono) { ReleaseCapture(); SendMessage(Handle, WM_NCLBUTTONDOWN, (IntPtr)HTCAPTION, IntPtr.Zero); }
             };
             Barra.DoubleClick += (_, _) => { if (libre) WindowState = WindowState == FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized; };
             var extremos = new FlowLayoutPanel
@@ -153,7 +153,7 @@ namespace NorroVex
             Escalado.Aplicar(this);
 
             // El DPI del monitor donde cae la ventana manda sobre el de arranque.
-            float d = Escalado.Forzada > 0 ? Escalado.Forzada : DeviceDpi / 96f;
+            float d = Escalado.Forzada > 0 ? Escalado.Forzada : Dpi() / 96f;
             // When the window opens on a monitor whose DPI differs from the current scale, every
             // open window is rescaled.
             if (Math.Abs(d - Tema.Escala) > 0.01f) Escalado.Cambiar(d);
@@ -176,13 +176,19 @@ namespace NorroVex
         }
 
         /// <summary>Al cambiar de monitor se pasa a la escala del nuevo.</summary>
-        protected override void OnDpiChanged(DpiChangedEventArgs e)
+        // Mono 6.8 WinForms has neither DpiChangedEventArgs/OnDpiChanged nor Control.DeviceDpi: an
+        // override naming DpiChangedEventArgs makes the whole type fail to load there.
+        static readonly bool EnMono = Type.GetType("Mono.Runtime") != null;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        int DpiNet() => DeviceDpi;                      // only JIT-compiled when called, i.e. never under Mono
+        int Dpi() => EnMono ? 96 : DpiNet();
+        [StructLayout(LayoutKind.Sequential)] struct RECT { public int Left, Top, Right, Bottom; }
+        /// <summary>Al cambiar de monitor se pasa a la escala del nuevo (WM_DPICHANGED, antes OnDpiChanged).</summary>
+        void AlCambiarDpi(int dpiNuevo, RECT sugerido)
         {
-            // The window is scaled at the old scale first so it is in sync before Cambiar moves
-            // everything to the new one.
             Escalado.Aplicar(this);
-            if (Escalado.Forzada <= 0) Escalado.Cambiar(e.DeviceDpiNew / 96f);
-            if (WindowState == FormWindowState.Normal) Location = e.SuggestedRectangle.Location;
+            if (Escalado.Forzada <= 0) Escalado.Cambiar(dpiNuevo / 96f);
+            if (WindowState == FormWindowState.Normal) Location = new Point(sugerido.Left, sugerido.Top);
             Encajar();
         }
         protected override void OnShown(EventArgs e)
@@ -236,6 +242,8 @@ namespace NorroVex
         // Cambio de tamaño por los bordes con el mecanismo nativo; el borde fino es solo visual.
         protected override void WndProc(ref Message m)
         {
+            // WM_DPICHANGED: handled here instead of in base (as the old OnDpiChanged override, which did not call base).
+            if (m.Msg == 0x02E0) { AlCambiarDpi((int)(m.WParam.ToInt64() & 0xFFFF), Marshal.PtrToStructure<RECT>(m.LParam)); m.Result = IntPtr.Zero; return; }
             // The base result is only overridden at the edges, so HTCLIENT in the middle and the
             // bar drag still work.
             base.WndProc(ref m);

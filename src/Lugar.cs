@@ -1,0 +1,13 @@
+namespace NorroVex;
+
+/// <summary>Un lugar del juego donde puede ir un archivo de un mod: lo que encontró el índice o una opción para elegir.</summary>
+public class Lugar
+{
+    /// <summary>El .rpf relativo a la carpeta del GTA V, o "@juego", "@skin", "@fivem".</summary>
+    public string Rpf { get; set; }
+    /// <summary>La ruta dentro del .rpf, con los .rpf de adentro.</summary>
+    public string Interna { get; set; }
+    string? que;
+    /// <summary>El nombre para la gente; sin uno puesto, el que sale del archivo.</summary>
+    public string Que { get => que ?? Indice.Amigable(Interna); set => que = value; }
+}
