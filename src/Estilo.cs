@@ -7,6 +7,9 @@ public static class Estilo
   /// Permite a las pruebas contestar un sí/no sin abrir ventanas.
   public static Func<string, string, int>? Simular;
 
+  /// El Skin.rpf de un FiveM sin armas puestas a mano (como viene): lo que da Ordenar.Lectura.Skin entonces.
+  public const string VanillaUid = "vanilla";
+
   public static Label Etiqueta(
       string t,
       float tam = 11f,

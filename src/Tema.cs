@@ -17,6 +17,8 @@ namespace NorroVex
         public static readonly Color Fondo = C(0x09090B), Panel = C(0x111114), Tarjeta = C(0x16161A), TarjetaSobre = C(0x1D1D22),
             Borde = C(0x26262B), BordeFuerte = C(0x3F3F46), Rojo = C(0xE5141A), RojoSobre = C(0xFF2A30), RojoClaro = C(0xFF4046),
             RojoFondo = C(0x2A0B0E), Texto = C(0xF4F4F5), Gris = C(0xA1A1AA), GrisOscuro = C(0x71717A);
+        /// <summary>Bien/elegido, aviso y cuidado (la misma escala de colores que la web).</summary>
+        public static readonly Color Verde = C(0x22C55E), Amarillo = C(0xFBBF24), Naranja = C(0xF97316);
 
         /// <summary>
         /// Takes 0xRRGGBB and builds an opaque colour; 0xE5141A gives R=229, G=20, B=26.

@@ -178,5 +178,9 @@ public partial class PanelProgreso : Tarjeta
             void SetProgressValue(nint h, ulong hecho, ulong total);
             void SetProgressState(nint h, int estado);
         }
+
+        // La clase COM de la barra de tareas (CLSID_TaskbarList); se pide como ITaskbarList3.
+        [ComImport, Guid("56FDF344-FD6D-11D0-958A-006097C9A090")]
+        private class TaskbarList { }
     }
 }
