@@ -146,6 +146,16 @@ public class OrdenarTests : ConCarpeta
         Assert.Equal(Estilo.VanillaUid, Ordenar.Leer(fivem).Skin);   // no more asking
     }
 
+    [Fact]
+    public void PackAnimaciones_dice_null_con_un_pack_de_animaciones_ajeno()
+    {
+        Assert.Equal("juego", Ordenar.PackAnimaciones(null));
+        Paquete("tactico.rpf", 1, ("weaponanimations.meta", Texto("<a/>")), (@"anim\tactico.ycd", Texto("ycd")));
+
+        Assert.Null(Ordenar.PackAnimaciones([fivem]));
+        Assert.Equal(["tactico"], Ordenar.AnimacionesDe(fivem));
+    }
+
     // ---------------------------------------------------------------- the rules they rest on
 
     [Fact]
@@ -219,5 +229,14 @@ public class OrdenarTests : ConCarpeta
         fivem.NoOrdenar = true;
 
         Assert.Equal(Estilo.VanillaUid, Ordenar.Leer(fivem).Skin);
+    }
+
+    [Fact]
+    public void Uso_dice_si_el_agarre_va_con_tu_pack()
+    {
+        Assert.Contains("que es lo que tienes", Ordenar.Uso("kwtr", "kwtr"));
+        Assert.Contains("instala el pack Táctico", Ordenar.Uso("kwtr", "juego"));
+        Assert.Contains("no es de NorroVex", Ordenar.Uso("juego", null));
+        Assert.Contains("sin agarre", Ordenar.Uso("sin", "npc"), StringComparison.OrdinalIgnoreCase);
     }
 }
