@@ -21,6 +21,9 @@ public static class Grupos
         return r;
     }
 
+    /// <summary>El arma base de un archivo w_ (sin _hi, +hi ni cargador).</summary>
+    public static string ArmaBase(string nombre) => Raiz(nombre);
+
     /// <summary>
     /// El arma a la que va una pieza de agarre: nombres.json la anota como «arma\pieza». null si el archivo no es
     /// de ninguna.

@@ -162,13 +162,13 @@ public static class Rpf
         var full = Path.GetFullPath(ruta);
         // With elevated rights, writes must fall inside a non-FiveM install whose folder contains
         // a known game executable. This check comes before any of the allowances below.
-        if (Instalador.Elevado && !Datos.Config.Instalaciones.Any(i => !i.EsFiveM && full.StartsWith(Path.GetFullPath(i.Ruta).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase) && (File.Exists(Path.Combine(i.Ruta, "GTA5.exe")) || File.Exists(Path.Combine(i.Ruta, "PlayGTAV.exe")) || File.Exists(Path.Combine(i.Ruta, "gta5_enhanced.exe"))))) throw new Aviso("Con permiso de administrador la app solo escribe dentro de tu GTA V (" + ruta + ").");
+        if (Instalador.Elevado && !Datos.Config.Instalaciones.Any(i => !i.EsFiveM && full.StartsWith(Path.GetFullPath(i.Ruta).TrimEnd('\\') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) && (File.Exists(Path.Combine(i.Ruta, "GTA5.exe")) || File.Exists(Path.Combine(i.Ruta, "PlayGTAV.exe")) || File.Exists(Path.Combine(i.Ruta, "gta5_enhanced.exe"))))) throw new Aviso("Con permiso de administrador la app solo escribe dentro de tu GTA V (" + ruta + ").");
         // Any path with a "mods" segment is allowed.
         if (full.Split('\\', '/').Any(p => p.Equals("mods", StringComparison.OrdinalIgnoreCase))) return;
         // FiveM plugin folders are allowed only without elevation.
-        if (!Instalador.Elevado && Datos.Config.Instalaciones.Any(i => i.EsFiveM && full.StartsWith(Path.GetFullPath(Plugins.Carpeta(i)).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))) return;
+        if (!Instalador.Elevado && Datos.Config.Instalaciones.Any(i => i.EsFiveM && full.StartsWith(Path.GetFullPath(Plugins.Carpeta(i)).TrimEnd('\\') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))) return;
         // Direct game edits need Directo set and AceptoDirecto recorded.
-        if (Datos.Config.Instalaciones.Any(i => !i.EsFiveM && i.Directo && i.AceptoDirecto.HasValue && full.StartsWith(Path.GetFullPath(i.Ruta).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))) return;
+        if (Datos.Config.Instalaciones.Any(i => !i.EsFiveM && i.Directo && i.AceptoDirecto.HasValue && full.StartsWith(Path.GetFullPath(i.Ruta).TrimEnd('\\') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))) return;
         throw new Aviso("Por seguridad la app solo cambia archivos dentro de una carpeta \"mods\" o de un GTA V con \"Editar el juego directamente\" activado (" + ruta + ").");
     }
 

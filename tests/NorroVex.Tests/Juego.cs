@@ -25,7 +25,15 @@ static class Juego
         NorroVex.Rpf.Construir(Path.Combine(gta, "update", "x64", "dlcpacks", "mpbeach", "dlc.rpf"),
             [(@"x64\models\cdimages\mpbeach_male.rpf\mp_m_freemode_01\jbib_000_u.ydd", recurso(165, 64, 5))]);
         // The app's own mods folder mirrors game archives: the index must not count it.
-        NorroVex.Rpf.Construir(Path.Combine(gta, "mods", "x64e.rpf"), [(@"models\cdimages\weapons.rpf\w_pi_pistol.ydr", recurso(165, 90, 6))]);
+        NorroVex.Rpf.Construir(Path.Combine(gta, "mods", "x64w.rpf"), [(@"models\cdimages\weapons.rpf\w_pi_pistol.ydr", recurso(165, 90, 6))]);
         return gta;
+    }
+
+    /// <summary>A stand-in FiveM.app folder: citizen\, mods\, plugins\.</summary>
+    public static string FiveM(string raiz)
+    {
+        var f = Path.Combine(raiz, "FiveM.app");
+        foreach (var d in new[] { "citizen", "mods", "plugins" }) Directory.CreateDirectory(Path.Combine(f, d));
+        return f;
     }
 }

@@ -1,0 +1,217 @@
+using System.IO.Compression;
+using System.Text;
+using Xunit;
+
+namespace NorroVex.Tests;
+
+public class InstaladorTests : ConCarpeta
+{
+    const string Pistola = @"models\cdimages\weapons.rpf\w_pi_pistol.ydr";
+    readonly Instalacion gta, fivem;
+
+    public InstaladorTests()
+    {
+        Datos.Config.RutaGta = Juego.Gta(Raiz, Recurso);
+        gta = new Instalacion { Nombre = "GTA V", Tipo = "GTAV", Ruta = Datos.Config.RutaGta };
+        fivem = new Instalacion { Nombre = "FiveM", Tipo = "FiveM", Ruta = Juego.FiveM(Raiz), Gta = gta.Id };
+        Datos.Config.Instalaciones.AddRange([gta, fivem]);
+    }
+
+    string Archivo(params string[] partes) => Path.Combine([gta.Ruta, .. partes]);
+    static string Hash(string f) => Rpf.Hash(f);
+    static byte[] Leer(string rpf, string interna) => Rpf.Leer(Rpf.Buscar(Rpf.Abrir(rpf), interna));
+
+    /// <summary>A library mod as the program keeps it: its files in its folder and its pieces.</summary>
+    static Mod ModCon(string nombre, params (string rpf, string interna, byte[] datos)[] piezas)
+    {
+        var m = new Mod { Nombre = nombre };
+        Directory.CreateDirectory(Datos.CarpetaMod(m));
+        foreach (var (rpf, interna, datos) in piezas)
+        {
+            var archivo = m.Piezas.Count + "_" + interna.Split('\\').Last();
+            File.WriteAllBytes(Path.Combine(Datos.CarpetaMod(m), archivo), datos);
+            m.Piezas.Add(new Pieza { Archivo = archivo, Rpf = rpf, Interna = interna, Que = nombre });
+        }
+        Datos.GuardarMod(m);
+        return m;
+    }
+
+    [Fact]
+    public void Un_paquete_de_skin_de_un_zip_va_al_Skin_rpf_de_FiveM_y_al_restaurar_vuelve_el_de_antes()
+    {
+        // The user's own Skin.rpf, already in FiveM.
+        var skin = Path.Combine(fivem.Ruta, "mods", "Skin.rpf");
+        Rpf.CrearSkin(skin);
+        var antes = File.ReadAllBytes(skin);
+        // A pack: a skin package with a weapon and a handling meta listed in its content.xml.
+        var paquete = Path.Combine(Raiz, "pack", "mods", "Skin.rpf");
+        Rpf.CrearSkin(paquete);
+        var r = Rpf.Abrir(paquete);
+        var ydr = Recurso(165, 500, 9);
+        Rpf.Poner(r, Rpf.SkinFinal + @"\w_pi_pistol.ydr", ydr);
+        Rpf.Poner(r, @"content\skin.rpf\handling_daltavo_adder.meta", Encoding.UTF8.GetBytes("<CHandlingDataMgr/>"));
+        Rpf.EntradaMeta(r, "handling_daltavo_adder.meta", "HANDLING_FILE", true);
+        var zip = Path.Combine(Raiz, "pistola.zip");
+        ZipFile.CreateFromDirectory(Path.Combine(Raiz, "pack", "mods"), zip);
+
+        var m = Biblioteca.Guardar(Biblioteca.Analizar([zip], null), "Pistola dorada");
+        var hecho = Instalador.Instalar(m, fivem, true, null);
+
+        Assert.Equal("Listo: \"Pistola dorada\" en FiveM.", hecho);
+        Assert.Equal(ydr, Leer(skin, Rpf.SkinFinal + @"\w_pi_pistol.ydr"));
+        var dev = Rpf.Dispositivo(Rpf.Abrir(skin));
+        Assert.Contains($"<filename>{dev}:/handling_daltavo_adder.meta</filename>", Encoding.UTF8.GetString(Leer(skin, @"content\skin.rpf\content.xml")));
+        Assert.True((File.GetAttributes(skin) & FileAttributes.ReadOnly) != 0);   // it holds a handling_daltavo_ meta
+
+        Instalador.RestaurarMod(m);
+
+        Assert.Equal(antes, File.ReadAllBytes(skin));
+        Assert.Empty(Datos.Inv.Puestas);
+        Assert.Empty(Datos.Inv.Archivos);
+    }
+
+    [Fact]
+    public void En_GTA_V_sin_editar_directo_cambia_una_copia_en_mods_y_con_directo_el_juego_vuelve_identico()
+    {
+        var juego = Archivo("x64e.rpf");
+        var original = Hash(juego);
+        var ydr = Recurso(165, 300, 7);
+        var m = ModCon("Pistola", ("x64e.rpf", Pistola, ydr));
+
+        Instalador.Instalar(m, gta, true, null);
+
+        Assert.Equal(ydr, Leer(Archivo("mods", "x64e.rpf"), Pistola));
+        Assert.Equal(original, Hash(juego));
+        Instalador.RestaurarMod(m);
+        Assert.False(File.Exists(Archivo("mods", "x64e.rpf")));
+
+        gta.Directo = true; gta.AceptoDirecto = DateTime.Now;
+        Instalador.Instalar(m, gta, true, null);
+        Assert.Equal(ydr, Leer(juego, Pistola));
+        Instalador.RestaurarMod(m);
+        Assert.Equal(original, Hash(juego));
+        Assert.Empty(Directory.GetFiles(Datos.Copias, "*", SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public void Un_lugar_de_otro_mod_se_reemplaza_y_al_quitar_el_nuevo_vuelve_lo_de_antes_de_la_app()
+    {
+        var antes = Leer(Archivo("x64e.rpf"), Pistola);
+        var a = ModCon("A", ("x64e.rpf", Pistola, Recurso(165, 100, 1)));
+        var b = ModCon("B", ("x64e.rpf", Pistola, Recurso(165, 200, 2)));
+        var otro = ModCon("Otro", ("x64e.rpf", @"models\cdimages\weapons.rpf\w_pi_combatpistol.ydr", Recurso(165, 100, 3)));
+        Instalador.Instalar(a, gta, true, null);
+        Instalador.Instalar(otro, gta, true, null);
+        Instalador.Instalar(b, gta, true, null);
+
+        Assert.Equal(["B", "Otro"], Datos.Inv.Puestas.Select(x => x.ModNombre).OrderBy(x => x));
+        Instalador.RestaurarMod(b);
+
+        Assert.Equal(antes, Leer(Archivo("mods", "x64e.rpf"), Pistola));   // the game's, not A's
+        Assert.Equal("Otro", Assert.Single(Datos.Inv.Puestas).ModNombre);
+    }
+
+    [Fact]
+    public void RevisarCambios_ve_lo_cambiado_sin_la_app_y_Reaplicar_vuelve_a_poner_los_mods()
+    {
+        var ydr = Recurso(165, 300, 7);
+        var m = ModCon("Pistola", ("x64e.rpf", Pistola, ydr));
+        Instalador.Instalar(m, gta, true, null);
+        var copia = Archivo("mods", "x64e.rpf");
+        Assert.Empty(Instalador.RevisarCambios());
+
+        // Rockstar updates the game's file under the mods copy.
+        Rpf.Poner(Rpf.Abrir(Archivo("x64e.rpf")), @"models\nuevo.ydr", Recurso(165, 50, 3));
+        File.SetLastWriteTimeUtc(Archivo("x64e.rpf"), DateTime.UtcNow.AddMinutes(1));
+        var cambiado = Assert.Single(Instalador.RevisarCambios());
+        Assert.Equal(copia, cambiado.Ruta);
+        Assert.False(Instalador.PuestoAMano(cambiado));
+        var aviso = Assert.Throws<Aviso>(() => Instalador.Instalar(m, gta, true, null));
+        Assert.Contains("Revisar actualizaciones", aviso.Message);
+
+        Instalador.Reaplicar(cambiado, null);
+
+        Assert.Empty(Instalador.RevisarCambios());
+        Assert.Equal(ydr, Leer(copia, Pistola));
+        Assert.NotNull(Rpf.Buscar(Rpf.Abrir(copia), @"models\nuevo.ydr"));   // the update is kept under the mod
+    }
+
+    [Fact]
+    public void PuestoAMano_reconoce_un_Skin_rpf_de_NorroVex_de_otra_instalacion()
+    {
+        var m = ModCon("Pistola", ("@skin", Rpf.SkinFinal + @"\w_pi_pistol.ydr", Recurso(165, 100, 1)));
+        Instalador.Instalar(m, fivem, true, null);
+        var skin = Path.Combine(fivem.Ruta, "mods", "Skin.rpf");
+        var otro = Path.Combine(Raiz, "otro", "mods", "Skin.rpf");
+        Rpf.CrearSkin(otro);
+        Rpf.Libre(skin);
+        File.Copy(otro, skin, true);
+        File.SetLastWriteTimeUtc(skin, DateTime.UtcNow.AddMinutes(1));
+
+        Assert.True(Instalador.PuestoAMano(Assert.Single(Instalador.RevisarCambios())));
+    }
+
+    [Fact]
+    public void RevisarMods_ve_un_rpf_roto_en_mods_y_una_pieza_que_ya_no_esta()
+    {
+        File.WriteAllText(Path.Combine(fivem.Ruta, "mods", "roto.rpf"), "no es un rpf");
+        var m = ModCon("Pistola", ("x64e.rpf", Pistola, Recurso(165, 100, 1)));
+        Instalador.Instalar(m, gta, true, null);
+        Rpf.Sacar(Rpf.Abrir(Archivo("mods", "x64e.rpf")), Pistola);
+
+        var rotos = Instalador.RevisarMods();
+
+        Assert.Equal(["roto.rpf|", "w_pi_pistol.ydr|Pistola"], rotos.Select(r => r.Archivo + "|" + r.Mod?.Nombre));
+        Assert.Equal("no está dentro del .rpf", rotos[1].Porque);
+    }
+
+    [Fact]
+    public void RestaurarInstalacion_no_deja_nada_anotado_y_RestaurarTodo_deja_los_dos_juegos()
+    {
+        // A weapon of the game goes to a copy in GTA V's mods, and to the Skin.rpf in FiveM.
+        var m = ModCon("Pistola", ("x64e.rpf", Pistola, Recurso(165, 100, 1)));
+        Instalador.Instalar(m, gta, true, null);
+        Instalador.Instalar(m, fivem, true, null);
+        Assert.Equal(2, Datos.Inv.Archivos.Count);
+
+        Instalador.RestaurarInstalacion(fivem);
+        Assert.DoesNotContain(Datos.Inv.Puestas, x => x.Inst == fivem.Id);
+        Assert.DoesNotContain(Datos.Inv.Archivos, x => x.Inst == fivem.Id);
+        Assert.False(File.Exists(Path.Combine(fivem.Ruta, "mods", "Skin.rpf")));
+
+        Instalador.Instalar(m, fivem, true, null);
+        Assert.NotEqual("", Instalador.RestaurarTodo());
+        Assert.Empty(Datos.Inv.Puestas);
+        Assert.Empty(Datos.Inv.Archivos);
+        Assert.Equal("", Instalador.RestaurarTodo());
+    }
+
+    [Fact]
+    public void RetirarPremium_saca_el_premium_instalado_y_deja_el_regalo()
+    {
+        var premium = ModCon("Premium", ("x64e.rpf", Pistola, Recurso(165, 100, 1)));
+        premium.Premium = true; Datos.GuardarMod(premium);
+        var regalo = ModCon("Regalo", ("x64e.rpf", @"models\cdimages\weapons.rpf\w_pi_combatpistol.ydr", Recurso(165, 100, 2)));
+        Instalador.Instalar(premium, gta, true, null);
+        Instalador.Instalar(regalo, gta, true, null);
+
+        Assert.Equal(["Premium"], Instalador.RetirarPremium(_ => { }));
+
+        Assert.Equal("Regalo", Assert.Single(Datos.Inv.Puestas).ModNombre);
+        Assert.NotNull(Datos.ModPorId(premium.Id));   // it stays in the library
+    }
+
+    [Fact]
+    public void CorrerElevado_instala_en_GTA_V_desde_su_archivo_de_trabajo()
+    {
+        var ydr = Recurso(165, 300, 7);
+        var m = ModCon("Pistola", ("x64e.rpf", Pistola, ydr));
+        var arch = Path.Combine(Raiz, "trabajo.json");
+        File.WriteAllText(arch, System.Text.Json.JsonSerializer.Serialize(new { Carpeta = Datos.Carpeta, Accion = "instalar", Mod = m, Inst = gta.Id }));
+
+        Assert.Equal(0, Instalador.CorrerElevado(arch));
+
+        Assert.Equal(ydr, Leer(Archivo("mods", "x64e.rpf"), Pistola));
+        Assert.StartsWith("Listo", File.ReadAllText(arch + ".txt"));
+    }
+}
