@@ -9,13 +9,15 @@ public static class Claves
 
     public static bool Listas => GTA5Keys.PC_AES_KEY != null;
 
-    /// <summary>Carga las claves del GTA V de la app, leídas de la carpeta que tiene GTA5.exe.</summary>
+    /// <summary>Carga las claves del GTA V de la app, leídas de la carpeta que tiene GTA5.exe; sin ella, avisa que lo busques.</summary>
     public static void Asegurar()
     {
         lock (Cerrojo)
         {
+            if (Listas) return;
             var gta = Datos.Config.RutaGta;
-            if (!Listas && gta != null && File.Exists(Path.Combine(gta, "GTA5.exe"))) GTA5Keys.LoadFromPath(gta);
+            if (gta == null || !File.Exists(Path.Combine(gta, "GTA5.exe"))) throw new Aviso(Rutas.SinGta);
+            GTA5Keys.LoadFromPath(gta);
         }
     }
 

@@ -214,4 +214,54 @@ public class InstaladorTests : ConCarpeta
         Assert.Equal(ydr, Leer(Archivo("mods", "x64e.rpf"), Pistola));
         Assert.StartsWith("Listo", File.ReadAllText(arch + ".txt"));
     }
+
+    [Fact]
+    public void MiSkin_cambia_un_arma_y_Volver_pone_la_anterior()
+    {
+        var a = ModCon("Pistola A", ("@skin", Rpf.SkinFinal + @"\w_pi_pistol.ydr", Recurso(165, 100, 1)));
+        Instalador.Instalar(a, fivem, true, null);
+        var arma = Assert.Single(MiSkin.Armas(fivem));
+        Assert.Equal(("w_pi_pistol", "Pistola", "Pistola A"), (arma.Raiz, arma.Que, arma.Mod?.Nombre));
+        var nueva = Path.Combine(Raiz, "nueva", "w_pi_pistol.ydr");
+        Directory.CreateDirectory(Path.GetDirectoryName(nueva)!);
+        File.WriteAllBytes(nueva, Recurso(165, 300, 5));
+
+        MiSkin.Cambiar(fivem, "w_pi_pistol", MiSkin.DeArchivos([nueva], null), null, "Pistola B", null);
+
+        Assert.Equal("Pistola B", Assert.Single(MiSkin.Armas(fivem)).Mod?.Nombre);
+        Assert.Equal(File.ReadAllBytes(nueva), Leer(Path.Combine(fivem.Ruta, "mods", "Skin.rpf"), Rpf.SkinFinal + @"\w_pi_pistol_hi.ydr"));   // HD completed
+        Assert.Equal("Listo: volvió la Pistola anterior.", MiSkin.Volver(fivem, "w_pi_pistol", null));
+        Assert.Equal("Pistola A", Assert.Single(MiSkin.Armas(fivem)).Mod?.Nombre);
+        Assert.Null(Rpf.Buscar(Rpf.Abrir(Path.Combine(fivem.Ruta, "mods", "Skin.rpf")), Rpf.SkinFinal + @"\w_pi_pistol_hi.ydr"));
+    }
+
+    [Fact]
+    public void Exportar_un_pack_y_meterlo_con_Analizar_lo_vuelve_a_armar()
+    {
+        var datos = Recurso(165, 100, 1);
+        var m = ModCon("Pistola", ("x64e.rpf", Pistola, datos));
+        var zip = Path.Combine(Raiz, "pack.zip");
+        Assert.Equal("Listo.", Biblioteca.Exportar(new Pack { Nombre = "Mi pack", Mods = [m.Id] }, zip));
+        Directory.Delete(Datos.Biblioteca, true);
+
+        Assert.StartsWith("Importé el pack \"Mi pack\" con 1 mods.", Biblioteca.Analizar([zip], null).Hecho);
+
+        var nuevo = Assert.Single(Datos.Mods());
+        Assert.Equal(("Pistola", "x64e.rpf", Pistola), (nuevo.Nombre, nuevo.Piezas[0].Rpf, nuevo.Piezas[0].Interna));
+        Assert.Equal(datos, File.ReadAllBytes(Path.Combine(Datos.CarpetaMod(nuevo), nuevo.Piezas[0].Archivo)));
+        Assert.Equal([nuevo.Id], Assert.Single(Datos.Config.Packs).Mods);
+    }
+
+    [Fact]
+    public void Reporte_Juntar_lista_lo_que_puso_la_app()
+    {
+        Instalador.Instalar(ModCon("Pistola dorada", ("x64e.rpf", Pistola, Recurso(165, 100, 1))), gta, true, null);
+
+        var j = System.Text.Json.JsonDocument.Parse(Reporte.Juntar()).RootElement;
+
+        var puesto = Assert.Single(j.GetProperty("archivos").EnumerateArray());
+        Assert.Equal("Pistola dorada", puesto.GetProperty("mod").GetString());
+        Assert.Equal(Pistola, puesto.GetProperty("interna").GetString());
+        Assert.True(puesto.GetProperty("igual").GetBoolean());
+    }
 }

@@ -94,6 +94,9 @@ public class RpfTests : ConCarpeta
         Directory.CreateDirectory(Raiz);
         File.WriteAllText(ruta, "esto no es un archivo de GTA V");
 
+        // Without a GTA V there are no keys to try: the user is asked to find it.
+        Assert.Equal(Rutas.SinGta, Assert.Throws<Aviso>(() => Rpf.Abrir(ruta)).Message);
+        Datos.Config.RutaGta = Juego.Gta(Raiz, Recurso);
         var a = Assert.Throws<Aviso>(() => Rpf.Abrir(ruta));
         Assert.Equal("No pude leer roto.rpf: no parece un .rpf de GTA V sano.", a.Message);
     }
