@@ -17,7 +17,7 @@ public abstract class ConCarpeta : IDisposable
         Datos.Cargar();
     }
 
-    public void Dispose()
+    public virtual void Dispose()
     {
         Environment.SetEnvironmentVariable("DALTAVO_DATOS", null);
         foreach (var f in Directory.Exists(Raiz) ? Directory.GetFiles(Raiz, "*", SearchOption.AllDirectories) : []) File.SetAttributes(f, FileAttributes.Normal);
