@@ -14,16 +14,16 @@ public partial class Principal : Ventana
 		// ok stays false unless Instalar is clicked, so closing the window or pressing Cancelar
 		// makes the method return null.
 		bool ok = false;
-		using var f = new Ventana("Instalar desde la web", conAviso: false, topExtra: 40)
+		using var f = new Ventana("Instalar desde la web", libre: false, altoBarra: 40)
 		{
 			StartPosition = FormStartPosition.CenterParent,
 			Width = 900
 		};
-		var c = new TableLayoutPanel { ColumnCount = 1, AutoSize = true, Dock = DockStyle.Top, Padding = new Padding(32, 24, 32, 20), BackColor = Fondo };
+		var c = new TableLayoutPanel { ColumnCount = 1, AutoSize = true, Dock = DockStyle.Top, Padding = new Padding(32, 24, 32, 20), BackColor = Tema.Fondo };
 		c.Controls.Add(new Titulo("Vas a", "instalar", 22) { Width = 820 });
 		var zona = new FlowLayoutPanel { AutoSize = true, WrapContents = false, BackColor = Color.Transparent, Margin = new Padding(0, 6, 0, 8) };
 		var cuadro = new Tarjeta { Size = new Size(362, 242), Padding = new Padding(1), ColorBorde = Rojo, Margin = new Padding(0, 0, 22, 0) };
-		var foto = new PictureBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Panel };
+		var foto = new PictureBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Tema.Panel };
 		try { foto.Image = i.FotoBytes != null ? Image.FromStream(new MemoryStream(i.FotoBytes)) : SinFoto(); }
 		catch (Exception) { foto.Image = SinFoto(); }
 		cuadro.Controls.Add(foto);
@@ -133,7 +133,7 @@ public partial class Principal : Ventana
 		if (!cuenta.Conectada)
 		{
 			var si = new Boton("Entrar con Discord", true) { Width = 240 };
-			si.Click += (_, _) => EntrarCuenta();
+			si.Click += (_, _) => EntrarConDiscord();
 			fila.Controls.Add(si);
 		}
 		else
@@ -145,7 +145,7 @@ public partial class Principal : Ventana
 			var salir = new Boton("Salir de mi cuenta") { Height = 46 };
 			salir.Click += (_, _) => { cuenta.Salir(); Ir(pagina); };
 			var fallo = new Boton("Reportar un fallo…") { Height = 46 };
-			fallo.Click += (_, _) => ReportarFallos();
+			fallo.Click += (_, _) => ReportarFallo();
 			fila.Controls.AddRange([codigo, actualizar, salir, fallo]);
 		}
 		Agregar(t, fila);
@@ -235,7 +235,7 @@ public partial class Principal : Ventana
 				("Reportar un mod", Cuenta.Web + "/") })
 		{
 			var b = new Boton(txt) { Height = 46 };
-			b.Click += (_, _) => Web(url);
+			b.Click += (_, _) => AbrirEnlace(url);
 			acciones.Controls.Add(b);
 		}
 		Agregar(t, acciones);
@@ -251,7 +251,7 @@ public partial class Principal : Ventana
 			galeria.Vacia("Entra con tu cuenta para ver lo que tienes en la web.");
 			Agregar(t, galeria, true);
 			var si = new Boton("Entrar con Discord", true) { Width = 240 };
-			si.Click += (_, _) => EntrarCuenta();
+			si.Click += (_, _) => EntrarConDiscord();
 			var fila = Estilo.Fila();
 			fila.Controls.Add(si);
 			Agregar(t, fila);
