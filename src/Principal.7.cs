@@ -391,23 +391,6 @@ public partial class Principal : Ventana
 		$"Como dice el permiso que aceptaste, retiré {hechos.Count} mod(s) premium y volvieron los originales:\n\n{string.Join("\n", hechos.Take(6).Select(h => "• " + h))}{(hechos.Count > 6 ? "\n…" : "")}\n\n" +
 		"Los regalos que canjeaste y los mods gratis siguen instalados. Si renuevas premium, los vuelves a instalar desde la web con un clic.", "Entendido");
 
-	public void BuscarVersion(bool decirSiNada)
-	{
-		// A failed check is treated as "no new version". With decirSiNada, the user is then told
-		// they're up to date.
-		Task.Run(() => { try { return Actualizador.Buscar(); } catch (Exception) { return null; } }).ContinueWith(r =>
-		{
-			if (!IsHandleCreated) return;
-			BeginInvoke(new Action(() =>
-			{
-				if (r.Result != null)
-					AvisoVersion(r.Result);
-				else if (decirSiNada)
-					Estilo.Preguntar(this, "No hay versión nueva", $"Tienes la última versión ({Actualizador.Actual}).", "Entendido");
-			}));
-		});
-	}
-
 	// El aviso de una versión nueva: si es obligatoria, actualizar o cerrar la app; si no, actualizar o dejarlo para luego.
 	public int AvisoVersion(Actualizador.Nueva n) => Actualizador.Obligatoria(n) ? Estilo.Preguntar(this, "Tienes que actualizar la app", $"Tu versión ({Actualizador.Actual}) ya no funciona con la web: hace falta la {n.Version}.\n\nLa bajo de la web, compruebo su huella SHA-256 y reinicio la app. Tarda un momento y tus mods, tu cuenta y tu configuración no cambian.", "Actualizar", "Cerrar la app") : Estilo.Preguntar(this, "Hay una versión nueva", $"La versión {n.Version} de la app ya está (tienes la {Actualizador.Actual}).\n\nLa bajo de la web, compruebo su huella SHA-256 y reinicio la app. Tus mods, tu cuenta y tu configuración no cambian.", "Actualizar", "Ahora no");
 
