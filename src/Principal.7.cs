@@ -157,26 +157,7 @@ public partial class Principal : Ventana
 			foreach (var (v, txt) in OpcionesRopa)
 			{
 				var b = new Boton((v == y.RopaDestino ? "✓ " : "") + txt, v == y.RopaDestino) { Height = 46 };
-				b.Click += async (_, _) =>
-				{
-					// The choice is applied locally first, then the account is reread. Whatever
-					// the server reports replaces the local choice.
-					var era = y.RopaDestino;
-					y.RopaDestino = v;
-					// A failed reread is swallowed. The comparison below then works with whatever
-					// cuenta.Yo holds.
-					await Task.Run(() => { try { cuenta.LeerYo(); } catch (Exception) { } });
-					if (cuenta.Yo != null && cuenta.Yo.RopaDestino != v)
-						y.RopaDestino = cuenta.Yo.RopaDestino;
-					// If the value still differs from the clicked option, the change didn't take.
-					// The message names the value that is still read.
-					if (y.RopaDestino != v)
-						Estilo.Preguntar(this, "No pude cambiarlo",
-							"Lo sigo leyendo: " + (y.RopaDestino == "ambos" ? "«" + Ajustes.Destino(y.RopaDestino) + "»" : OpcionesRopa.Select(z => z.v).Contains(y.RopaDestino) ? Ajustes.Genero(y.RopaDestino) : "sin elegir") + ". Lo de la web manda: puedes cambiarlo desde Mi perfil → Mis datos.", "Entendido");
-					// The page is rebuilt so the check mark and highlighted button follow the
-					// final value.
-					Ir(pagina);
-				};
+				b.Click += (_, _) => { if (v != y.RopaDestino) Trabajar("Guardando…", _ => { cuenta.CambiarRopa(v); Datos.Registrar("La ropa va ahora: " + txt + "."); return null; }, () => Ir("cuenta")); };
 				opciones.Controls.Add(b);
 			}
 			Agregar(t, opciones);
