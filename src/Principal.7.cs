@@ -240,46 +240,11 @@ public partial class Principal : Ventana
 		}
 		galeria.Vacia("Buscando en la web…");
 		Agregar(t, galeria, true);
-		Task.Run(() =>
-		{
-			// A failure while seeding the catalogue is ignored, so the listing still shows. Any
-			// failure in Mias is logged and turned into (null, null).
-			try { var (vigentes, fin) = cuenta.Mias(); try { Datos.SembrarCatalogoPropio([]); } catch (Exception) { } return (vigentes, fin); }
-			catch (Exception e) { try { Datos.AnotarDepurado(null, "de la web", "Mis armas" + (cuenta.Sesion == null ? "" : " (" + cuenta.Sesion + ")"), "mirando qué tengo en la web", e); } catch (Exception) { } return (null, null); }
-		}).ContinueWith(tarea =>
-		{
-			// The page may have been left while the request ran. In that case nothing is painted.
-			if (!galeria.IsHandleCreated) return;
-			galeria.BeginInvoke(() =>
-			{
-				var (vigentes, fin) = tarea.Result;
-				if (vigentes == null)
-				{
-					// The fin value "no puedo hablar" separates a connection failure from a failed
-					// read.
-					galeria.Vacia(fin == "no puedo hablar" ? "No pude hablar con la web." : "No pude leer tus descargas. Toca \"Actualizar\".");
-					return;
-				}
-				if (!IsHandleCreated) return;
-				vigentes = SinImagenesRotas(vigentes);
-				if (vigentes.Count == 0)
-				{
-					// An empty result paints an empty gallery first and then shows a message. fin
-					// "en-web" means the check worked and there is simply nothing saved.
-					galeria.Pintar([], "actualizado " + DateTime.Now.ToString("HH:mm"), true, _ => true);
-					galeria.Vacia(fin == "en-web" ? "Todavía no guardaste nada en la web. Tus armas están en \"Mis armas\" y las compartidas en \"Compartir\"." : "No pude comprobar lo que tienes en la web. Toca \"Actualizar\".");
-					return;
-				}
-				// Thumbnails are fetched after the list is painted. Each photo fills in as it
-				// arrives, and the gallery is refreshed at the end.
-				galeria.Pintar(vigentes, "actualizado " + DateTime.Now.ToString("HH:mm"), true, OyuFiltro.Todo);
-				_ = Ordenar.TraerFotos(ydr => galeria.Foto(ydr, path => Fotos.Miniatura(path)), vigentes, () => galeria.Parcharar(_ => true));
-			});
-		});
-		galeria.Abrir += tf => InstalarDeLaWeb(tf.Pedido, tf.Titulo);
+		LlenarDeLaWeb(galeria);
+		galeria.Abrir += AbrirTarjetaWeb;
 		var botones = Estilo.Fila();
 		var instalar = new Boton("Instalar…", true);
-		instalar.Click += (_, _) => { var sel = galeria.Seleccion(); if (sel != null) InstalarDeLaWeb(sel.Pedido, sel.Titulo); };
+		instalar.Click += (_, _) => InstalarElegidaDeLaWeb(galeria);
 		var codigo = new Boton("Tengo un código…") { Height = 46 };
 		codigo.Click += (_, _) => TengoCodigo();
 		var actualizar = new Boton("Actualizar") { Height = 46 };
