@@ -243,7 +243,7 @@ public partial class Principal : Ventana
 
     void BuscarVersion(bool decirSiNada = false)
     {
-        var reporta = Actualizador.BuscarAsync();
+        var reporta = Task.Run(() => { try { return Actualizador.Buscar(); } catch (Exception) { return null; } });
         _ = reporta.ContinueWith(r =>
         {
             if (!IsHandleCreated) return;
