@@ -255,10 +255,10 @@ public partial class Principal : Ventana
             Estado(que);
             Progreso.Empezar();
             progreso.Empezar(que);
-            // The worker gets progreso.Avanzar as its progress callback and runs off the UI
+            // The worker gets Progreso.Decir as its progress callback and runs off the UI
             // thread, so it must not touch controls directly; everything that reads its result
             // runs after the await, back on the UI thread.
-            string r = await Task.Run(() => accion(progreso.Avanzar));
+            string r = await Task.Run(() => accion(t => Progreso.Decir(t)));
             if (!string.IsNullOrEmpty(r))
             {
                 Estado(r.Split('\n')[0]);
@@ -297,7 +297,7 @@ public partial class Principal : Ventana
                 catch (Exception e) { Datos.Registrar("Error: " + e.Message); }
             }
             // Lo que se pidió mientras se trabajaba va ahora
-            if (pendiente is { } p && !ocupado) { pendiente = null; BeginInvoke(new Action(() => Completar(p))); }
+            if (pendiente is { } p && !ocupado) { pendiente = null; BeginInvoke(new Action(() => InstalarDeLaWeb(p))); }
         }
     }
 
