@@ -259,6 +259,7 @@ public partial class Principal : Ventana
             // thread, so it must not touch controls directly; everything that reads its result
             // runs after the await, back on the UI thread.
             string r = await Task.Run(() => accion(t => Progreso.Decir(t)));
+            if (r == "__VOLVER__") { r = null; alTerminar ??= () => Ir(pagina); }
             if (!string.IsNullOrEmpty(r))
             {
                 Estado(r.Split('\n')[0]);
