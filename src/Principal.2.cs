@@ -32,7 +32,7 @@ public partial class Principal : Ventana
 				{
 					BeginInvoke((Action)delegate
 					{
-						MostrarFiveM(ls, contextual: false);
+						MostrarFiveM(ls, decirSiNada: false);
 					});
 				}
 			}
