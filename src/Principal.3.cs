@@ -68,8 +68,8 @@ public partial class Principal : Ventana
             else
             {
                 var algunaEsFiveM = Datos.Config.Instalaciones.Any(i => i.EsFiveM);
-                // "Legacy" here means any GTA V installation whose Flavor is not Enhanced.
-                var algunaEsLegacy = Datos.Config.Instalaciones.Any(i => !i.EsFiveM && i.Flavor != Juego.Enhanced);
+                // "Legacy" here means any GTA V installation that Rutas.EsLegacy accepts.
+                var algunaEsLegacy = Datos.Config.Instalaciones.Any(i => !i.EsFiveM && Rutas.EsLegacy(i.Ruta));
                 void Bloque(string titulo, string sub, List<Instalacion> de, Color color)
                 {
                     // Blocks with no installations are left out entirely, titles included.
@@ -81,12 +81,12 @@ public partial class Principal : Ventana
                     {
                         // A box starts checked only for the installation already stored as the
                         // mod's destination.
-                        var cb = new Casilla { AutoSize = false, Width = 560, Height = 32, Checked = m.Destino == i, Tag = i, Margin = new CWForms.Padding(0, 4, 0, 0) };
+                        var cb = new Casilla { AutoSize = false, Width = 560, Height = 32, Checked = Datos.Inv.Puestas.Any(x => x.Mod == m.Id && x.Inst == i.Id), Tag = i, Margin = new CWForms.Padding(0, 4, 0, 0) };
                         // Arrow keys move focus to the previous or next enabled box across all
                         // blocks, skipping disabled ones. The key is consumed even when there is
                         // nowhere to move.
                         cb.KeyDown += (_, ev) => { if (ev.KeyCode is CWForms.Keys.Left or CWForms.Keys.Up) { for (var j = cs.IndexOf(cb) - 1; j >= 0; j--) if (cs[j].Enabled) { cs[j].Focus(); break; } ev.Handled = true; } else if (ev.KeyCode is CWForms.Keys.Right or CWForms.Keys.Down) { for (var j = cs.IndexOf(cb) + 1; j < cs.Count; j++) if (cs[j].Enabled) { cs[j].Focus(); break; } ev.Handled = true; } };
-                        cb.Paint += (_, pe) => { using var br = new SolidBrush(cb.Checked ? Tema.Verde : Tema.Gris); pe.Graphics.FillEllipse(br, 8, 9, 16, 16); pe.Graphics.DrawString(i.Nombre, Tema.Cuerpo, new SolidBrush(Tema.Texto), 34, 10); };
+                        cb.Paint += (_, pe) => { using var br = new SolidBrush(cb.Checked ? Tema.Verde : Tema.Gris); pe.Graphics.FillEllipse(br, 8, 9, 16, 16); pe.Graphics.DrawString(i.Nombre, Tema.Letra(10.5f), new SolidBrush(Tema.Texto), 34, 10); };
                         // Behaves like a radio group: checking one unchecks the rest. Those
                         // uncheck events return at the first test, so the summary is rewritten
                         // only for the box that was checked.
@@ -98,9 +98,9 @@ public partial class Principal : Ventana
                 var fivems = Datos.Config.Instalaciones.Where(i => i.EsFiveM).ToList();
                 // The auto-update note shows only when exactly one FiveM installation exists.
                 Bloque("Si arreglaste algo de FiveM", fivems.Count == 1 ? "FiveM se actualiza solo: el siguiente cambio en FiveM lo deja como lo tiene FiveM. Solo se queda si FiveM no se toca en mucho tiempo." : "", fivems, Tema.Verde);
-                Bloque("Si te gusta como te quedó en GTA V", algunaEsFiveM ? "" : "Te ponen los mods que elijas (los de personaje solo si ese juego ya instaló PedPerformance).", Datos.Config.Instalaciones.Where(i => !i.EsFiveM && i.Flavor != Juego.Enhanced).ToList(), Tema.Rojo);
+                Bloque("Si te gusta como te quedó en GTA V", algunaEsFiveM ? "" : "Te ponen los mods que elijas (los de personaje solo si ese juego ya instaló PedPerformance).", Datos.Config.Instalaciones.Where(i => !i.EsFiveM && Rutas.EsLegacy(i.Ruta)).ToList(), Tema.Rojo);
                 Bloque("Paraguas: GTA V y FiveM a la vez", "Un solo cambio para todas tus PCs (si entraste con Discord): el juego lo toma y se descarga solo. Te los ponen los mods que elijas.", Datos.Config.Instalaciones.Where(i => i.Dual).ToList(), Tema.TextoDim);
-                Bloque("Si jugarás GTA V Enhanced", "Los mods no andan en el Enhanced (CodeWalker no lo lee): está o desactiva los míos, pero el modo Enhanced sí lo elijo yo.", Datos.Config.Instalaciones.Where(i => !i.EsFiveM && i.Flavor == Juego.Enhanced).ToList(), Tema.Naranja);
+                Bloque("Si jugarás GTA V Enhanced", "Los mods no andan en el Enhanced (CodeWalker no lo lee): está o desactiva los míos, pero el modo Enhanced sí lo elijo yo.", Datos.Config.Instalaciones.Where(i => !i.EsFiveM && !Rutas.EsLegacy(i.Ruta)).ToList(), Tema.Naranja);
                 var cfg = Datos.Config.Instalaciones.Where(i => !i.EsFiveM).ToList();
                 // The marking box appears only with at least one Legacy GTA V and a mod that lists
                 // players. It always acts on the first non-FiveM installation.
@@ -157,7 +157,7 @@ public partial class Principal : Ventana
     internal bool BuscarSolo()
     {
         // Folders that are already registered are dropped before anything is offered.
-        var enc = Rutas.BuscarFiveMs(4000).Select(f => ("FiveM", f)).Concat(Rutas.BuscarGta(false).Select(g => ("GTA V", g))).Where(x => !EstaEn(x.Item2)).ToList();
+        var enc = Rutas.BuscarFiveMs(4000).Select(f => ("FiveM", f)).Concat(Rutas.BuscarGta(false).Select(g => ("GTA V", g))).Where(x => !EstaEnLista(x.Item2)).ToList();
         // When the only finding is GTA V Enhanced and no GTA V is registered, the player gets the
         // Enhanced warning instead of an automatic add.
         if (enc.Count == 0 && !Datos.Config.Instalaciones.Any(i => !i.EsFiveM) && Rutas.BuscarGta(true).Count > 0)
