@@ -99,39 +99,7 @@ public partial class Principal : Ventana
                 // The auto-update note shows only when exactly one FiveM installation exists.
                 Bloque("Si arreglaste algo de FiveM", fivems.Count == 1 ? "FiveM se actualiza solo: el siguiente cambio en FiveM lo deja como lo tiene FiveM. Solo se queda si FiveM no se toca en mucho tiempo." : "", fivems, Tema.Verde);
                 Bloque("Si te gusta como te quedó en GTA V", algunaEsFiveM ? "" : "Te ponen los mods que elijas (los de personaje solo si ese juego ya instaló PedPerformance).", Datos.Config.Instalaciones.Where(i => !i.EsFiveM && Rutas.EsLegacy(i.Ruta)).ToList(), Tema.Rojo);
-                Bloque("Paraguas: GTA V y FiveM a la vez", "Un solo cambio para todas tus PCs (si entraste con Discord): el juego lo toma y se descarga solo. Te los ponen los mods que elijas.", Datos.Config.Instalaciones.Where(i => i.Dual).ToList(), Tema.TextoDim);
                 Bloque("Si jugarás GTA V Enhanced", "Los mods no andan en el Enhanced (CodeWalker no lo lee): está o desactiva los míos, pero el modo Enhanced sí lo elijo yo.", Datos.Config.Instalaciones.Where(i => !i.EsFiveM && !Rutas.EsLegacy(i.Ruta)).ToList(), Tema.Naranja);
-                var cfg = Datos.Config.Instalaciones.Where(i => !i.EsFiveM).ToList();
-                // The marking box appears only with at least one Legacy GTA V and a mod that lists
-                // players. It always acts on the first non-FiveM installation.
-                if (algunaEsLegacy && m.SusJugadores.Count > 0 && cfg.Count > 0)
-                {
-                    var i = cfg[0];
-                    var cb = new Casilla { AutoSize = false, Width = 640, Height = 32, Checked = !m.SusJugadores.Contains(i), Text = "Marcar al que no lo use, en " + i.Nombre, Margin = new CWForms.Padding(0, 10, 0, 0) };
-                    cb.KeyDown += (_, ev) => { if (ev.KeyCode == CWForms.Keys.Tab && !ev.Shift) { ev.Handled = true; va.Focus(); } };
-                    cb.Paint += (_, pe) => { using var br = new SolidBrush(cb.Checked ? Tema.Verde : Tema.Gris); pe.Graphics.FillEllipse(br, 8, 9, 16, 16); pe.Graphics.DrawString(cb.Text, Tema.Cuerpo, new SolidBrush(Tema.Texto), 34, 10); };
-                    // Every toggle stores the label and then seals, in that order, so the stored
-                    // data includes the change before sealing.
-                    cb.CheckedChanged += (_, _) => { Paquetes.PonerEtiqueta("que-usan", m, [i.Nombre], !cb.Checked); Datos.Guardar(); Datos.Sellar(); };
-                    col.Controls.Add(cb);
-                    col.Controls.Add(Estilo.Etiqueta($"Enseñadle a un amigo la guía de NorroVex (tiene los nombres): {Cuenta.Web}/guia?inv=1 — así crea su cuenta ya invitado y se pone solo.", 9f, Tema.Gris, 620));
-                    // The button is disabled while the account is not connected.
-                    var btn = new Boton("Enviar invitación (te llega al Discord)", false) { AutoSize = true, Margin = new CWForms.Padding(0, 6, 0, 0), Tag = i, Enabled = cuenta.Conectada };
-                    btn.Click += (_, _) =>
-                    {
-                        // The installation is read back from Tag, so the name matches what the
-                        // button was built with.
-                        var n = ((Instalacion)((Boton)btn).Tag).Nombre;
-                        var q = PedirTexto("Invitar", $"Solo el número de la invitación (te lo da el que te invitó, una sola vez). Va contigo en {n}.", "");
-                        if (q is null) return;
-                        // Canjear returns a message on failure and null on success. Only success
-                        // disables the button, so redeeming twice is blocked.
-                        var t = cuenta.Canjear(q);
-                        if (t is not null) Pista(t, this);
-                        else { Datos.Registrar($"Invitación canjeada en {n}."); btn.Enabled = false; Pista("¡Invitación enviada! Te llegará al Discord.", this); }
-                    };
-                    col.Controls.Add(btn);
-                }
                 // When no block was added, the placeholder text keeps the card from being empty.
                 if (col.Controls.Count == 0) col.Controls.Add(Estilo.Etiqueta("Elige dónde: tu FiveM o tu GTA V.", 10.5f, Tema.Gris));
                 // The "other" button is offered only while fewer than six installations are
