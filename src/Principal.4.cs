@@ -32,9 +32,9 @@ public partial class Principal : Ventana
         var fila = Estilo.Fila();
         // With no mods, the button goes to the import page. Otherwise it uses the selected card,
         // falling back to the first mod.
-        var instalar = new Boton("Instalar…", true); instalar.Click += (_, _) => { var m = Datos.Mods(); if (m.Count == 0) Ir("instalar"); else if (gal.Elegida(m[0]) is {} e) DialogoInstalar(e); };
-        var quitar = new Boton("Quitarlo del juego", false) { Height = 46 }; quitar.Click += (_, _) => { if (gal.Elegida(Datos.Mods().FirstOrDefault()) is {} m) QuitarMod(m); };
-        var pack = new Boton("Agregar a un pack…", false) { Height = 46 }; pack.Click += (_, _) => { if (gal.Elegida(Datos.Mods().FirstOrDefault()) is {} m) AgregarAPack(m); };
+        var instalar = new Boton("Instalar…", true); instalar.Click += (_, _) => { var m = Datos.Mods(); if (m.Count == 0) Ir("instalar"); else DialogoInstalar(gal.Elegida?.Dato as Mod ?? m[0]); };
+        var quitar = new Boton("Quitarlo del juego", false) { Height = 46 }; quitar.Click += (_, _) => { if ((gal.Elegida?.Dato as Mod ?? Datos.Mods().FirstOrDefault()) is {} m) QuitarMod(m); };
+        var pack = new Boton("Agregar a un pack…", false) { Height = 46 }; pack.Click += (_, _) => { if ((gal.Elegida?.Dato as Mod ?? Datos.Mods().FirstOrDefault()) is {} m) AgregarAPack(m); };
         // Context menus are attached after the gallery is filled. Only photo cards get one, never
         // the empty-state message.
         foreach (var t in gal.Controls.OfType<TarjetaFoto>())
@@ -43,7 +43,7 @@ public partial class Principal : Ventana
             ClicDerecho(t,
                 ("Instalar…", () => DialogoInstalar(m)),
                 ("Agregar a un pack…", () => AgregarAPack(m)),
-                ("Cambiar foto…", () => { var f = Fotos.Elegir(this); if (f != null) { Fotos.CambiarDeMod(m, f); Ir("mods"); } }),
+                ("Cambiar foto…", () => { using var d = new OpenFileDialog { Filter = "Imágenes|*.png;*.jpg;*.jpeg;*.bmp;*.gif" }; if (d.ShowDialog(this) == DialogResult.OK) { Fotos.Elegir(m, d.FileName); Ir("mods"); } }),
                 ("Quitarlo del juego", () => QuitarMod(m)));
         }
         fila.Controls.AddRange(new Control[] { instalar, quitar, pack });
