@@ -61,7 +61,7 @@ public partial class Principal : Ventana
 
     internal Eleccion? ElegirDestinos(string titulo, Mod m)
     {
-        using var ventana = new Ventana("Instalar") { StartPosition = FormStartPosition.CenterParent, Width = 780 };
+        using var ventana = new Ventana("Instalar", false, 40) { StartPosition = FormStartPosition.CenterParent, Width = 780 };
         var col = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, Dock = DockStyle.Top, Padding = new Padding(30, 22, 30, 18), BackColor = Tema.Fondo };
         col.Controls.Add(new Titulo(titulo, "") { Width = 700 });
         var elegidos = Destinos(m, null);
@@ -109,7 +109,7 @@ public partial class Principal : Ventana
     /// <summary>Una caja para escribir algo chico, con Aceptar/Cancelar.</summary>
     string? PedirTexto(string titulo, string pregunta, string valor)
     {
-        using var ventana = new Ventana(titulo) { StartPosition = FormStartPosition.CenterParent, Width = 600 };
+        using var ventana = new Ventana(titulo, false, 40) { StartPosition = FormStartPosition.CenterParent, Width = 600 };
         var col = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, Dock = DockStyle.Top, Padding = new Padding(30, 22, 30, 18), BackColor = Tema.Fondo };
         col.Controls.Add(new Titulo(titulo, "") { Width = 520 });
         col.Controls.Add(Estilo.Etiqueta(pregunta, 11.5f, Tema.Texto, 520, false));
@@ -195,7 +195,7 @@ public partial class Principal : Ventana
     /// <summary>Ventana para ver qué se manda con un reporte, antes de mandarlo. Devuelve si se confirmó.</summary>
     internal bool VerReporte(string? texto, string datos)
     {
-        using var ventana = new Ventana("Reportar un fallo") { StartPosition = FormStartPosition.CenterParent, Width = 900 };
+        using var ventana = new Ventana("Reportar un fallo", false, 40) { StartPosition = FormStartPosition.CenterParent, Width = 900 };
         var col = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, Dock = DockStyle.Top, Padding = new Padding(30, 22, 30, 12), BackColor = Tema.Fondo };
         col.Controls.Add(new Titulo("Esto es lo que", "se manda") { Width = 820 });
         col.Controls.Add(Estilo.Etiqueta("Con tu reporte se manda solo lo de abajo: la versión de la app, dónde están tu FiveM y tu GTA V (sin tu nombre de usuario de Windows), los mods que instaló la app y sus archivos (nombre, tamaño y una huella corta), lo demás que hay en tus Skin.rpf de FiveM, los choques y las últimas líneas del Registro de la app. No se manda ningún archivo ni nada más de tu PC. Si tocas Cancelar, no se manda nada.", 11.5f, Tema.Texto, 830, false));
@@ -244,7 +244,7 @@ public partial class Principal : Ventana
             t.Controls.AddRange(new Control[] { pb, q, n, s });
             return t;
         }
-        using var ventana = new Ventana("NorroVex") { StartPosition = FormStartPosition.CenterParent, Width = 900 };
+        using var ventana = new Ventana("NorroVex", false, 40) { StartPosition = FormStartPosition.CenterParent, Width = 900 };
         var col = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, Dock = DockStyle.Top, Padding = new Padding(32, 24, 32, 20), BackColor = Tema.Fondo };
         // A title passed in replaces the default. The default depends on whether the thing being
         // replaced is the game's original.
