@@ -52,12 +52,12 @@ partial class Principal
                  MiSkin.Ultimo(inst, a.Raiz) != null ? "Puedes volver a la anterior" : ""]));
         }
         if (armas.Count == 0) gal.Vacia("Tu Skin.rpf de " + inst.Nombre + " no tiene armas todavía. Instala una desde la web o desde «Instalar un mod».");
-        gal.Abrir += t => { if (t.Obj is MiSkin.Arma a) CambiarArma(inst, a); };
+        gal.Abrir += t => { if (t.Dato is MiSkin.Arma a) CambiarArma(inst, a); };
         Agregar(pg, gal, true);
         // Abajo, fijo: es lo que el jugador hace en esta pantalla.
         var botones = Estilo.Fila();
         var ca = new Boton("Cambiar…", true);
-        ca.Click += (_, _) => { var e = gal.Elegida; if (e?.Obj is MiSkin.Arma a) CambiarArma(inst, a); else Aviso(Avisos.ElegirUna); };
+        ca.Click += (_, _) => { var e = gal.Elegida; if (e?.Dato is MiSkin.Arma a) CambiarArma(inst, a); else Pista("Toca primero un arma y vuelve a tocar el botón.", null); };
         var prev = new Boton("Volver a la anterior") { Height = 46 };
         prev.Click += (_, _) =>
         {
@@ -364,7 +364,7 @@ partial class Principal
         // Título y aviso arriba; la tabla crece con la ventana; la barra de botones va abajo, fija.
         t.Controls.Add(new Titulo("Pack", p.Nombre, 20) { Width = 900 });
         var aviso = Estilo.Etiqueta("1. Agrega lo que quieras.  2. Toca una fila y «Cambiar qué reemplaza» si quieres otra arma del juego.  "
-            + "3. Instálalo entero desde Mis packs.", 10.5f, new(Tema.Gris), 920);
+            + "3. Instálalo entero desde Mis packs.", 10.5f, Tema.Gris, 920);
         t.Controls.Add(aviso);
         // The notice wraps to the panel width less its margins, but never narrower than 360.
         t.SizeChanged += (_, _) => { aviso.MaximumSize = new(Math.Max(360, t.ClientSize.Width - 80), 0); aviso.PerformLayout(); };
