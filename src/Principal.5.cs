@@ -61,19 +61,9 @@ partial class Principal
         var prev = new Boton("Volver a la anterior") { Height = 46 };
         prev.Click += (_, _) =>
         {
-            var e = gal.Elegida;
-            // The button needs both a selected weapon and an earlier piece saved for its root;
-            // Ultimo gives the piece to restore and the one to remove.
-            if (e?.Obj is not MiSkin.Arma a || MiSkin.Ultimo(inst, a.Raiz) is not (string ult, string quitar))
-            { Aviso("Elige una de estas armas y toca «Volver a la anterior».", "Volver a la anterior"); return; }
-            if (WinForms.MessageBox.Show(VentanaActiva, "¿Le pongo " + ult + " a tu " + a.Que + " otra vez en tu " + inst.Nombre + "?",
-                "Volver a la anterior", WinForms.MessageBoxButtons.OKCancel) != WinForms.DialogResult.OK) return;
-            // The current piece is removed before the earlier one is put back; if removing fails
-            // with a notice because it was already gone, the restore still continues.
-            try { Instalador.Quitar(quitar, inst); } catch (Aviso) { }   // ya no estaba: no pasa nada
-            Trabajar("Poniendo «" + ult + "» en el " + inst.Nombre + "…",
-                _ => MiSkin.PonerPieza(inst, a.Raiz, ult),
-                () => Aviso("Ahora tu " + a.Que + " es «" + ult + "». La que estaba queda guardada: «Cambiar…» la pone otra vez.", "Volver a la anterior"));
+            if (gal.Elegida?.Dato is not MiSkin.Arma a || MiSkin.Ultimo(inst, a.Raiz) is null) { Pista("Elige una de estas armas y toca «Volver a la anterior».", null); return; }
+            if (Estilo.Preguntar(this, "Volver a la anterior", "¿Le pongo otra vez la anterior a tu " + a.Que + " en tu " + inst.Nombre + "?", "Volver a la anterior", "Cancelar") != 0) return;
+            Trabajar("Volviendo a la anterior…", e => MiSkin.Volver(inst, a.Raiz, e), () => Ir("miskin"));
         };
         botones.Controls.AddRange([ca, prev]);
         Agregar(pg, botones, false);
