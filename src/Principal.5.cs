@@ -73,13 +73,13 @@ partial class Principal
     private void CambiarArma(Instalacion inst, MiSkin.Arma a)
     {
         // Enseña la de ahora junto a la nueva y, si dice que sí, la cambia.
-        void Cambiar(string pieza, string de)
+        void Cambiar(Analisis an, string de)
         {
             var r = Comparar(new Instalador.Comparacion { Inst = inst.Nombre, ViejoNombre = a.Mod is { Adoptado: null } ? a.Mod.Nombre : a.Que, FotoViejo = a.Foto(), NuevoNombre = de },
                 ["Cambiar", "Cancelar"], null,
                 "¿La cambias por esta? La de ahora queda guardada: «Volver a la anterior» la pone otra vez.", "La que tienes", "La nueva");
-            if (r != 0) return;
-            Trabajar("Cambiando…", _ => MiSkin.PonerPieza(inst, a.Raiz, pieza), () => Ir("miskin"));
+            if (r != 0) { Biblioteca.Limpiar(an); return; }
+            PonerSkin(inst, a, an, an.Nombre ?? de);
         }
 
         switch (Estilo.Preguntar(this, "Cambiar: " + a.Que,
@@ -97,10 +97,11 @@ partial class Principal
                     Filter = "Mods (*.zip;*.rpf;*.oiv;*.rar;*.7z;*.ydr;*.ytd)|*.zip;*.rpf;*.oiv;*.rar;*.7z;*.ydr;*.ytd|Todos|*.*" })
                     if (ofd.ShowDialog(this) == WinForms.DialogResult.OK)
                     {
-                        List<Lugar>? an = null;
+                        Analisis? an = null;
+                        var rutas = ofd.FileNames;   // the dialog is disposed before the worker runs
                         Trabajar("Mirando el arma…",
-                            e => { an = Grupos.EnArchivos(ofd.FileNames, e); return Path.GetFileNameWithoutExtension(an[0].Rpf); },
-                            () => Cambiar(MiSkin.DeArchivos(an!), "el archivo que elegiste"));
+                            e => { an = MiSkin.DeArchivos(rutas, e); return an.Hecho; },
+                            () => { if (an is { Hecho: null }) Cambiar(an, "el archivo que elegiste"); });
                     }
                 break;
             case 2:
