@@ -228,75 +228,20 @@ partial class Principal
         // Abajo, fijo: tus botones de siempre.
         var fila = Estilo.Fila();
         var nuevo = new Boton("Pack nuevo", true);
-        nuevo.Click += (_, _) =>
-        {
-            if (TextBox.Show(VentanaActiva, "Nombre del pack", "Como quieras llamarlo (por ejemplo: armas de robo). Le pones su foto editándolo.", "Mi pack") is not (true, string n)) return;
-            var p = new Pack { Nombre = n };
-            Datos.Config.Packs.Add(p);
-            Datos.Guardar();
-            Ir("mods");
-        };
+        nuevo.Click += (_, _) => CrearPack();
         var ed = new Boton("Editar…") { Height = 46 };
-        ed.Click += (_, _) => { if (gal.Elegida?.Obj is Pack pe) EditarPack(pe); else Aviso(Avisos.ElegirUna); };
-        gal.Abrir += t => { if (t.Obj is Pack p) EditarPack(p); };
+        ed.Click += (_, _) => EditarPackElegido(gal);
+        gal.Abrir += AbrirPack;
         var descargar = new Boton("Instalar el pack…") { Height = 46 };
-        descargar.Click += (_, _) =>
-        {
-            if (gal.Elegida?.Obj is not Pack p) { Aviso(Avisos.ElegirUna); return; }
-            if (!p.Mods.Any()) { Aviso("Este pack está vacío: edítalo y agrégale mods."); return; }
-            var soportados = Datos.Config.Instalaciones.Where(Instalador.Soporta).ToList();
-            var hechos = new List<string>();
-            // Every mod of the pack is installed into every supported installation; a notice from
-            // one pair is reported and the loop keeps going with the rest.
-            foreach (var m in p.Mods.Select(Datos.ModPorId).OfType<Mod>())
-                foreach (var i in soportados)
-                    try { hechos.Add(Instalador.Instalar(m, i, true, null)); }
-                    catch (Aviso av) { Problema(av.Message, null, this, "No se pudo"); }
-            Estado(hechos.Count == 0 ? "No se instaló nada del pack." : ("«" + p.Nombre + "» instalado. " + string.Join(" ", hechos)).Trim());
-        };
+        descargar.Click += (_, _) => PonerPack(gal);
         var quitar = new Boton("Quitar el pack del juego") { Height = 46 };
-        quitar.Click += (_, _) =>
-        {
-            if (gal.Elegida?.Obj is not Pack p) { Aviso(Avisos.ElegirUna); return; }
-            if (MessageBox.Show(VentanaActiva, "¿Le quito el pack entero a tus FiveM y a GTA V? Todos sus archivos volverán a lo que venían de fábrica.", "Quitar el pack del juego",
-                MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK) return;
-            var hechos = new List<string>();
-            foreach (var id in p.Mods)
-                if (Datos.ModPorId(id) is Mod m) try { hechos.Add(Instalador.Quitar(m)); } catch (Aviso) { }
-            Estado(hechos.Count == 0 ? "Nada del pack estaba instalado." : "Listo: «" + p.Nombre + "» fuera del juego. " + string.Join(" ", hechos));
-        };
+        quitar.Click += (_, _) => QuitarPack(gal);
         var ren = new Boton("Renombrar…") { Height = 46 };
-        ren.Click += (_, _) =>
-        {
-            if (gal.Elegida?.Obj is not Pack p) { Aviso(Avisos.ElegirUna); return; }
-            if (TextBox.Show(this, "Cómo quieres llamarlo", null, p.Nombre) is not (true, string n) || string.IsNullOrWhiteSpace(n)) return;
-            p.Nombre = n.Trim();
-            Datos.Guardar();
-            Ir("mods");
-        };
+        ren.Click += (_, _) => RenombrarPack(gal);
         var bo = new Boton("Borrar el pack…") { Height = 46 };
-        bo.Click += (_, _) =>
-        {
-            if (gal.Elegida?.Obj is not Pack p) { Aviso(Avisos.ElegirUna); return; }
-            if (MessageBox.Show(this, "¿Le borro el pack «" + p.Nombre + "»? Los mods seguirán guardados en «Mis mods» (no se borra nada de GTA V).", "Borrar el pack", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK) return;
-            // Deleting a pack removes only the pack entry by id; its mods stay in the library.
-            Datos.Config.Packs.RemoveAll(x => x.Id == p.Id);
-            Datos.Guardar();
-            Ir("mods");
-        };
+        bo.Click += (_, _) => BorrarPack(gal);
         var ex = new Boton("Exportar a .zip…") { Height = 46 };
-        ex.Click += (_, _) =>
-        {
-            if (gal.Elegida?.Obj is not Pack p) { Aviso(Avisos.ElegirUna); return; }
-            if (p.Mods.Count == 0) { Aviso("Este pack está vacío: edítalo y agrégale mods."); return; }
-            string ruta;
-            using (var sfd = new WinForms.SaveFileDialog { Title = "Exportar a .zip", Filter = "Zip (*.zip)|*.zip", FileName = p.Nombre + ".zip" })
-            {
-                if (sfd.ShowDialog(this) != WinForms.DialogResult.OK) return;
-                ruta = sfd.FileName;
-            }
-            Trabajar("Empaquetando…", e => Exportacion.ComoPack(p, ruta, e), () => Estado("«" + p.Nombre + "» exportado a " + ruta + "."));
-        };
+        ex.Click += (_, _) => ExportarPack(gal);
         // The context menus just press the page buttons, so each action keeps a single code path
         // with the same checks.
         foreach (var t in gal.Controls.OfType<TarjetaFoto>())
