@@ -302,72 +302,26 @@ partial class Principal
         var aviso = Estilo.Etiqueta("1. Agrega lo que quieras.  2. Toca una fila y «Cambiar qué reemplaza» si quieres otra arma del juego.  "
             + "3. Instálalo entero desde Mis packs.", 10.5f, Tema.Gris, 920);
         t.Controls.Add(aviso);
-        // The notice wraps to the panel width less its margins, but never narrower than 360.
-        t.SizeChanged += (_, _) => { aviso.MaximumSize = new(Math.Max(360, t.ClientSize.Width - 80), 0); aviso.PerformLayout(); };
+        // The notice wraps to the table width less its padding, but never narrower than Px(300).
+        t.SizeChanged += (_, _) => AjustarAyuda(aviso, t);
         var lista = new Lista(("Qué es", 330), ("Reemplaza", 300), ("Del mod", 250));
-        void Recargar() => Rellenar(lista, p.Mods.Select(Datos.ModPorId).Where(m => m != null).Select(m => m!).ToList());
-        Recargar();
+        LlenarLista(lista, p);
         var big = EnTarjeta(lista);
         big.Dock = DockStyle.Fill;
         t.Controls.Add(big);
         var fila = Estilo.Fila();
         var agregar = new Boton("Agregar…", true);
-        agregar.Click += (_, _) => Agregar(lista, g =>
-        {
-            var ops = Grupos.Oir(g).OrderBy(l => l.Que).ToList();
-            using var f = new Selector("De qué es", ops,
-                q => ops.Where(l => l.Que.Contains(q, StringComparison.OrdinalIgnoreCase) || l.Interna.Contains(q, StringComparison.OrdinalIgnoreCase)).ToList(),
-                FotoDelJuego);
-            if (f.ShowDialog(this) != DialogResult.OK) return null;
-            return new Grupos.Meter(f.Elegido!.Interna, p.Id, f.Pestana, f.Piezas);
-        });
+        agregar.Click += (_, _) => AgregarAlPack(p, lista, f);
         var cambiar = new Boton("Cambiar qué reemplaza…") { Height = 46 };
-        cambiar.Click += (_, _) =>
-        {
-            if (lista.SeleccionadoComo<Mod>() is Mod m) CambiarQueReemplaza(lista, m, p, p.Mods.Select(Datos.ModPorId).OfType<Mod>());
-            else Aviso(Avisos.ElegirUna);
-        };
+        cambiar.Click += (_, _) => CambiarEnMod(p, lista, f);
         var quitarDelPack = new Boton("Quitar esta arma") { Height = 46 };
-        quitarDelPack.Click += (_, _) =>
-        {
-            if (lista.SeleccionadoComo<Mod>() is not Mod m) { Aviso(Avisos.ElegirUna); return; }
-            // Removing uses RemoveAll, so a mod id that is in the list twice is removed entirely.
-            p.Mods.RemoveAll(id => id == m.Id);
-            Datos.Guardar();
-            Recargar();
-        };
+        quitarDelPack.Click += (_, _) => QuitarDelMod(p, lista, f);
         var solta = new Boton("Sacar el mod del pack") { Height = 46 };
-        solta.Click += (_, _) =>
-        {
-            if (lista.SeleccionadoComo<Mod>() is not Mod m) { Aviso(Avisos.ElegirUna); return; }
-            if (p.Mods.RemoveAll(id => id == m.Id) > 0)
-            {
-                Datos.Guardar();
-                Recargar();
-                Aviso("Sacado del pack (sigue en «Mis mods»).");
-            }
-        };
+        solta.Click += (_, _) => SacarDelPack(p, lista, f);
         var moverA = new Boton("Mover a otro pack…") { Height = 46 };
-        moverA.Click += (_, _) =>
-        {
-            if (lista.SeleccionadoComo<Mod>() is not Mod m) { Aviso(Avisos.ElegirUna); return; }
-            var otros = Datos.Config.Packs.Where(x => x.Id != p.Id).ToList();
-            if (otros.Count == 0) { Aviso("No tienes otro pack: crea o edita otro y vuelve."); return; }
-            using var f = new Ventana("A qué pack");
-            var l = new Lista(("Pack", 360));
-            foreach (var x in otros) l.Agregar([x.Nombre], x);
-            f.Contar(l);
-            if (f.ShowDialog(this) != DialogResult.OK || l.SeleccionadoComo<Pack>() is not Pack dest) return;
-            p.Mods.RemoveAll(id => id == m.Id);
-            // The id is added to the target pack only if it is not there already, so moving never
-            // creates duplicates.
-            if (!dest.Mods.Contains(m.Id)) dest.Mods.Add(m.Id);
-            Datos.Guardar();
-            Recargar();
-            Aviso("«" + m.Nombre + "» pasa a «" + dest.Nombre + "».");
-        };
+        moverA.Click += (_, _) => MoverMod(p, lista, f);
         var otras = new Boton("Agregar desde archivos…") { Height = 46 };
-        otras.Click += (_, _) => AgregarDesdeArchivos(lista, dest: "", (g, pes) => new Grupos.Meter(g, p.Id, pes));
+        otras.Click += (_, _) => ImportarAlPack(p, lista, f);
         var listo = new Boton("Listo") { Height = 46 };
         listo.Click += (_, _) => f.DialogResult = DialogResult.OK;
         ClicDerecho(lista,
@@ -378,10 +332,7 @@ partial class Principal
         fila.Controls.AddRange([agregar, otras, cambiar, quitarDelPack, solta, listo]);
         t.Controls.Add(fila);
         // Doble clic: igual que «Cambiar qué reemplaza…», con el mod de esa fila.
-        lista.DoubleClick += (_, _) =>
-        {
-            if (lista.SeleccionadoComo<Mod>() is Mod m) CambiarQueReemplaza(lista, m, p, p.Mods.Select(Datos.ModPorId).OfType<Mod>());
-        };
+        lista.DoubleClick += (_, _) => CambiarEnMod(p, lista, f);
         f.Cuerpo.Controls.Add(t);
         f.ShowDialog(this);
     }
