@@ -44,7 +44,7 @@ public partial class Principal : Ventana
         }
         // This runs only when the inventory has no placed files at all.
         if (gal.Controls.Count == 0) gal.Vacia("La app no tiene nada puesto en tus juegos.");
-        Agregar(pag, gal, estira: true);
+        Agregar(pag, gal, llena: true);
         var botones = Estilo.Fila();
         var quitar = new Boton("Quitar del juego", lleno: true);
         quitar.Click += (_, _) =>
@@ -321,7 +321,7 @@ public partial class Principal : Ventana
             };
             botones.Controls.Add(devolver);
         }
-        Agregar(pag, botones, estira: false);
+        Agregar(pag, botones, llena: false);
         return pag;
     }
 
@@ -340,7 +340,7 @@ public partial class Principal : Ventana
         Tema.Oscuro(caja, "DarkMode_Explorer");
         var tarjeta = new Tarjeta { Dock = DockStyle.Fill, Padding = new(16, 12, 6, 12), Margin = new(0, 4, 0, 6) };
         tarjeta.Controls.Add(caja);
-        Agregar(pag, tarjeta, estira: true);
+        Agregar(pag, tarjeta, llena: true);
         return pag;
     }
 
