@@ -45,280 +45,33 @@ public partial class Principal : Ventana
         // This runs only when the inventory has no placed files at all.
         if (gal.Controls.Count == 0) gal.Vacia("La app no tiene nada puesto en tus juegos.");
         Agregar(pag, gal, llena: true);
+        var tex = Datos.Inv.Puestas.Any(x => Plugins.EnTexOverrides(x.Ruta));
+        var man = Manejo.Hay();
+        var b = new Botones(this, tex, man);
+        Instalar = gal;
         var botones = Estilo.Fila();
         var quitar = new Boton("Quitar del juego", lleno: true);
-        quitar.Click += (_, _) =>
-        {
-            if (gal.Elegida is not { } t) { Aviso("Elige primero la mod que quieres, tocando su foto."); return; }
-            if (Estilo.Preguntar(this, "¿Quitar «" + (t.Etiqueta[0] ?? t.Puesta.ModNombre) + "»?",
-                    "Devuelve los archivos exactamente como estaban antes, para cualquiera de tus juegos donde la instalaste.") != 0)
-                return;
-            Trabajar("Quitando del juego…", _ => Instalador.Desinstalar(t.Puesta), () =>
-            {
-                Aviso(Texto);
-                Ir(pagina);
-            });
-        };
+        quitar.Click += (_, _) => QuitarPuesta(gal);
         var quitarInst = new Boton("Quitar todo de esa instalación", lleno: false) { Height = 46 };
-        quitarInst.Click += (_, _) =>
-        {
-            if (gal.Elegida is not { } t) { Aviso("Elige primero a cuál juego le quitas las mods, tocando una mod de ese juego."); return; }
-            var inst = Datos.Inst(t.Puesta.Inst);
-            // de TODOS los juegos donde hay: la ruta es la base del nombre del juego
-            var juegos = t.Rutas.Select(r => r[..(r.IndexOf('\\') is { } i && i > 0 ? i : 0)]).Distinct().ToArray();
-            // Unknown routes fall back to the raw path, so the question always names something.
-            string nom(string r) => Datos.Config.Instalaciones.FirstOrDefault(i => i.Ruta == r)?.Nombre ?? r;
-            var todas = "Todas las instalaciones de donde está";
-            string? elegido = null;
-            if (juegos.Length > 1)
-                elegido = ElegirEntre("Instalaciones", "Eliges la instalación (" + (inst?.Nombre ?? "?") + ")", $"«{t.Etiqueta[0] ?? t.Puesta.ModNombre}» está en varias, de todas se quita. ¿A cuál le quitas las mods?",
-                    juegos, todas);
-            else if (t.Rutas.Length > 1)
-                elegido = ElegirEntre("Instalación de «" + nom(t.Puesta.Donde) + "»", "Eliges qué quitar en " + (inst?.Nombre ?? "?"),
-                    $"«{t.Etiqueta[0] ?? t.Puesta.ModNombre}» se instaló {t.Rutas.Length} veces en esa instalación.", t.Rutas);
-            else if (Estilo.Preguntar(this, "¿Quitar «" + (t.Etiqueta[0] ?? t.Puesta.ModNombre) + "» de «" + nom(t.Puesta.Donde) + "»?",
-                     "Solo de esa. Si está en otras instalaciones sigue ahí.", new[] { "Sí, solo de esta", "No" }) != 0)
-                return;
-            // Choosing "Todas las…" becomes null, which the uninstall and the store removals read
-            // as every install.
-            if (elegido == todas)
-                elegido = null;   // «Todas las»: se quita de todas las instalaciones
-            // A file-lock or access error is retried four times, waiting 1.5, 3, 4.5 and 6 seconds
-            // (15 s in all). The fifth failure falls into the general catch.
-            for (var intento = 0; ; intento++)
-            {
-                try
-                {
-                    // el «¿qué quitas de la tienda online?» va ANTES de desinstalar: si
-                    // el juego está abierto hay que preguntar por él antes (y dejar que
-                    // se cierre), viendo entretanto qué se va a quitar
-                    var extraGarage = Garage.PidePregunta(t.Puesta, elegido);
-                    var extraJugador = Jugador.PidePregunta(t.Puesta, elegido);
-                    Trabajar("Quitando del juego…", e =>
-                    {
-                        // The game is closed only when a player-store removal was requested. If it
-                        // is still running afterwards, the work stops before anything is
-                        // uninstalled.
-                        if (extraJugador && Jugador.Abierto())
-                        {
-                            e("Cerrando el juego para quitarlo de la tienda online…");
-                            Jugador.CerrarGta();
-                            if (Jugador.Abierto()) throw new Exception("No pude cerrar GTA V solo. Ciérralo y vuelve a apretar «Quitar todo de esa instalación».");
-                        }
-                        var aviso = Instalador.Desinstalar(t.Puesta, elegido);
-                        // las mods de la tienda online (CarGen y Ped) nunca iban con el
-                        // juego: con esta opción se van también
-                        var con = new List<string>();
-                        if (extraGarage) con.Add(Garage.Quitar(t.Puesta.Inst, elegido));
-                        if (extraJugador)
-                        {
-                            // The sleep state of the session is read before Quitar and restored
-                            // after it. The extra message is added only when a session was active.
-                            var sesion = NorroVex.Jugador.Dormida();
-                            NorroVex.Jugador.Quitar(t.Puesta.Inst, elegido);
-                            if (sesion) { NorroVex.Jugador.Dormir(false); con.Add("Saqué además el patrón de la tienda online."); }
-                        }
-                        // Each extra store result is added below the uninstall notice, separated
-                        // by a blank line.
-                        return aviso + (con.Count > 0 ? "\n\n" + string.Join("\n\n", con) : "");
-                    }, () => { Aviso(Texto); Ir(pagina); });
-                    // The loop ends after the first attempt that raises no file-lock error.
-                    break;
-                }
-                catch (Exception ex) when ((ex is IOException or UnauthorizedAccessException) && intento < 4)
-                {
-                    // el juego todavía abierto suelta los archivos a los segundos de cerrarse
-                    Estado("El juego todavía suelta los archivos; reintentando…");
-                    Thread.Sleep(1500 * (intento + 1));
-                }
-                catch (Exception ex)
-                {
-                    // Any other error, or a fifth lock error, is logged and shown once, and the
-                    // loop ends. Repeating the action picks up where it stopped.
-                    Datos.Error("Quitar de la tienda online (tanda) falló");
-                    Mostrar("No pude terminar de quitarlo todo (¿GTA V sigue abierto, o un archivo está en la \"papelera\" de Windows?): " + ex.Message +
-                            "\n\nCierra el juego y vuelve a apretar «Quitar todo de esa instalación» (en Instalado): sigue desde donde iba y no se queda a medias.");
-                    break;
-                }
-            }
-        };
+        quitarInst.Click += b.Inicio;
         var dejar = new Boton("Dejar el juego como estaba", lleno: false) { Height = 46 };
-        dejar.Click += (_, _) =>
-        {
-            if (gal.Elegida is not { } t)
-            {
-                Aviso("Antes toca una mod de esa instalación (la de un clic se marca con la franja dorada) y vuelve a apretar este botón.");
-                return;
-            }
-            var inst = Datos.Inst(t.Puesta.Inst);
-            var todas = "Todas las instalaciones de donde está";
-            string? eleccion = null;     // la instalación elegida, o «Todas las…»
-            string tituloVent = null, textoVent = null;
-            // The game bases are split the same way as in the remove-all action. The first
-            // backslash decides the base.
-            var juegos = t.Rutas.Select(r => r[..(r.IndexOf('\\') is { } i && i > 0 ? i : 0)]).Distinct().ToArray();
-            string nom(string r) => Datos.Config.Instalaciones.FirstOrDefault(i => i.Ruta == r)?.Nombre ?? r;
-            if (juegos.Length > 1)
-            {
-                eleccion = ElegirEntre("¿De qué instalación?", "Eliges la instalación (" + (inst?.Nombre ?? "?") + ")", $"«{t.Etiqueta[0] ?? t.Puesta.ModNombre}» está en varias. ¿A cuál le dejas la instalación original?",
-                    juegos, todas);
-                // Closing the chooser cancels the whole action.
-                if (eleccion == null) return;
-                if (eleccion == todas)
-                {
-                    // Installs whose Tokyo Drift part is already restored are left out. The
-                    // message reports, for example, "1 de 3" when two remain.
-                    var quedan = juegos.Where(r => !TokyoDrift.DejadoCompleto(r, t.Puesta.Tipo)).ToArray();
-                    if (quedan.Length > 0)
-                    {
-                        tituloVent = "¿De qué instalación?";
-                        textoVent = $"Eliges la instalación (Todas las de donde está)\n\n" +
-                                    $"Esto deja como estaba la parte del Tokyo Drift: {juegos.Length - quedan.Length} de {juegos.Length} instalaciones se quedan exactamente como estaban. " +
-                                    $"Falta deshacer esta: {string.Join(", ", quedan.Select(nom))}.";
-                    }
-                }
-            }
-            // The generic title and text are used unless the all-installs case prepared a count.
-            tituloVent ??= "¿Dejar como estaba?";
-            textoVent ??= "Quita solo lo que la app puso en la instalación del juego que elijas: lo que pusiste tú, el cmods.bin de Tokyo Drift, los respaldos…";
-            // Only the first answer continues; every other choice, or closing the dialog, returns.
-            if (Estilo.Preguntar(this, tituloVent, textoVent, new[] { "Pedir cada archivo", "Mandar todo a la papelera de Windows", "No" }) != 0)
-                return;
-            // This flag is read before the work runs, so the follow-up notice matches the choice
-            // made here.
-            var limpio = eleccion == todas;
-            Trabajar("Dejándolo como estaba…", _ => Instalador.DesdesdeCero(this, juegos, t.Puesta.Tipo, eleccion), () =>
-            {
-                Aviso(Texto);
-                Ir(pagina);
-                // The manual CodeWalker step is shown only after a restore across all installs,
-                // and only for the two Tokyo types.
-                if (limpio && t.Puesta.Tipo is "tokyoxml" or "tokyotex")
-                    Aviso("Queda pendiente un paso tuyo: abre Códigos CodeWalker de GTA V, espera a que cargue índice/carpeta, ve a Mapa > Archivos y entra de a uno sin guardar: vb_0b28, vb_0b29, vb_0b2a, vb_0b2b, vhmovie_11 y vhmovie_11_quest. En cada uno revisa los banderines ☑ de los postes y, si están blancos originales del juego, desmárcalos y presiona Guardar cambios en esa pestaña. Son 6 archivos (~3 min en total).");
-            });
-        };
+        dejar.Click += b.TodosInicio;
         var revisar = new Boton("Revisar mi juego", lleno: false) { Height = 46 };
-        revisar.Click += (_, _) => Ir("revisar");
+        revisar.Click += b.Rehacer;
 
         botones.Controls.AddRange(quitar, quitarInst, dejar, revisar);
         // The check button appears only when a texture-override file or a handling entry exists.
-        var tex = Datos.Inv.Puestas.Any(x => Plugins.EnTexOverrides(x.Ruta));
-        var man = Manejo.Hay();
         if (tex || man)
         {
             var comprobar = new Boton("Comprobar", lleno: false) { Height = 46 };
-            comprobar.Click += (_, _) =>
-            {
-                if (gal.Elegida is not { } t) { Aviso("Elige primero el pack o el manejo al que le quieres comprobar las placas, tocando su foto."); return; }
-                Trabajar("Comprobando…", e =>
-                {
-                    if (Plugins.EnTexOverrides(t.Puesta.Ruta)) return Plugins.Comprobar(t.Puesta, e);
-                    if (Manejo.DesdePuesta(t.Puesta) is NorroVex.Manejo m) return Manejo.Comprobar(m, e);
-                    return "No encontré dónde quedaron las placas (¿el juego cambió de carpeta?). Apriétalo «Como estaba» y vuélvelo a reponer.";
-                }, () => Aviso(Texto));
-            };
+            comprobar.Click += b.OtrasInicio;
             botones.Controls.Add(comprobar);
         }
         // lo que el juego no trajo y la app se llevó para que no chocara: de un clic vuelve
         if (Datos.Inv.Apartados.Count > 0)
         {
             var devolver = new Boton($"Lo que quité por chocar ({Datos.Inv.Apartados.Count})", lleno: false) { Height = 46 };
-            devolver.Click += (_, _) =>
-            {
-                if (gal.Elegida is not { } t) { Aviso("Elige primero un pack de la galería, tocando su foto, y vuelve a apretar este botón."); return; }
-                Trabajar("Devolviendo…", _ =>
-                {
-                    var puestaPack = t.Puesta;
-                    // The target folder comes from the handling key when one is set. Plugin routes
-                    // get no folder, so they stop at the next check.
-                    var carpeta = puestaPack.manejoKey != null ? NorroVex.Instalador.CarpetaManejo(puestaPack.manejoKey, puestaPack.Inst)
-                                : Plugins.EsPlugin(puestaPack.Ruta) ? null : NorroVex.Instalador.CarpetaPedido(puestaPack.Ruta);
-                    if (carpeta is null || !Directory.Exists(carpeta)) return "No está puesto el pack (cárgalo en la página VehGen-manager y aprieta «Como estaba»).";
-                    var modAuto = NorroVex.Manejo.ModPara(Path.GetFileName(carpeta));
-                    if (modAuto is null) return "No encontré la entrada del pack en su plugin, así que no instalé nada sobre el pack: primero reconoce el pack en Mods.";
-                    var libres = NorroVex.Garage.LibresDe(Datos.Config.Instalaciones.FirstOrDefault(i => i.Id == puestaPack.Inst)?.Ruta);
-                    var mods = new List<Mod>();
-                    var quedaron = new List<Apartado>();
-                    // The list starts with the pack's own entry. The first loop adds at most one
-                    // more entry, because it requires that no listed entry folder exists yet.
-                    var entradas = new List<string> { modAuto };
-                    // First pass: a weapons-replacement set-aside whose original comes from a
-                    // ".daltavo" plugin adds that plugin's entry. The pack's Ruta is repointed to
-                    // it, unless the active pack is that same plugin.
-                    foreach (var a in Datos.Inv.Apartados)
-                    {
-                        var pack = Datos.Mod(a.Pack);
-                        if (pack?.manejoKey == NorroVex.Instalador.IdReemplWeapons
-                            && Datos.Mod(a.Original) is { } nat
-                            && Plugins.Plugin(nat.ArchivoDe.FirstOrDefault()?.Rpf) is { ID: var pl } ple && pl.EndsWith(".daltavo", StringComparison.OrdinalIgnoreCase)
-                            && (puestaPack.manejoKey != NorroVex.Instalador.IdReemplWeapons || Plugins.Plugin(puestaPack.Ruta)?.ID.Equals(pl, StringComparison.OrdinalIgnoreCase) != true)
-                            && !entradas.Any(id => Directory.Exists(Path.Combine(carpeta, id)))
-                            && NorroVex.Manejo.ModPara(pl) is { } entrada)
-                        { entradas.Add(entrada); t.Puesta.Ruta = Path.Combine(carpeta, entrada); }
-                    }
-                    // Second pass: each set-aside is either kept, queued for reinstall in mods, or
-                    // used to repoint the pack route.
-                    foreach (var a in Datos.Inv.Apartados)
-                    {
-                        var pack = Datos.Mod(a.Pack);
-                        // Set-asides whose pack is no longer known stay in the list untouched.
-                        if (pack is null) { quedaron.Add(a); continue; }
-                        var pl = Plugins.Plugin(pack.ArchivoDe.FirstOrDefault()?.Rpf);
-                        if (pl is null)
-                        {
-                            // When the game no longer has a free slot for the original, it stays
-                            // set aside. If a missing weapon is found, its reason becomes
-                            // "ya-no-carga" and keeps the slots after '%'.
-                            if (!libres.Contains(a.Puesto))
-                            {
-                                var perdido = NorroVex.Instalador.ArmaFaltanteDe(pack, libres);
-                                quedaron.Add(perdido is null ? a : new Apartado(a.Pack, a.ModId, a.Nombre, "ya-no-carga", "El juego no trae " + perdido + " (lo tiene el pack).%" + a.Disponibles, a.Original, a.Puesto, a.Instalacion));
-                                continue;
-                            }
-                            if (pack.manejoKey is null) { mods.Add(pack); continue; }
-                            // Packs with the same handling key become one mod. The later pack
-                            // takes over and its files are appended after the earlier ones.
-                            var si = mods.FindIndex(m => m.manejoKey == pack.manejoKey);
-                            if (si < 0) mods.Add(pack);
-                            else
-                            {
-                                pack.ArchivoDe = mods[si].ArchivoDe.Concat(pack.ArchivoDe ?? new()).ToList();
-                                mods[si] = pack;
-                            }
-                            continue;
-                        }
-                        var id = pl.ID;
-                        if (pack.manejoKey == NorroVex.Instalador.IdReemplWeapons && Plugins.EsPlugin(puestaPack.Ruta))
-                        {
-                            var probable = Plugins.Plugin(puestaPack.Ruta)?.ID;
-                            if (probable != null && pl.ID.Equals(probable, StringComparison.OrdinalIgnoreCase))
-                            { quedaron.Add(a); continue; }
-                            // Western-weapons plugin ids are stored under the "{VW} Armas
-                            // occidentales" folder.
-                            if (pl.ID.EndsWith(".daltavo", StringComparison.OrdinalIgnoreCase))
-                                id = @"{VW} Armas occidentales\" + id;
-                        }
-                        // With a plugin pack active, only handling ids or the active pack's twin
-                        // are let through. Others stay set aside.
-                        if (Plugins.EsPlugin(puestaPack.Ruta) && Plugins.Plugin(puestaPack.Ruta) is { } act
-                            && !NorroVex.Instalador.IdModsManejo.Contains(id)
-                            && !NorroVex.Instalador.GemeloDelActivo(id, act.ID))
-                        { quedaron.Add(a); continue; }
-                        // The route is repointed only while none of the entry folders exists. The
-                        // first such set-aside stops the pass, and any later ones are neither kept
-                        // nor queued.
-                        if (!entradas.Any(e => Directory.Exists(Path.Combine(carpeta, e))))
-                        { t.Puesta.Ruta = Path.Combine(carpeta, id); break; }
-                    }
-                    // The inventory keeps only what was not handled above.
-                    Datos.Inv.Apartados = quedaron;
-                    if (t.Puesta.manejoKey != null)
-                        NorroVex.Instalador.ManejoConfig(t.Puesta.Inst, t.Puesta.manejoKey);
-                    // The inventory is saved here directly, since no install runs to save it.
-                    if (mods.Count == 0) { Datos.Guardar(Datos.Inv); return "No había nada guardado que los packs estuvieran pidiendo."; }
-                    return Instalador.Instalar(t.Puesta.Inst, mods);
-                }, () => Aviso(Texto));
-            };
+            devolver.Click += b.Apartados;
             botones.Controls.Add(devolver);
         }
         Agregar(pag, botones, llena: false);
