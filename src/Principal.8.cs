@@ -33,7 +33,7 @@ public partial class Principal : Ventana
     {
         var c = Datos.Config;
         // Las de su tipo a las que no les pusimos nada y cuya carpeta ya no sirve salen de la lista, así no se junta una lista de carpetas que ya no existen.
-        c.Instalaciones.RemoveAll(i => i.EsFiveM == fivem && !TieneAlgo(i) && (fivem ? Rutas.ValidarFiveM(i.Ruta).Error : Rutas.ValidarGta(i.Ruta).Error) is not null);
+        c.Instalaciones.RemoveAll(i => i.EsFiveM == fivem && !TieneAlgo(i) && (fivem ? Rutas.ValidarFiveM(i.Ruta).aviso : Rutas.ValidarGta(i.Ruta).aviso) is not null);
         var i = Agregar(fivem ? "FiveM" : "GTA V", raiz);
         // The entry is taken out and put back before the first one of its kind, so it becomes the
         // main one of its kind. If there is no other entry of that kind, it goes at the end of the
