@@ -238,44 +238,22 @@ public partial class Principal : Ventana
             10.5f, aqui && !Rutas.EsLegacy(rutaGta) ? Tema.RojoClaro : Tema.GrisOscuro, 860));
         Agregar(pagina, Estilo.Rotulo("Todos tus juegos"));
         var lista = new Lista(("Nombre", 220), ("Tipo", 90), ("Carpeta", 500));
-        // Tag holds the entry so the buttons below can get it back through lista.Sel().
+        // Tag holds the entry so the buttons below can get it back through InstalacionElegida.
         foreach (var i in Datos.Config.Instalaciones)
             lista.Items.Add(new ListViewItem([i.Nombre, i.EsFiveM ? "FiveM" : i.Directo ? "GTA V (cambia el juego)" : "GTA V", i.Ruta]) { Tag = i });
         Agregar(pagina, EnTarjeta(lista), true);
         lista.Llenar();
         var fila2 = Estilo.Fila();
         var cambiarArchivos = new Boton("Cambiar los archivos del juego (avanzado)", false) { Height = 46 };
+        cambiarArchivos.Click += (_, _) => CambiarComoInstala(lista);
         var otra = new Boton("Agregar mi GTA V", false) { Height = 46 };
-        otra.Click += (_, _) => { if (!ElegirAMano(false, poner: PonerOtro)) return; Ir("rutas"); };
+        otra.Click += (_, _) => AgregarGtaMio();
         var elegirDe = new Boton("Elegir su GTA V…", false) { Height = 46 };
-        elegirDe.Click += (_, _) => {
-            if (lista.Sel() is not { } i) { MessageBox.Show("Elige una línea de la lista.", Nombre, MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
-            if (!i.Directo) { MessageBox.Show("Esa línea es «GTA V» de FiveM: la ropa nunca va a tocar el juego, así que ahí no se elige nada.", Nombre, MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
-            if (!Estilo.YesNo(this, "Mods en la carpeta del juego", "En «" + i.Nombre + "» la app guarda el mod de ropa de los .rpf; si se inicia FiveM, ese mod reemplaza lo que cada jugador traiga de su carpeta mods (lo que pasaba en la otra instalación del Legacy). Está así por compatibilidad general con OpenIV, como las instalaciones directas de Tavro. ¿Confirmas un GTA V con juego limpio?", "Sí, este es limpio")) return;
-            var dlg = new System.Windows.Forms.FolderBrowserDialog
-                { UseDescriptionForTitle = true, Description = "GTA V de " + i.Nombre + ": carpeta del juego limpio (la que tiene GTA5.exe y los .rpf)" };
-            // Only Directo rows get this far, so the dialog opens on the folder above the entry's
-            // path.
-            var inicio = i.Directo ? Path.GetDirectoryName(i.Ruta) : Rutas.DirInstalacion(i);
-            if (Directory.Exists(inicio)) dlg.SelectedPath = inicio;
-            if (dlg.ShowDialog(this) != System.Windows.Forms.DialogResult.OK) return;
-            // A folder that does not validate leaves Gta as null instead of keeping the old value.
-            // Either way it is saved.
-            i.Gta = Rutas.ValidarGta(dlg.SelectedPath) is { } v && v.Error is null ? v.Raiz : null;
-            Datos.Guardar();
-            Ir("rutas");
-        };
+        elegirDe.Click += (_, _) => ElegirGtaDelFiveM(lista);
         var cambiarNombre = new Boton("Cambiar nombre", false) { Height = 46 };
-        cambiarNombre.Click += (_, _) => {
-            if (lista.Sel() is not { } i) { MessageBox.Show("Elige una línea de la lista.", Nombre, MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
-            if (!CasillaTexto(i.Nombre, "Cambiar nombre", "Nombre nuevo de «" + i.Nombre + "»:", out var nuevo)) return;
-            i.Nombre = nuevo; Datos.Guardar(); Ir("rutas");
-        };
+        cambiarNombre.Click += (_, _) => RenombrarInstalacion(lista);
         var quitarFila = new Boton("Quitar de la lista", false) { Height = 46 };
-        quitarFila.Click += (_, _) => {
-            if (lista.Sel() is not { } i) { MessageBox.Show("Elige una línea de la lista.", Nombre, MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
-            QuitarDeLista(i);
-        };
+        quitarFila.Click += (_, _) => QuitarInstalacion(lista);
         fila2.Controls.AddRange([otra, cambiarArchivos, elegirDe, cambiarNombre, quitarFila]);
         Agregar(pagina, fila2);
 
