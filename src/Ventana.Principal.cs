@@ -86,14 +86,14 @@ namespace NorroVex
 
             // All parts of all the pack's mods are joined into one Mod, so the destination dialog
             // sees the whole pack at once.
-            Eleccion destinos = ElegirDestinos("¿Dónde instalo \"" + p.Nombre + "\"?", new Mod { Piezas = Mods(p).SelectMany(m => m.Piezas).ToList() });
+            Eleccion destinos = ElegirDestinos("¿Dónde instalo \"" + p.Nombre + "\"?", new Mod { Piezas = ModsDelPack(p).SelectMany(m => m.Piezas).ToList() });
             if (destinos is null)
                 return;
 
             List<Instalacion> insts = destinos.Insts.Where(c => c.Checked).Select(c => (Instalacion)c.Tag).ToList();
             // Every mod is installed into every checked installation; results that are empty
             // strings are dropped and the rest are joined one per line.
-            Trabajar("Instalando el pack…", e => string.Join("\n", Mods(p).SelectMany(m => insts.Select(i => Instalador.Instalar(m, i, true, e))).Where(r => r != "")), () => Ir("packs"));
+            Trabajar("Instalando el pack…", e => string.Join("\n", ModsDelPack(p).SelectMany(m => insts.Select(i => Instalador.Instalar(m, i, true, e))).Where(r => r != "")), () => Ir("packs"));
         }
 
         private void QuitarPack(Galeria gal)
@@ -102,7 +102,7 @@ namespace NorroVex
                 return;
 
             // Unlike QuitarPuesta, this removes each mod without naming an installation.
-            Trabajar("Quitando…", _ => string.Join("\n", Mods(p).Select(m => Instalador.RestaurarMod(m))), () => Ir("packs"));
+            Trabajar("Quitando…", _ => string.Join("\n", ModsDelPack(p).Select(m => Instalador.RestaurarMod(m))), () => Ir("packs"));
         }
 
         private void RenombrarPack(Galeria gal)
@@ -126,7 +126,7 @@ namespace NorroVex
 
             // A pack counts as installed when any one of its mods appears in Inv.Puestas, even if
             // the others never were.
-            bool encaja = Mods(p).Any(m => Datos.Inv.Puestas.Any(x => x.Mod == m.Id));
+            bool encaja = ModsDelPack(p).Any(m => Datos.Inv.Puestas.Any(x => x.Mod == m.Id));
             // Answer indices depend on which button list is shown: with an installed pack, 0 =
             // delete and remove from game, 1 = delete only, 2 = cancel; otherwise 0 = delete, 1 =
             // cancel. A negative index is treated as cancel.
@@ -139,10 +139,10 @@ namespace NorroVex
             // gone even if the removal job later reports problems.
             Datos.Config.Packs.Remove(p);
             Datos.Guardar();
-            // Mods(p) is still read after the pack left Config.Packs; it works from the removed
+            // ModsDelPack(p) is still read after the pack left Config.Packs; it works from the removed
             // object p, not from the saved list.
             if (encaja && esta == 0)
-                Trabajar("Quitando el pack del juego…", _ => string.Join("\n", Mods(p).Select(m => Instalador.RestaurarMod(m))), () => Ir("packs"));
+                Trabajar("Quitando el pack del juego…", _ => string.Join("\n", ModsDelPack(p).Select(m => Instalador.RestaurarMod(m))), () => Ir("packs"));
             else
                 Ir("packs");
         }
@@ -327,7 +327,7 @@ namespace NorroVex
             try
             {
                 Cursor = Cursors.WaitCursor;
-                Analisis an = Biblioteca.Analizar(d.FileNames);
+                Analisis an = Biblioteca.Analizar(d.FileNames, null);
                 // When the analysis already finished the job, its message is shown and nothing
                 // goes into the pack.
                 if (an.Hecho != null)
