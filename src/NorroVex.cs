@@ -274,6 +274,7 @@ public class Config
     public bool? Instalar { get; set; }
     public string? CarpetaApp { get; set; }        // a dónde bajar una versión nueva de la app
     public DateTime? RevisoPremium { get; set; }
+    public string? MiSkinInstalacion { get; set; }   // el FiveM que muestra «Mis armas»
 }
 
 // ============================================================
