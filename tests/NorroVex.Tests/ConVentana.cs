@@ -1,0 +1,77 @@
+using System.Windows.Forms;
+using Xunit;
+
+namespace NorroVex.Tests;
+
+/// <summary>
+/// The main window as the program builds it, shown under Xvfb, on a stand-in GTA V and FiveM.app: the questions of
+/// Estilo.Preguntar are answered through Estilo.Simular by their title, other dialogs by a handler for the next one
+/// that opens.
+/// </summary>
+public abstract class ConVentana : ConCarpeta
+{
+    protected readonly Instalacion Gta, FiveM;
+    protected readonly Principal V;
+    /// <summary>The titles asked so far, and the answer for a title that contains each key (-1 when none fits).</summary>
+    protected readonly List<string> Preguntas = new();
+    protected readonly Dictionary<string, int> Respuestas = new();
+
+    protected ConVentana(Cuenta? cuenta = null)
+    {
+        Datos.Config.Aceptado = true;
+        Datos.Config.RutaGta = Juego.Gta(Raiz, Recurso);
+        Gta = new Instalacion { Nombre = "GTA V", Tipo = "GTAV", Ruta = Datos.Config.RutaGta };
+        FiveM = new Instalacion { Nombre = "FiveM", Tipo = "FiveM", Ruta = Juego.FiveM(Raiz), Gta = Gta.Id };
+        Datos.Config.Instalaciones.AddRange([FiveM, Gta]);
+        Datos.Guardar();
+        Estilo.Simular = (titulo, texto) =>
+        {
+            Preguntas.Add(titulo);
+            return Respuestas.FirstOrDefault(r => titulo.Contains(r.Key)) is { Key: not null } r ? r.Value : -1;
+        };
+        V = new Principal(cuenta ?? new Cuenta());
+        V.Show();
+        Esperar();
+    }
+
+    public override void Dispose()
+    {
+        V.Close();
+        V.Dispose();
+        Estilo.Simular = null;
+        base.Dispose();
+    }
+
+    /// <summary>Lets the window work until no job is running (at most 30 s).</summary>
+    protected void Esperar()
+    {
+        var fin = DateTime.Now.AddSeconds(30);
+        do { Application.DoEvents(); Thread.Sleep(10); Application.DoEvents(); }
+        while (V.Ocupado && DateTime.Now < fin);
+        Assert.False(V.Ocupado, "the job did not end");
+    }
+
+    static IEnumerable<Control> Todos(Control c) => c.Controls.Cast<Control>().SelectMany(x => Todos(x).Prepend(x));
+
+    /// <summary>A control of the page on show (or of a form), by type and, for buttons, by its text.</summary>
+    protected static T Buscar<T>(Control en, string? texto = null) where T : Control =>
+        Todos(en).OfType<T>().FirstOrDefault(c => texto == null || c.Text.Equals(texto, StringComparison.OrdinalIgnoreCase))
+        ?? throw new InvalidOperationException($"no {typeof(T).Name} «{texto}» on screen");
+
+    /// <summary>Clicks a button of the window by its label and lets the job it starts end.</summary>
+    protected void Clic(string texto) { Buscar<Button>(V, texto).PerformClick(); Esperar(); }
+
+    /// <summary>The next window that opens (a dialog of the app, shown modally) is handed to <paramref name="hacer"/>.</summary>
+    protected void AlAbrirse(Action<Form> hacer)
+    {
+        var antes = Application.OpenForms.Cast<Form>().ToList();
+        var reloj = new System.Windows.Forms.Timer { Interval = 100 };
+        reloj.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().Except(antes).FirstOrDefault(f => f.Visible) is not { } f) return;
+            reloj.Stop(); reloj.Dispose();
+            hacer(f);
+        };
+        reloj.Start();
+    }
+}
