@@ -360,7 +360,8 @@ public static class Rutas
         // Only process names are read, never modules. FiveM is reported ahead of GTA V only when
         // its process comes first in the list, since any FiveM* name maps to "FiveM" and every
         // other match maps to "GTA V".
-        var p = Process.GetProcesses().Select(x => x.ProcessName)
+        // A process that ends while the list is read has no name any more: it is skipped.
+        var p = Process.GetProcesses().Select(x => { try { return x.ProcessName; } catch (InvalidOperationException) { return ""; } })
             .FirstOrDefault(n => n.StartsWith("GTA5", StringComparison.OrdinalIgnoreCase)
                 || n.StartsWith("FiveM", StringComparison.OrdinalIgnoreCase) || n.Equals("PlayGTAV", StringComparison.OrdinalIgnoreCase));
         return p == null ? null : (p.StartsWith("FiveM", StringComparison.OrdinalIgnoreCase) ? "FiveM" : "GTA V");
