@@ -16,6 +16,13 @@ public abstract class ConVentana : ConCarpeta
     protected readonly List<string> Preguntas = new();
     protected readonly Dictionary<string, int> Respuestas = new();
 
+    /// <summary>
+    /// Under Mono a dialog already disposed can still be sent a late paint or mouse move; with no handler Mono answers
+    /// the error by closing every window, the next test's too. Those are let go; any other error of the window fails
+    /// the test that is running.
+    /// </summary>
+    static ConVentana() => Application.ThreadException += (_, e) => { if (e.Exception is not ObjectDisposedException) throw e.Exception; };
+
     protected ConVentana(Cuenta? cuenta = null)
     {
         Datos.Config.Aceptado = true;
