@@ -37,8 +37,8 @@ public static class Grupos
     /// <summary>¿El archivo es del arma raiz (su modelo, sus variantes o su agarre)?</summary>
     public static bool MismaArma(string nombre, string raiz) => Raiz(nombre) == raiz || AgarreDe(nombre) == raiz;
 
-    public static bool EsRopa(string nombre) =>
-        nombre.Contains('^') || nombre.EndsWith(".ydd", StringComparison.OrdinalIgnoreCase) || Ropa.IsMatch(nombre.ToLowerInvariant());
+    /// <summary>¿Es ropa o equipo de un personaje? Por el nombre de la pieza (jbib_, uppr_, p_head_…) o por la carpeta del personaje antes de "^".</summary>
+    public static bool EsRopa(string nombre) => nombre.Contains('^') || Ropa.IsMatch(nombre.ToLowerInvariant());
 
     /// <summary>Qué reemplaza el grupo, en una línea: lo de su modelo (o de su primer archivo).</summary>
     public static string Que(IEnumerable<Archivo> grupo)

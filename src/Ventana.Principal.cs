@@ -250,7 +250,7 @@ namespace NorroVex
             List<Lugar> ops = Grupos.Opciones(raiz);
             // Clothing, or a root with no swap options, cannot be changed here and only shows a
             // hint.
-            if (Grupos.EsRopa(raiz) || ops.Count == 0)
+            if (Grupos.EsRopa(raiz + ".ydd") || ops.Count == 0)
             {
                 Pista("La ropa se cambia al importarla («Instalar un mod» › «Mira qué reemplaza»).", f);
                 return;
