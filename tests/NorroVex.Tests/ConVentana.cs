@@ -15,6 +15,10 @@ public abstract class ConVentana : ConCarpeta
     /// <summary>The titles asked so far, and the answer for a title that contains each key (-1 when none fits).</summary>
     protected readonly List<string> Preguntas = new();
     protected readonly Dictionary<string, int> Respuestas = new();
+    /// <summary>What went wrong inside a dialog's handler (it is closed so the test goes on, and fails), and the dialogs awaited that have not opened yet.</summary>
+    Exception? fallo;
+    readonly List<System.Windows.Forms.Timer> esperados = new();
+    readonly bool webPropia;
 
     /// <summary>
     /// Under Mono a dialog already disposed can still be sent a late paint or mouse move; with no handler Mono answers
@@ -31,6 +35,8 @@ public abstract class ConVentana : ConCarpeta
         FiveM = new Instalacion { Nombre = "FiveM", Tipo = "FiveM", Ruta = Juego.FiveM(Raiz), Gta = Gta.Id };
         Datos.Config.Instalaciones.AddRange([FiveM, Gta]);
         Datos.Guardar();
+        // The start-up checks ask the web: with no web stand-in of the test's own, a loopback port nobody listens on.
+        if (webPropia = Environment.GetEnvironmentVariable("DALTAVO_WEB") is null) Environment.SetEnvironmentVariable("DALTAVO_WEB", "http://127.0.0.1:9");
         Estilo.Simular = (titulo, texto) =>
         {
             Preguntas.Add(titulo);
@@ -39,14 +45,28 @@ public abstract class ConVentana : ConCarpeta
         V = new Principal(cuenta ?? new Cuenta());
         V.Show();
         Esperar();
+        // A dialog nobody answers would hang the test: after a while it is closed and the test fails.
+        var reloj = new System.Windows.Forms.Timer { Interval = 20000 };
+        reloj.Tick += (_, _) =>
+        {
+            foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != V && f.Visible).ToList()) { fallo ??= new TimeoutException("nobody answered «" + f.Text + "»"); f.Close(); }
+        };
+        reloj.Start();
+        V.FormClosed += (_, _) => reloj.Dispose();
     }
 
     public override void Dispose()
     {
+        if (esperados.Count > 0) fallo ??= new Exception("an awaited dialog never opened");
+        foreach (var r in esperados) r.Dispose();
         V.Close();
         V.Dispose();
+        // What X still had queued for the closed window is let through here, not in the next test.
+        for (var i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(10); }
         Estilo.Simular = null;
+        if (webPropia) Environment.SetEnvironmentVariable("DALTAVO_WEB", null);
         base.Dispose();
+        if (fallo != null) throw new Exception("a dialog went wrong", fallo);
     }
 
     /// <summary>Lets the window work until no job is running (at most 30 s).</summary>
@@ -68,17 +88,27 @@ public abstract class ConVentana : ConCarpeta
     /// <summary>Clicks a button of the window by its label and lets the job it starts end.</summary>
     protected void Clic(string texto) { Buscar<Button>(V, texto).PerformClick(); Esperar(); }
 
-    /// <summary>The next window that opens (a dialog of the app, shown modally) is handed to <paramref name="hacer"/>.</summary>
+    /// <summary>
+    /// The next window that opens is handed to <paramref name="hacer"/> (not the «velo», the bare form a Ventana dialog
+    /// first lays over its owner). It acts a few ticks after the window shows: Mono hands back the moves and resizes of
+    /// its showing late, and one that reaches a window already gone is an error. If the handler fails, the window is
+    /// closed and the test fails.
+    /// </summary>
     protected void AlAbrirse(Action<Form> hacer)
     {
         var antes = Application.OpenForms.Cast<Form>().ToList();
         var reloj = new System.Windows.Forms.Timer { Interval = 100 };
+        Form? f = null;
+        var vueltas = 0;
         reloj.Tick += (_, _) =>
         {
-            if (Application.OpenForms.Cast<Form>().Except(antes).FirstOrDefault(f => f.Visible) is not { } f) return;
-            reloj.Stop(); reloj.Dispose();
-            hacer(f);
+            f ??= Application.OpenForms.Cast<Form>().Except(antes).FirstOrDefault(x => x.Visible && x.Controls.Count > 0);
+            if (f == null || ++vueltas < 4) return;
+            reloj.Stop(); reloj.Dispose(); esperados.Remove(reloj);
+            try { hacer(f); }
+            catch (Exception e) { fallo ??= e; f.Close(); }
         };
+        esperados.Add(reloj);
         reloj.Start();
     }
 }

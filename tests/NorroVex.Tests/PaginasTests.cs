@@ -11,22 +11,6 @@ namespace NorroVex.Tests;
 public class PaginasTests : ConVentana
 {
     string Skin => Path.Combine(FiveM.Ruta, "mods", "Skin.rpf");
-    /// <summary>What went wrong inside a dialog's handler: it is closed so the test goes on, and fails.</summary>
-    Exception? fallo;
-    /// <summary>The dialogs awaited that have not opened yet.</summary>
-    readonly List<System.Windows.Forms.Timer> esperados = new();
-
-    /// <summary>A dialog nobody answers would hang the test: after a while it is closed and the test fails.</summary>
-    public PaginasTests()
-    {
-        var reloj = new System.Windows.Forms.Timer { Interval = 20000 };
-        reloj.Tick += (_, _) =>
-        {
-            foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != V && f.Visible).ToList()) { fallo ??= new TimeoutException("nobody answered «" + f.Text + "»"); f.Close(); }
-        };
-        reloj.Start();
-        V.FormClosed += (_, _) => reloj.Dispose();
-    }
 
     [Fact]
     public void La_ventana_abre_en_el_paso_uno_y_el_menu_lleva_a_cada_pagina()
@@ -46,13 +30,13 @@ public class PaginasTests : ConVentana
         var (ydr, ytd) = (Recurso(165, 64, 40), Recurso(13, 64, 41));
         var archivos = Escribir("mio", ("w_pi_combatpistol.ydr", ydr), ("w_pi_combatpistol.ytd", ytd));
         Respuestas["¿Qué es este mod?"] = 3;
-        Luego(f => ElegirArchivos(f, archivos));
+        AlAbrirse(f => ElegirArchivos(f, archivos));
         Clic("Elegir archivos…");
         Esperar();   // the question comes queued after the job
 
         Assert.Contains("¿Qué es este mod?", Preguntas);
         Buscar<Lista>(V).Items[0].Selected = true;
-        Luego(s => Escoger(s, "w_pi_pistol"));
+        AlAbrirse(s => Escoger(s, "w_pi_pistol"));
         Clic("Cambiar qué reemplaza…");
         Buscar<Caja>(V).Text = "Pistola del sheriff";
         Clic("Guardar");
@@ -73,7 +57,7 @@ public class PaginasTests : ConVentana
         var m = Guardado("Pistola dorada", "w_pi_pistol.ydr");
         V.Ir("mods");
 
-        Luego(f => { Casilla(f, FiveM).Checked = true; Buscar<Button>(f, "Instalar").PerformClick(); });
+        AlAbrirse(f => { Casilla(f, FiveM).Checked = true; Buscar<Button>(f, "Instalar").PerformClick(); });
         Clic("Instalar…");
         Assert.NotNull(EnSkin("w_pi_pistol.ydr"));
         Assert.Equal([m.Id], Datos.Inv.Puestas.Select(x => x.Mod).Distinct());
@@ -83,7 +67,7 @@ public class PaginasTests : ConVentana
         Assert.Empty(Datos.Inv.Puestas);
 
         Respuestas["Agregar a un pack"] = 0;   // with no packs, the first button is «Pack nuevo…»
-        Luego(f => Escribir(f, "Policía"));
+        AlAbrirse(f => Escribir(f, "Policía"));
         Clic("Agregar a un pack…");
         var p = Assert.Single(Datos.Config.Packs);
         Assert.Equal("Policía", p.Nombre);
@@ -107,15 +91,15 @@ public class PaginasTests : ConVentana
         Respuestas["Mover a otro pack"] = 0;
         V.Ir("packs");
 
-        Luego(nombre =>
+        AlAbrirse(nombre =>
         {
-            Luego(f =>
+            AlAbrirse(f =>
             {
                 var lista = Buscar<Lista>(f);
-                Luego(agregar => { foreach (var x in Cosas<Casilla>(agregar)) x.Checked = true; Buscar<Button>(agregar, "Agregar").PerformClick(); });
+                AlAbrirse(agregar => { foreach (var x in Cosas<Casilla>(agregar)) x.Checked = true; Buscar<Button>(agregar, "Agregar").PerformClick(); });
                 Buscar<Button>(f, "Agregar…").PerformClick();
                 Fila(lista, a, "w_sb_smg");
-                Luego(s => Escoger(s, "w_pi_combatpistol"));
+                AlAbrirse(s => Escoger(s, "w_pi_combatpistol"));
                 Buscar<Button>(f, "Cambiar qué reemplaza…").PerformClick();
                 Fila(lista, a, "w_pi_pistol");
                 Buscar<Button>(f, "Quitar esta arma").PerformClick();
@@ -149,7 +133,7 @@ public class PaginasTests : ConVentana
         V.Ir("packs");
 
         Marcar(p);
-        Luego(f => { Casilla(f, FiveM).Checked = true; Buscar<Button>(f, "Instalar").PerformClick(); });
+        AlAbrirse(f => { Casilla(f, FiveM).Checked = true; Buscar<Button>(f, "Instalar").PerformClick(); });
         Clic("Instalar el pack…");
         Assert.NotNull(EnSkin("w_pi_pistol.ydr"));
         Assert.NotNull(EnSkin("w_ar_carbinerifle.ydr"));
@@ -159,16 +143,16 @@ public class PaginasTests : ConVentana
         Assert.False(File.Exists(Skin));
         Assert.Empty(Datos.Inv.Puestas);
 
-        Luego(f => Escribir(f, "Policía LSPD"));
+        AlAbrirse(f => Escribir(f, "Policía LSPD"));
         Menu(Marcar(p), "Renombrar…");
         Assert.Equal("Policía LSPD", p.Nombre);
 
         var zip = Path.Combine(Raiz, "policia.zip");
-        Luego(f => ElegirArchivos(f, zip));
+        AlAbrirse(f => ElegirArchivos(f, zip));
         Menu(Marcar(p), "Exportar a .zip…");
         Esperar();
         V.Ir("instalar");
-        Luego(f => ElegirArchivos(f, zip));
+        AlAbrirse(f => ElegirArchivos(f, zip));
         Clic("Elegir archivos…");
         var vuelto = Assert.Single(Datos.Config.Packs, x => x != p);
         Assert.Equal("Policía LSPD", vuelto.Nombre);
@@ -254,9 +238,9 @@ public class PaginasTests : ConVentana
         V.Ir("miskin");
 
         MarcarArma("w_pi_pistol");
-        Luego(f =>
+        AlAbrirse(f =>
         {
-            Luego(cmp => Buscar<Button>(cmp, "Cambiar").PerformClick());
+            AlAbrirse(cmp => Buscar<Button>(cmp, "Cambiar").PerformClick());
             ElegirArchivos(f, archivo);
         });
         Clic("Cambiar…");
@@ -269,38 +253,6 @@ public class PaginasTests : ConVentana
     }
 
     // ---------------------------------------------------------------- helpers
-
-    public override void Dispose()
-    {
-        if (esperados.Count > 0) fallo ??= new Exception("an awaited dialog never opened");
-        foreach (var r in esperados) r.Dispose();
-        base.Dispose();
-        if (fallo != null) throw new Exception("a dialog went wrong", fallo);
-    }
-
-    /// <summary>
-    /// Handles the next window that opens (not the «velo», the bare form a Ventana dialog first lays over its owner,
-    /// which AlAbrirse would take). It acts a few ticks after the window shows: Mono hands back the moves and resizes
-    /// of its showing late, and one that reaches a window already gone is an error. If the handler fails, the window
-    /// is closed and the test fails.
-    /// </summary>
-    void Luego(Action<Form> hacer)
-    {
-        var antes = Application.OpenForms.Cast<Form>().ToList();
-        var reloj = new System.Windows.Forms.Timer { Interval = 100 };
-        Form? f = null;
-        var vueltas = 0;
-        reloj.Tick += (_, _) =>
-        {
-            f ??= Application.OpenForms.Cast<Form>().Except(antes).FirstOrDefault(x => x.Visible && x.Controls.Count > 0);
-            if (f == null || ++vueltas < 4) return;
-            reloj.Stop(); reloj.Dispose(); esperados.Remove(reloj);
-            try { hacer(f); }
-            catch (Exception e) { fallo ??= e; f.Close(); }
-        };
-        esperados.Add(reloj);
-        reloj.Start();
-    }
 
     static IEnumerable<Control> Todos(Control c) => c.Controls.Cast<Control>().SelectMany(x => Todos(x).Prepend(x));
     static IEnumerable<T> Cosas<T>(Control c) => Todos(c).OfType<T>();

@@ -31,35 +31,18 @@ public class RutasCuentaTests : ConVentana
         Environment.SetEnvironmentVariable("DALTAVO_WEB", nuevo.Url);
         Environment.SetEnvironmentVariable("DALTAVO_DATOS", Path.Combine(carpeta, "vacia"));
         Cuenta.Pausa = TimeSpan.FromMilliseconds(20);
-        fallos.Clear();
-        Application.ThreadException += AlFallar;
         return nueva = new Cuenta();
     }
 
-    /// <summary>
-    /// Mono's X11 driver still hands a window that was closed and disposed the paints and pointer moves X had queued
-    /// for it; a disposed Ventana fails on them, and with no handler Mono then calls Application.Exit, which closes
-    /// the window of whichever test runs at that moment. Those failures are let go; any other one is kept and fails
-    /// the test.
-    /// </summary>
-    static readonly List<Exception> fallos = new();
-    static void AlFallar(object _, ThreadExceptionEventArgs e) { if (e.Exception is not ObjectDisposedException) fallos.Add(e.Exception); }
-
-    bool terminada;
-
     public override void Dispose()
     {
-        terminada = true;
         base.Dispose();
-        for (var i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(10); }   // what X still had for the window
-        Application.ThreadException -= AlFallar;
         Rutas.Discos = discos;
         Registry.CurrentUser.DeleteSubKeyTree(clave, false);
         foreach (var v in new[] { "DALTAVO_WEB", "DALTAVO_PROGRAMAS", "DALTAVO_ESCRITORIO", "DALTAVO_INICIO", "DALTAVO_DESINSTALAR_CLAVE", "DALTAVO_PROTOCOLO_CLAVE" })
             Environment.SetEnvironmentVariable(v, null);
         web.Dispose();
         Directory.Delete(Path.GetDirectoryName(web.Carpeta)!, true);
-        Assert.Empty(fallos);
     }
 
     /// <summary>Signs the window's account in: what the browser does with the page «Entrar con Discord» opens.</summary>
@@ -73,20 +56,6 @@ public class RutasCuentaTests : ConVentana
         Assert.True(listo(), "it did not happen; asked: " + string.Join(" | ", Preguntas));
         Esperar();
     }
-
-    /// <summary>
-    /// AlAbrirse for a dialog of the app: over the window it first shows its dark veil, a plain Form, which AlAbrirse
-    /// would hand over instead. The dialog is answered once it has settled: Mono's X11 driver still delivers its Shown
-    /// and the focus of a dialog that closed just before, and fails on them if it is already gone.
-    /// </summary>
-    void AlAbrirseDialogo(Action<Form> hacer) => AlAbrirse(_ =>
-    {
-        if (terminada) return;   // the dialog never came: the test is over, a later test's window is not for it
-        var d = Application.OpenForms.OfType<Ventana>().Last(f => f != V);
-        var pausa = new System.Windows.Forms.Timer { Interval = 300 };
-        pausa.Tick += (_, _) => { pausa.Dispose(); hacer(d); };
-        pausa.Start();
-    });
 
     static List<Instalacion> FiveMs() => Datos.Config.Instalaciones.Where(i => i.EsFiveM).ToList();
 
@@ -143,7 +112,7 @@ public class RutasCuentaTests : ConVentana
         V.Ir("rutas");
 
         Elegir(FiveM);
-        AlAbrirseDialogo(f => { Buscar<TextBox>(f).Text = "  FiveM del server "; Buscar<Button>(f, "Aceptar").PerformClick(); });
+        AlAbrirse(f => { Buscar<TextBox>(f).Text = "  FiveM del server "; Buscar<Button>(f, "Aceptar").PerformClick(); });
         Clic("Cambiar nombre");
         Assert.Equal("FiveM del server", FiveM.Nombre);
 
@@ -196,10 +165,10 @@ public class RutasCuentaTests : ConVentana
         Assert.Equal("fivem", new Cuenta().LeerYo().RopaDestino);   // the web has it
 
         string? ofrecido = null;
-        AlAbrirseDialogo(f =>
+        AlAbrirse(f =>
         {
             Buscar<TextBox>(f).Text = " RG-SULT-02 ";
-            AlAbrirseDialogo(c => { ofrecido = Buscar<Label>(c, "SULTAN RS CON MANEJO").Text; Buscar<Button>(c, "Cancelar").PerformClick(); });
+            AlAbrirse(c => { ofrecido = Buscar<Label>(c, "SULTAN RS CON MANEJO").Text; Buscar<Button>(c, "Cancelar").PerformClick(); });
             Buscar<Button>(f, "Aceptar").PerformClick();
         });
         Clic("Tengo un código…");
@@ -225,7 +194,7 @@ public class RutasCuentaTests : ConVentana
         using var puerta = new ManualResetEventSlim();
         V.Trabajar("Trabajando…", _ => { puerta.Wait(); return null; });
         string? ofrecido = null;
-        AlAbrirseDialogo(c =>
+        AlAbrirse(c =>
         {
             ofrecido = Buscar<Label>(c, "PISTOLA ROJA").Text;
             Buscar<Casilla>(c).Checked = true;   // the first place offered: the FiveM
