@@ -35,7 +35,8 @@ public static partial class Instalador
     /// <summary>Adónde va una pieza: el archivo de verdad, quién es su dueño y la ruta adentro ("" si va entero).</summary>
     sealed record Destino(Instalacion Dueno, string Ruta, string Interna, string? Base);
 
-    static readonly string[] Streamed = [".ydr", ".ytd", ".yft", ".ydd"];
+    /// <summary>Lo que el juego busca por su nombre (modelos y texturas): si está dos veces, carga uno solo.</summary>
+    internal static readonly string[] Streamed = [".ydr", ".ytd", ".yft", ".ydd"];
     const string ContentSkin = @"content\skin.rpf\";
 
     // ---------------------------------------------------------------- records and copies
@@ -72,7 +73,8 @@ public static partial class Instalador
         return f;
     }
 
-    static void Borrar(string? copia)
+    /// <summary>Borra una copia guardada, y su carpeta si quedó vacía.</summary>
+    internal static void Borrar(string? copia)
     {
         if (copia == null) return;
         try { File.Delete(copia); if (Path.GetDirectoryName(copia) is { } d && !Directory.EnumerateFileSystemEntries(d).Any()) Directory.Delete(d); }
@@ -139,7 +141,7 @@ public static partial class Instalador
     {
         if (inst.EsFiveM)
         {
-            var skin = Path.Combine(inst.Ruta, "mods", "Skin.rpf");
+            var skin = Ordenar.RutaSkin(inst);
             if (p.Rpf == "@skin") return new(inst, skin, p.Interna[..(p.Interna.Length - p.Nombre.Length)] + Rpf.NombreSkin(p.Nombre), null);
             if (p.Rpf == "@fivem") return new(inst, Path.Combine(inst.Ruta, p.Interna), "", null);
             if (VaEnSkin(p)) return new(inst, skin, Rpf.SkinFinal + "\\" + Rpf.NombreSkin(p.Nombre), null);
@@ -344,7 +346,8 @@ public static partial class Instalador
         return Rpf.Buscar(Rpf.Abrir(desde), interna) is { } e ? Rpf.Leer(e) : null;
     }
 
-    static void Olvidar(Puesta p)
+    /// <summary>Olvida un lugar puesto, con las copias que guardaba.</summary>
+    internal static void Olvidar(Puesta p)
     {
         Borrar(p.Original);
         foreach (var a in p.Apartadas ?? new()) Borrar(a.Original);

@@ -56,12 +56,12 @@ public static partial class Ordenar
         {
             foreach (var m in Datos.Mods().Where(m => m.Adoptado == i.Id))
             {
-                foreach (var p in Datos.Inv.Puestas.Where(p => p.Mod == m.Id).ToList()) { Borrar(p.Original); Datos.Inv.Puestas.Remove(p); }
+                foreach (var p in Datos.Inv.Puestas.Where(p => p.Mod == m.Id).ToList()) Instalador.Olvidar(p);
                 Directory.Delete(Datos.CarpetaMod(m), true);
             }
             // With nothing of the app left in it, the Skin.rpf is the user's again: its record and whole copy go too.
             if (Instalador.Tocado(RutaSkin(i)) is { } at && !Datos.Inv.Puestas.Any(p => p.Ruta.Equals(at.Ruta, StringComparison.OrdinalIgnoreCase)))
-            { Borrar(at.Copia); Datos.Inv.Archivos.Remove(at); }
+            { Instalador.Borrar(at.Copia); Datos.Inv.Archivos.Remove(at); }
             i.SkinModo = null;
             i.NoOrdenar = true;
             Datos.Guardar();

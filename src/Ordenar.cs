@@ -51,10 +51,7 @@ public static partial class Ordenar
     /// <summary>Los archivos que trae todo paquete tipo Skin.rpf.</summary>
     static bool Fijo(string k) => k == "assembly.xml" || k == @"content\skin.rpf\content.xml" || k == @"content\skin.rpf\setup2.xml";
 
-    /// <summary>Lo que el juego busca por su nombre: si está dos veces, carga uno solo.</summary>
-    static readonly string[] Streaming = [".ydr", ".ytd", ".yft", ".ydd"];
-
-    static string RutaSkin(Instalacion inst) => Path.Combine(inst.Ruta, "mods", "Skin.rpf");
+    internal static string RutaSkin(Instalacion inst) => Path.Combine(inst.Ruta, "mods", "Skin.rpf");
 
     /// <summary>Lee la carpeta mods de un FiveM: lo de cada Skin.rpf, los otros paquetes y lo que choca. No cambia nada.</summary>
     public static Lectura Leer(Instalacion inst)
@@ -103,7 +100,7 @@ public static partial class Ordenar
     static void ChoquesDeNombre(Lectura l, IEnumerable<Cosa> cosas)
     {
         // Clothes repeat their names for each ped: their folder is part of what they are.
-        var repetidos = cosas.Where(c => Streaming.Contains(Path.GetExtension(c.Nombre)))
+        var repetidos = cosas.Where(c => Instalador.Streamed.Contains(Path.GetExtension(c.Nombre)))
             .GroupBy(c => Grupos.EsRopa(c.Nombre) && c.Interna.Split('\\') is [.., var d, _] ? d + "\\" + c.Nombre : c.Nombre)
             .Where(g => g.Count() > 1)
             .Select(g => g.OrderByDescending(c => c.Puesta != null).ThenByDescending(c => c.Fecha).ToList());
@@ -231,17 +228,8 @@ public static partial class Ordenar
             if (Instalador.Tocado(x.Ruta) is { } at) Instalador.Refrescar(at);
         }
         Datos.Inv.Apartados.Remove(x);
-        Borrar(x.Copia);
+        Instalador.Borrar(x.Copia);
         Datos.Guardar();
         Datos.Registrar($"Devolví {x.Que} a {Path.GetFileName(x.Ruta)}.");
-    }
-
-    /// <summary>Borra una copia guardada, y su carpeta si quedó vacía.</summary>
-    static void Borrar(string? copia)
-    {
-        if (copia == null || !File.Exists(copia)) return;
-        File.Delete(copia);
-        var d = Path.GetDirectoryName(copia);
-        if (!Directory.EnumerateFileSystemEntries(d).Any()) Directory.Delete(d);
     }
 }
