@@ -13,6 +13,9 @@ public static class Instalada
 {
     public const string Editor = "NorroVex";
 
+    // Mono has no Windows Shell to make or read .lnk shortcuts with.
+    private static readonly bool EnMono = Type.GetType("Mono.Runtime") != null;
+
     private static string? Env(string n) => Environment.GetEnvironmentVariable(n) is { Length: > 0 } v ? v : null;
 
     /// <summary>The folder where NorroVex lives.</summary>
@@ -179,6 +182,7 @@ public static class Instalada
     /// <summary>Creates a .lnk that opens the <paramref name="destino">destino</paramref> (through COM, .NET has nothing for it).</summary>
     internal static void CrearAcceso(string lnk, string destino, string? descripcion = null)
     {
+        if (EnMono) return;
         Directory.CreateDirectory(Path.GetDirectoryName(lnk)!);
         IShellLinkW link = (IShellLinkW)new ShellLink();
         link.SetPath(destino);
@@ -199,6 +203,7 @@ public static class Instalada
     /// </summary>
     public static string? DestinoAcceso(string lnk)
     {
+        if (EnMono) return null;
         try
         {
             IShellLinkW link = (IShellLinkW)new ShellLink();

@@ -256,6 +256,25 @@ public class RutasCuentaTests : ConVentana
     }
 
     [Fact]
+    public void Instalar_deja_la_exe_sola_y_esa_arranca_desde_su_carpeta()
+    {
+        Environment.SetEnvironmentVariable("DALTAVO_PROGRAMAS", Path.Combine(Raiz, "Programas", "NorroVex"));
+        foreach (var v in new[] { "DALTAVO_ESCRITORIO", "DALTAVO_INICIO" }) Environment.SetEnvironmentVariable(v, Path.Combine(Raiz, v));
+        Environment.SetEnvironmentVariable("DALTAVO_DESINSTALAR_CLAVE", clave + @"\Desinstalar");
+
+        Instalada.Instalar(typeof(Program).Assembly.Location);
+
+        Assert.Equal([Instalada.Exe], Directory.GetFiles(Instalada.Carpeta));
+        using (var k = Registry.CurrentUser.OpenSubKey(Instalada.Clave)!) Assert.Equal($"\"{Instalada.Exe}\" --desinstalar", k.GetValue("UninstallString"));
+        // The installed copy on its own, started as the program starts it, runs its administrator task.
+        var arch = Path.Combine(Raiz, "trabajo.json");
+        File.WriteAllText(arch, System.Text.Json.JsonSerializer.Serialize(new { Carpeta = Datos.Carpeta, Accion = "mod", Mod = new Mod { Nombre = "Pistola" } }));
+        using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Instalada.Exe, $"--elevado \"{arch}\"") { UseShellExecute = false })!;
+        Assert.True(p.WaitForExit(60000));
+        Assert.Equal((0, "\"Pistola\" no estaba puesto en el juego."), (p.ExitCode, File.ReadAllText(arch + ".txt")));
+    }
+
+    [Fact]
     public void QuitarSuelta_borra_solo_la_copia_identica_a_la_instalada()
     {
         Environment.SetEnvironmentVariable("DALTAVO_PROGRAMAS", Path.Combine(Raiz, "Programas", "NorroVex"));
