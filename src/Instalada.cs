@@ -13,7 +13,7 @@ public static class Instalada
 {
     public const string Editor = "NorroVex";
 
-    // Mono has no Windows Shell to make or read .lnk shortcuts with.
+    // Mono has no Windows Shell to make or read .lnk shortcuts with, nor cmd.exe.
     private static readonly bool EnMono = Type.GetType("Mono.Runtime") != null;
 
     private static string? Env(string n) => Environment.GetEnvironmentVariable(n) is { Length: > 0 } v ? v : null;
@@ -296,8 +296,9 @@ public static class Instalada
         {
             return;
         }
-        // If I'm on the installed copy I can't delete myself, I finish by waiting for the process to die.
-        if (!Igual(Path.GetDirectoryName(Environment.ProcessPath), Carpeta))
+        // If I'm on the installed copy I can't delete myself on Windows, I finish by waiting for the process to die;
+        // Unix doesn't lock a running exe, so under Mono the folder is deleted right away.
+        if (EnMono || !Igual(Path.GetDirectoryName(Environment.ProcessPath), Carpeta))
         {
             // Up to 10 tries 300 ms apart, about 3 seconds, for files that are briefly locked;
             // after that it falls through to the console cleanup.
