@@ -125,7 +125,8 @@ namespace NorroVex
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
             base.OnFormClosed(e);
-            velo?.Close();
+            // Mono disables the other forms while a dialog runs, and a disabled form ignores Close.
+            if (EnMono) velo?.Dispose(); else velo?.Close();
             velo = null;
         }
         protected override void OnLoad(EventArgs e)
@@ -134,7 +135,8 @@ namespace NorroVex
             // visible and not minimized.
             if (Owner is { Visible: true, WindowState: not FormWindowState.Minimized } du)
             {
-                ShowInTaskbar = false; // el diálogo no aparece en la barra de tareas
+                // Under Mono, changing it once the handle exists recreates the window and leaves the first one behind.
+                if (!EnMono) ShowInTaskbar = false; // el diálogo no aparece en la barra de tareas
                 foreach (var fp in Barra.Controls.OfType<FlowLayoutPanel>())
                     foreach (var bv in fp.Controls.OfType<BotonVentana>().Where(b => b.AccessibleName != "Cerrar").ToList())
                         bv.Visible = false;
@@ -194,6 +196,7 @@ namespace NorroVex
         protected override void OnShown(EventArgs e)
         {
             base.OnShown(e);
+            if (EnMono && velo != null) BringToFront(); // Mono leaves the overlay, made after the dialog's window, above it
             Encajar();
         }
         /// <summary>Pinta el logo y el título en la barra.</summary>

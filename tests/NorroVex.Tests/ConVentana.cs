@@ -20,12 +20,9 @@ public abstract class ConVentana : ConCarpeta
     readonly List<System.Windows.Forms.Timer> esperados = new();
     readonly bool webPropia;
 
-    /// <summary>
-    /// Under Mono a dialog already disposed can still be sent a late paint or mouse move; with no handler Mono answers
-    /// the error by closing every window, the next test's too. Those are let go; any other error of the window fails
-    /// the test that is running.
-    /// </summary>
-    static ConVentana() => Application.ThreadException += (_, e) => { if (e.Exception is not ObjectDisposedException) throw e.Exception; };
+    /// <summary>Any error of the window fails the test that is running (with no handler Mono would close every
+    /// window, the next test's too).</summary>
+    static ConVentana() => Application.ThreadException += (_, e) => throw e.Exception;
 
     protected ConVentana(Cuenta? cuenta = null)
     {
