@@ -100,6 +100,22 @@ public static class Instancia
     static string Nombre => "NorroVex.pedidos." + Environment.UserName + Prueba;
 
     /// <summary>
+    /// Under Mono, whose named mutexes are per process, the mark that the app is open: a file named like the mutex,
+    /// whose lock (FileStream.Lock, an fcntl lock) other processes see. Null on Windows.
+    /// </summary>
+    public static FileStream? Marca() => Type.GetType("Mono.Runtime") is null ? null
+        : new FileStream(Path.Combine(Path.GetTempPath(), "NorroVex." + Environment.UserName + Prueba), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+
+    /// <summary>Takes the mark's lock, waiting up to <paramref name="ms"/> for the other copy to let it go.</summary>
+    public static bool Tomar(FileStream marca, int ms)
+    {
+        for (var fin = DateTime.Now.AddMilliseconds(ms); ; Thread.Sleep(200))
+            try { marca.Lock(0, 1); return true; }
+            catch (IOException) when (DateTime.Now < fin) { }
+            catch (IOException) { return false; }
+    }
+
+    /// <summary>
     /// Envía un texto a la app que ya está abierta, sin abrir ventanas nuevas.
     /// Devuelve true si había una y quedó el mensaje.
     /// </summary>

@@ -16,13 +16,15 @@ public static partial class Program
         // The name depends on the user and on Instancia.Prueba, so each user has their own single
         // instance.
         using var instancia = new Mutex(true, @"Local\NorroVex." + Environment.UserName + Instancia.Prueba, out var unica);
+        using var marca = Instancia.Marca();
+        if (marca is not null) unica = Instancia.Tomar(marca, 0);
         if (!unica)
         {
             // Si ya hay una abierta, le paso el pedido. --desinstalar manda salir a la abierta y espera a que cierre.
             var libre = false;
             if (args.Contains("--desinstalar")) Instancia.Mandar("salir");
             if (args.Contains("--actualizada") || args.Contains("--desinstalar"))
-                try { libre = instancia.WaitOne(args.Contains("--desinstalar") ? 15000 : 30000); }
+                try { libre = marca is not null ? Instancia.Tomar(marca, args.Contains("--desinstalar") ? 15000 : 30000) : instancia.WaitOne(args.Contains("--desinstalar") ? 15000 : 30000); }
                 catch (AbandonedMutexException) { libre = true; } // la otra se cerró sin soltarlo
             // While uninstalling, nothing is forwarded; if the other instance does not close, this
             // one simply exits.

@@ -295,16 +295,25 @@ public class RutasCuentaTests : ConVentana
     }
 
     [Fact]
-    public void Instancia_le_pasa_el_enlace_a_la_copia_abierta()
+    public void Una_segunda_copia_le_pasa_el_enlace_a_la_abierta_y_se_cierra()
     {
+        // This process is the copy that is open: it holds the mark and listens, as Main does.
+        using var marca = Instancia.Marca()!;
+        Assert.True(Instancia.Tomar(marca, 0));
         var llegados = new BlockingCollection<string>();
         Instancia.Escuchar(llegados.Add);
         const string enlace = "norrovex://instalar?u=%2Fdescargas%2Fzip%3Fid%3Dpistola_roja&n=Pistola%20Roja";
 
-        Assert.True(Instancia.Mandar(enlace));
-
-        Assert.True(llegados.TryTake(out var llegado, 5000));
-        Assert.Equal(enlace, llegado);
+        // The program from the build folder (the test runner loads a shadow copy of it, without its libraries).
+        var exe = new Uri(typeof(Instancia).Assembly.CodeBase).LocalPath;
+        using var otra = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", $"\"{exe}\" \"{enlace}\"") { UseShellExecute = false })!;
+        try
+        {
+            Assert.True(llegados.TryTake(out var llegado, 20000), "the link did not reach the open copy");
+            Assert.Equal(enlace, llegado);
+            Assert.True(otra.WaitForExit(10000), "the second copy stayed open");
+        }
+        finally { if (!otra.HasExited) otra.Kill(); }
         Thread.Sleep(200);   // the listener stays on this test's channel: it reads DALTAVO_DATOS again before that goes
     }
 }
