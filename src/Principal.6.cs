@@ -148,7 +148,7 @@ public partial class Principal : Ventana
 
     void EntrarConDiscord(Action despues = null) => Trabajar(
         "Esperando que entres con Discord en el navegador… (tienes 5 minutos)",
-        _ => { cuenta.Entrar(u => Process.Start(new ProcessStartInfo(u) { UseShellExecute = true })); return null; },
+        _ => { cuenta.Entrar(AbrirEnlace); return null; },
         () =>
         {
             Barra.Invalidate();

@@ -280,9 +280,12 @@ public partial class Principal : Ventana
 
     /// <summary>
     /// UseShellExecute lets Windows open the address with the default program. Without it,
-    /// Process.Start would try to run the text as a program file.
+    /// Process.Start would try to run the text as a program file. Mono doesn't hand an address to
+    /// the default program: there xdg-open opens it.
     /// </summary>
-    internal static void AbrirEnlace(string url) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
+    internal static void AbrirEnlace(string url) => System.Diagnostics.Process.Start(Type.GetType("Mono.Runtime") != null
+        ? new System.Diagnostics.ProcessStartInfo("xdg-open") { ArgumentList = { url }, UseShellExecute = false }
+        : new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
 
     // Lo que sale del formulario
     public record Eleccion(System.Windows.Forms.Control Panel, List<Casilla> Insts);
