@@ -157,9 +157,14 @@ public class RutasCuentaTests : ConVentana
         Clic("Mis descargas de la web");
         Assert.StartsWith("Entra con tu cuenta", Buscar<Galeria>(V).Controls[0].Text);
 
-        // «Entrar con Discord» hands the page to the system's browser, which Mono can't open: the browser's part is done here.
-        Entrar();
+        // «Entrar con Discord» opens its page in the system's browser: the stand-in, first on PATH as in the start command.
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/navegador")) + Path.PathSeparator + path);
+        try { Clic("Entrar con Discord"); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Hasta(() => Datos.Config.RevisoPremium != null);   // the account read again after signing in
         V.Ir("cuenta");
+        Assert.NotNull(Buscar<Label>(V, "Gratis"));
         Clic("En FiveM (carpeta mods)");
         Assert.NotNull(Buscar<Button>(V, "✓ En FiveM (carpeta mods)"));
         Assert.Equal("fivem", new Cuenta().LeerYo().RopaDestino);   // the web has it
