@@ -95,8 +95,9 @@ public static class Grupos
     static string Carpeta(string interna) => interna.Contains('\\') ? interna[..(interna.LastIndexOf('\\') + 1)] : "";
 
     /// <summary>
-    /// Completa cada grupo después de analizarlo: los archivos sin lugar van junto al de su grupo que ya lo tiene, y
-    /// si falta el modelo o la textura de alta definición se usa la normal con ese nombre. Lo que ya tiene lugar no se toca.
+    /// Completa cada grupo después de analizarlo: los archivos sin lugar van a su primer lugar en el juego (la copia que
+    /// carga), o en el skin junto al de su grupo que ya lo tiene; y si falta el modelo o la textura de alta definición
+    /// se usa la normal con ese nombre. Lo que ya tiene lugar no se toca.
     /// </summary>
     public static void Completar(Analisis a)
     {
@@ -106,11 +107,9 @@ public static class Grupos
             if (conocido == null) continue;
             foreach (var x in g.Where(x => x.Destino == null))
             {
-                var junto = Carpeta(conocido.Interna) + x.Nombre.ToLowerInvariant();
-                // Among the game's places, the one beside the known file; in the skin, beside it.
-                var lugar = x.Opciones.FirstOrDefault(l => l.Rpf == conocido.Rpf && l.Interna.Equals(junto, StringComparison.OrdinalIgnoreCase));
-                if (lugar != null) x.Elegir(lugar);
-                else if (conocido.Rpf == "@skin") x.Destino = new Pieza { Rpf = "@skin", Interna = junto, Que = Indice.Amigable(x.Nombre) };
+                // In the skin, beside the known file; in the game, its first place, the copy the game loads.
+                if (conocido.Rpf == "@skin") x.Destino = new Pieza { Rpf = "@skin", Interna = Carpeta(conocido.Interna) + x.Nombre.ToLowerInvariant(), Que = Indice.Amigable(x.Nombre) };
+                else if (x.Opciones.Count > 0) x.Elegir(x.Opciones[0]);
             }
             foreach (var x in g.Where(x => x.Destino != null && Path.GetFileNameWithoutExtension(x.Nombre).ToLowerInvariant() == g.Key).ToList())
             {

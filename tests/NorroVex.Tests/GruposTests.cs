@@ -57,6 +57,21 @@ public class GruposTests : ConCarpeta
     }
 
     [Fact]
+    public void Completar_da_a_lo_que_falta_la_copia_que_carga_el_juego_y_no_la_de_junto()
+    {
+        Datos.Config.RutaGta = Juego.Gta(Raiz, Recurso);
+        Directory.CreateDirectory(Path.Combine(Raiz, "mod"));
+        var rutas = new[] { "w_pi_pistol.ydr", "w_pi_pistol.ytd" }.Select(n => Path.Combine(Raiz, "mod", n)).ToList();
+        foreach (var r in rutas) File.WriteAllBytes(r, Recurso(165, 64, 9));
+
+        var a = Biblioteca.Analizar(rutas, null);   // the .ytd is only in x64e; the .ydr is loaded from update.rpf
+        Grupos.Completar(a);
+
+        Assert.Equal([@"update\update.rpf|x64\models\cdimages\weapons.rpf\w_pi_pistol.ydr", @"x64e.rpf|models\cdimages\weapons.rpf\w_pi_pistol.ytd"],
+            a.Archivos.Select(x => $"{x.Destino.Rpf}|{x.Destino.Interna}"));
+    }
+
+    [Fact]
     public void EsRopa_y_Renombrar()
     {
         Assert.True(Grupos.EsRopa("jbib_000_u.ydd"));
