@@ -1,7 +1,7 @@
 // Stand-in for the NorroVex web service (the real one can't be had here). It answers, on 127.0.0.1 only, every
 // route the app calls (plan/outside.md PART 2), doing the real work on its own data folder: accounts and their
-// cma_ tokens, items built into pack zips through a deterministic download queue, codes, reports, handling metas
-// and the latest app version. Every account is "not paid" (plan gratis); only a test's own in-process call to
+// cma_ tokens, items built into pack zips through a deterministic download queue (the animation pack is built on the
+// request, for the weapons asked), codes, reports, handling metas and the latest app version. Every account is "not paid" (plan gratis); only a test's own in-process call to
 // PonerPlan changes that.
 using System.Collections.Specialized;
 using System.Net;
@@ -176,7 +176,7 @@ public sealed class Servidor : IDisposable
             case "GET /api/app/foto":
                 var foto = Path.Combine(Carpeta, "items", Buscar(q["u"]).Id, "foto.png");
                 return File.Exists(foto) ? new Respuesta(200, "image/png", File.ReadAllBytes(foto)) : Json(404, new { error = "Esa descarga no tiene foto." });
-            case "GET /api/app/pack": return Pedir(c, Buscar(q["u"]), q["anim"], req.Headers["X-Cola"] == "1");
+            case "GET /api/app/pack": return Pedir(c, q["u"], q["anim"], req.Headers["X-Cola"] == "1");
             case "POST /api/app/salir":
                 lock (llave) { c.Tokens.Remove(auth.Substring(7).Trim()); Guardar(); }
                 return Json(200, new { });
@@ -365,13 +365,23 @@ public sealed class Servidor : IDisposable
 
     private static string U(Item it) => "/descargas/zip?id=" + it.Id;
 
-    /// <summary>El item de una ruta de la web: el <c>id=</c> de su consulta, o si no el último tramo (/original/x, /subidos/x).</summary>
+    /// <summary>
+    /// El item de una ruta de la web: tu pack de animaciones (/descargas/anim o /descargas/anim-mezcla, para las armas
+    /// de su <c>armas=</c>), o el <c>id=</c> de su consulta, o si no el último tramo (/original/x, /subidos/x).
+    /// </summary>
     private Item Buscar(string u)
     {
         if (string.IsNullOrEmpty(u)) throw new Rechazo(400, "Falta qué descargar.");
         var i = u.IndexOf('?');
-        var id = (i < 0 ? null : HttpUtility.ParseQueryString(u.Substring(i + 1))["id"]) ?? (i < 0 ? u : u.Substring(0, i)).TrimEnd('/').Split('/').Last();
-        return Cargar(id) ?? throw new Rechazo(404, "Esa descarga no existe en la web.");
+        var (ruta, q) = (i < 0 ? u : u.Substring(0, i), HttpUtility.ParseQueryString(i < 0 ? "" : u.Substring(i + 1)));
+        if (ruta is "/descargas/anim" or "/descargas/anim-mezcla")
+            return new Item
+            {
+                Id = ruta.Substring(11), Nombre = ruta == "/descargas/anim" ? "Tu pack de animaciones" : "Tu mezcla de animaciones", Tipo = "animacion", Destino = "fivem",
+                Armas = (q["armas"] ?? "").Split(',').Select(a => a.Trim().ToLowerInvariant()).Where(a => Regex.IsMatch(a, "^w_[a-z0-9_]+$")).Distinct().ToArray(),
+                Archivos = [new Item.Pieza { Archivo = "Skin.rpf", RutaEnJuego = @"mods\Skin.rpf" }],
+            };
+        return Cargar(q["id"] ?? ruta.TrimEnd('/').Split('/').Last()) ?? throw new Rechazo(404, "Esa descarga no existe en la web.");
     }
 
     private Item Cargar(string id)
@@ -385,8 +395,9 @@ public sealed class Servidor : IDisposable
 
     private IEnumerable<Item> Items() => Directory.GetDirectories(Path.Combine(Carpeta, "items")).Select(d => Cargar(Path.GetFileName(d))).Where(x => x != null);
 
-    private Respuesta Pedir(CuentaWeb c, Item it, string anim, bool cola)
+    private Respuesta Pedir(CuentaWeb c, string u, string anim, bool cola)
     {
+        var it = Buscar(u);
         lock (llave) if (Falta(c, it) is { } falta) throw new Rechazo(403, falta);
         if (!cola)
         {
@@ -396,7 +407,7 @@ public sealed class Servidor : IDisposable
             Anotar(c, it, "mia");
             return Zip(it, zip);
         }
-        var t = new Turno { Id = "t" + Azar(8).ToLowerInvariant(), Cuenta = c.Id, Item = it.Id, Anim = anim };
+        var t = new Turno { Id = "t" + Azar(8).ToLowerInvariant(), Cuenta = c.Id, U = u, Anim = anim };
         lock (llave) turnos[t.Id] = t;
         return Estado(c, t);
     }
@@ -414,7 +425,7 @@ public sealed class Servidor : IDisposable
             t.Vuelta++;
             if (t.Vuelta >= Vueltas && t.Zip == null && t.Error == null)
             {
-                try { t.Zip = Armar(Cargar(t.Item) ?? throw new Rechazo(404, "ese item ya no está en la web."), t.Anim); }
+                try { t.Zip = Armar(Buscar(t.U), t.Anim); }
                 catch (Rechazo e) { t.Error = e.Message; }
             }
         }
@@ -443,7 +454,7 @@ public sealed class Servidor : IDisposable
     {
         var t = DeLaCuenta(c, id);
         if (t.Zip == null) throw new Rechazo(409, "Tu descarga todavía no está lista.");
-        var it = Cargar(t.Item) ?? throw new Rechazo(404, "Esa descarga ya no está en la web.");
+        var it = Buscar(t.U);
         lock (llave) if (Falta(c, it) is { } falta) throw new Rechazo(403, falta);   // el plan pudo cambiar mientras esperaba
         Anotar(c, it, "mia");
         return Zip(it, t.Zip);
@@ -451,10 +462,21 @@ public sealed class Servidor : IDisposable
 
     private static Respuesta Zip(Item it, byte[] zip) => new(200, "application/zip", zip) { Nombre = it.Id + ".zip" };
 
-    /// <summary>Arma el pack como lo lee Biblioteca.Analizar: daltavo.json con su lista de archivos, LEEME.txt y foto.png.</summary>
+    /// <summary>
+    /// Arma el pack como lo lee Biblioteca.Analizar: daltavo.json con su lista de archivos, LEEME.txt y foto.png. El
+    /// pack de animaciones se arma aquí, en una carpeta suya, para sus armas y sobre el pack que tienes (anim).
+    /// </summary>
     private byte[] Armar(Item it, string anim)
     {
-        var dir = Path.Combine(Carpeta, "items", it.Id);
+        if (it.Armas == null) return Empacar(it, anim, Path.Combine(Carpeta, "items", it.Id));
+        var dir = Path.Combine(Carpeta, "armando", Azar(6));
+        Directory.CreateDirectory(dir);
+        try { Semilla.Animaciones(Path.Combine(dir, "Skin.rpf"), it.Nombre, anim ?? "juego", it.Armas); return Empacar(it, anim, dir); }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    private static byte[] Empacar(Item it, string anim, string dir)
+    {
         var ms = new MemoryStream();
         using (var z = new System.IO.Compression.ZipArchive(ms, System.IO.Compression.ZipArchiveMode.Create, true))
         {
@@ -561,7 +583,7 @@ public sealed class Servidor : IDisposable
 
     private sealed class Turno
     {
-        public string Id, Cuenta, Item, Anim, Error;
+        public string Id, Cuenta, U, Anim, Error;
         public int Vuelta;
         public byte[] Zip;
     }
@@ -582,6 +604,8 @@ internal sealed class CodigoGuardado { public string Item; public bool Regalo; }
 internal sealed class Item
 {
     [JsonIgnore] public string Id;
+    /// <summary>Las armas de tu pack de animaciones (se arma al pedirlo); null en los items guardados.</summary>
+    [JsonIgnore] public string[] Armas;
     public string Nombre, Autor = "NorroVex", Tipo = "arma", Destino = "gta", Reemplaza, Exclusivo, F, Version = "1";
     public bool Premium, Vertical;
     public List<Pieza> Archivos = new();

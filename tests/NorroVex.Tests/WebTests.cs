@@ -122,19 +122,16 @@ public class WebTests : ConCarpeta
     [Fact]
     public void Manejo_vuelve_a_poner_el_de_la_cuenta_y_lo_saca_si_ya_no_lo_tiene()
     {
-        var c = Conectada(web.NuevoToken());
+        var token = web.NuevoToken();
+        var c = Conectada(token);
         var fivem = new Instalacion { Nombre = "FiveM", Tipo = "FiveM", Ruta = Juego.FiveM(Raiz) };
         Datos.Config.Instalaciones.Add(fivem);
+        // Both cars as the web serves them, the premium one while the account pays.
+        web.PonerPlan(token, "premium");
+        c.UsarCodigo("RG-SULT-02");
+        foreach (var id in new[] { "sultan_manejo", "elegy_premium" }) Instalador.DeLaWeb(c, Item(id), [fivem], true, _ => { }, null);
+        web.PonerPlan(token, "gratis");
         var meta = c.LeerManejo(["veh_sultanrs"])["veh_sultanrs"]!["handling_daltavo_sultanrs.meta"];
-        var m = new Mod { Nombre = "Sultan", Manejo = [new ManejoVeh { Item = "veh_sultanrs", Modelo = "sultanrs" }, new ManejoVeh { Item = "veh_elegy", Modelo = "elegy" }] };
-        Directory.CreateDirectory(Datos.CarpetaMod(m));
-        foreach (var modelo in new[] { "sultanrs", "elegy" })
-        {
-            File.WriteAllBytes(Path.Combine(Datos.CarpetaMod(m), modelo + ".meta"), meta);
-            m.Piezas.Add(new Pieza { Archivo = modelo + ".meta", Rpf = "@skin", Interna = $@"content\skin.rpf\handling_daltavo_{modelo}.meta", Tipo = "HANDLING_FILE", Que = modelo });
-        }
-        Datos.GuardarMod(m);
-        Instalador.Instalar(m, fivem, true, null);
         // Something else changes the handling in the game.
         var skin = Path.Combine(fivem.Ruta, "mods", "Skin.rpf");
         Rpf.Libre(skin);
@@ -145,7 +142,26 @@ public class WebTests : ConCarpeta
         Assert.Equal(2, avisos.Count);   // sultanrs put back; elegy (premium) taken out of a free account
         Assert.Equal(meta, Rpf.Leer(Rpf.Buscar(Rpf.Abrir(skin), @"content\skin.rpf\handling_daltavo_sultanrs.meta")));
         Assert.Null(Rpf.Buscar(Rpf.Abrir(skin), @"content\skin.rpf\handling_daltavo_elegy.meta"));
-        Assert.Equal("sultanrs", Assert.Single(Datos.ModPorId(m.Id)!.Manejo!).Modelo);
+        Assert.Equal("sultanrs", Assert.Single(Datos.Mods().Single(m => m.Nombre == "Sultan RS con manejo").Manejo!).Modelo);
+    }
+
+    [Fact]
+    public void Un_arma_de_empunadura_vertical_en_FiveM_baja_tu_pack_de_animaciones_para_ella()
+    {
+        var c = Conectada(web.NuevoToken());
+        Datos.Config.RutaGta = Juego.Gta(Raiz, Recurso);
+        var fivem = new Instalacion { Nombre = "FiveM", Tipo = "FiveM", Ruta = Juego.FiveM(Raiz) };
+        Datos.Config.Instalaciones.Add(fivem);
+        Instalador.DeLaWeb(c, Item("pistola_roja"), [fivem], true, _ => { }, null);
+        var pack = Instalador.PackPendiente(fivem, null)!;
+
+        Instalador.PackJugador(c, fivem, _ => { }, pack);
+
+        Assert.Equal("juego", Ordenar.PackAnimaciones([fivem]));
+        Assert.Null(Instalador.PackPendiente(fivem, null));
+        var skin = Rpf.Abrir(Path.Combine(fivem.Ruta, "mods", "Skin.rpf"));
+        Assert.NotNull(Rpf.Buscar(skin, Rpf.SkinFinal + @"\anim@w_pi_pistol.ycd"));
+        Assert.Contains(":/weaponanimations.meta</filename>", Encoding.UTF8.GetString(Rpf.Leer(Rpf.Buscar(skin, @"content\skin.rpf\content.xml")!)));
     }
 
     [Fact]
