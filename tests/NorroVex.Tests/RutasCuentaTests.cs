@@ -210,7 +210,8 @@ public class RutasCuentaTests : ConVentana
 
         Hasta(() => Datos.Inv.Puestas.Any());
         Assert.Equal("PISTOLA ROJA", ofrecido);
-        Assert.Equal(["Pistola Roja"], Datos.Mods().Select(m => m.Nombre));
+        // Its vertical grip brings the player's animation pack from the web with it.
+        Assert.Equal(["Pistola Roja", "Tu pack de animaciones"], Datos.Mods().Select(m => m.Nombre).OrderBy(n => n, StringComparer.Ordinal));
         Assert.All(Datos.Inv.Puestas, p => Assert.Equal(FiveM.Id, p.Inst));
     }
 
