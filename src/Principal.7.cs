@@ -143,7 +143,7 @@ public partial class Principal : Ventana
 			var actualizar = new Boton("Actualizar") { Height = 46 };
 			actualizar.Click += (_, _) => RevisarCuenta();
 			var salir = new Boton("Salir de mi cuenta") { Height = 46 };
-			salir.Click += (_, _) => { cuenta.Salir(); Ir(pagina); };
+			salir.Click += (_, _) => { cuenta.Salir(); Barra.Invalidate(); Ir(pagina); };
 			var fallo = new Boton("Reportar un fallo…") { Height = 46 };
 			fallo.Click += (_, _) => ReportarFallo();
 			fila.Controls.AddRange([codigo, actualizar, salir, fallo]);

@@ -188,6 +188,18 @@ public class RutasCuentaTests : ConVentana
     }
 
     [Fact]
+    public void Salir_de_mi_cuenta_repinta_la_insignia_de_arriba()
+    {
+        Entrar();
+        V.Ir("cuenta");
+        var repintada = false;
+        V.Barra.Invalidated += (_, _) => repintada = true;
+        Clic("Salir de mi cuenta");
+        Assert.False(cuenta.Conectada);
+        Assert.True(repintada, "the bar still shows the account that left");
+    }
+
+    [Fact]
     public void Un_enlace_que_llega_mientras_trabaja_espera_y_despues_se_instala_el_ultimo()
     {
         Entrar();
