@@ -1,7 +1,8 @@
 // Stand-in: fake game folders for trying NorroVex here (the real GTA V and FiveM can't be had).
 // Lays out a small GTA V folder and a FiveM.app folder pointing at it. The archives are unencrypted (OPEN)
 // RPF7 files made by the CodeWalker stand-in; the models and textures in them are made-up RSC7 resources
-// (a real header, then deterministic filler bytes), so nothing here can be drawn or played.
+// (a real header, then deterministic filler bytes), so nothing here can be drawn or played. The GTA V is
+// registered as its installer does, in the current user's list of installed programs (Mono keeps it under HOME).
 // Uso: NorroVexJuego.exe <carpeta>   (se crea si no existe; lo que ya estaba se reescribe)
 using System.Text;
 using CodeWalker.GameFiles;
@@ -51,6 +52,13 @@ public static class Programa
         foreach (var d in new[] { "citizen", "mods", "plugins", "data" }) Directory.CreateDirectory(Path.Combine(fivem, d));
         File.WriteAllText(Path.Combine(fivem, "CitizenFX.ini"),
             "; Stand-in: fake FiveM settings for trying NorroVex here.\n[Game]\nIVPath=" + gta + "\n");
+
+        // The entry its installer leaves in Windows' list of installed programs: the program finds the game by it.
+        using (var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Grand Theft Auto V"))
+        {
+            k.SetValue("DisplayName", "Grand Theft Auto V");
+            k.SetValue("InstallLocation", gta);
+        }
 
         Console.WriteLine("GTA V:  " + gta);
         Console.WriteLine("FiveM:  " + fivem);

@@ -104,6 +104,21 @@ public class RutasCuentaTests : ConVentana
     }
 
     [Fact]
+    public void Detectar_sola_encuentra_el_GTA_V_por_la_entrada_que_deja_su_instalador()
+    {
+        V.Ir("rutas");
+        Elegir(Gta);
+        Clic("Quitar de la lista");
+        Assert.DoesNotContain(Gta, Datos.Config.Instalaciones);
+
+        var entrada = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + Path.GetFileName(clave);
+        using (var k = Registry.CurrentUser.CreateSubKey(entrada)) { k.SetValue("DisplayName", "Grand Theft Auto V"); k.SetValue("InstallLocation", Gta.Ruta); }
+        try { Buscar<Button>(Buscar<Caja>(V, Gta.Ruta).Parent, "Detectar sola").PerformClick(); Esperar(); }
+        finally { Registry.CurrentUser.DeleteSubKeyTree(entrada, false); }
+        Assert.Contains(Gta.Ruta, Datos.Config.Instalaciones.Where(i => !i.EsFiveM).Select(i => i.Ruta));
+    }
+
+    [Fact]
     public void Todos_tus_juegos_cambia_nombre_su_GTA_V_como_instala_y_quita_restaurando_antes()
     {
         var otroGta = new Instalacion { Nombre = "GTA V 2", Tipo = "GTAV", Ruta = Path.Combine(Raiz, "GTA 2") };
