@@ -153,12 +153,13 @@ public static class Biblioteca
     }
 
     /// <summary>
-    /// De un .rar o un .7z extrae lo que contiene con el tar.exe de Windows a una carpeta temporal y lo pasa por Fuente.
+    /// De un .rar o un .7z extrae lo que contiene con el tar.exe de Windows (bajo Mono, el mismo bsdtar de Debian) a una
+    /// carpeta temporal y lo pasa por Fuente.
     /// </summary>
     private static void DeComprimido(Analisis a, string f, Action<string>? estado)
     {
         estado?.Invoke($"Abriendo {Path.GetFileName(f)}…");
-        var tar = Path.Combine(Environment.SystemDirectory, "tar.exe");
+        var tar = Type.GetType("Mono.Runtime") != null ? "/usr/bin/bsdtar" : Path.Combine(Environment.SystemDirectory, "tar.exe");
         if (!File.Exists(tar)) throw new Aviso($"Tu Windows no puede abrir {Path.GetExtension(f)}: sácalo con 7-Zip o WinRAR y arrastra la carpeta.");
         // Carpeta temporal con nombre de GUID.
         var tmp = Path.Combine(a.Tmp, "x" + Guid.NewGuid().ToString("N")[..6]); Directory.CreateDirectory(tmp);

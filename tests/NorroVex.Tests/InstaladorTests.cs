@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO.Compression;
 using System.Text;
 using Xunit;
@@ -68,6 +69,26 @@ public class InstaladorTests : ConCarpeta
         Assert.Equal(antes, File.ReadAllBytes(skin));
         Assert.Empty(Datos.Inv.Puestas);
         Assert.Empty(Datos.Inv.Archivos);
+    }
+
+    [Fact]
+    public void Un_mod_en_7z_se_abre_y_se_instala_como_su_zip()
+    {
+        var suelto = Directory.CreateDirectory(Path.Combine(Raiz, "suelto")).FullName;
+        var ydr = Recurso(165, 120, 8);
+        File.WriteAllBytes(Path.Combine(suelto, "w_pi_combatpistol.ydr"), ydr);
+        var siete = Path.Combine(Raiz, "pistola.7z");
+        using (var p = Process.Start(new ProcessStartInfo("bsdtar", $"--format 7zip -cf \"{siete}\" w_pi_combatpistol.ydr") { WorkingDirectory = suelto, UseShellExecute = false })!)
+            p.WaitForExit();
+        var zip = Path.Combine(Raiz, "pistola.zip");
+        ZipFile.CreateFromDirectory(suelto, zip);
+
+        var deZip = Biblioteca.Guardar(Biblioteca.Analizar([zip], null), "Del zip");
+        var de7z = Biblioteca.Guardar(Biblioteca.Analizar([siete], null), "Del 7z");
+
+        Assert.Equal(deZip.Piezas.Select(x => (x.Rpf, x.Interna)), de7z.Piezas.Select(x => (x.Rpf, x.Interna)));
+        Assert.Equal("Listo: \"Del 7z\" en GTA V.", Instalador.Instalar(de7z, gta, true, null));
+        Assert.Equal(ydr, Leer(Archivo("mods", de7z.Piezas.Single().Rpf), de7z.Piezas.Single().Interna));
     }
 
     [Fact]
