@@ -22,8 +22,10 @@ public static class Plugins
         (p.Interna.Equals(@"plugins\" + Asi, StringComparison.OrdinalIgnoreCase) ||
          p.Interna.Equals(@"plugins\" + Licencia, StringComparison.OrdinalIgnoreCase));
 
+    // Path.Combine joins the game's folder with its own separator: under Mono a placed path reads
+    // ".../FiveM.app/plugins\tex_overrides\x.ytd" (on Windows the Replace changes nothing).
     public static bool EnTexOverrides(string ruta) =>
-        ruta.Contains(@"\plugins\tex_overrides\", StringComparison.OrdinalIgnoreCase);
+        ruta.Replace(Path.DirectorySeparatorChar, '\\').Contains(@"\plugins\tex_overrides\", StringComparison.OrdinalIgnoreCase);
 
     public static string Carpeta(Instalacion i) => Path.Combine(i.Ruta, "plugins");
 

@@ -31,7 +31,7 @@ public partial class Principal : Ventana
             // la carpeta del juego de donde cuelga (la coincidencia más larga de la
             // izquierda, para base\modelos no confundir con modelos)
             var juego = Datos.Config.Instalaciones.Select(i => i.Ruta)
-                .Where(r => donde.StartsWith(r + "\\", StringComparison.OrdinalIgnoreCase))
+                .Where(r => donde.StartsWith(r + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 .OrderByDescending(r => r.Length).FirstOrDefault();
             // The path is shown relative to the matched game folder. The +1 skips the separator
             // after the folder, so "C:\G\mods\x" under "C:\G" becomes "mods\x". With no match the

@@ -92,6 +92,25 @@ public class InstaladorTests : ConCarpeta
     }
 
     [Fact]
+    public void Un_vehiculo_del_servidor_va_a_tex_overrides_y_su_plugin_se_queda_mientras_este_puesto()
+    {
+        var yft = Path.Combine(Directory.CreateDirectory(Path.Combine(Raiz, "patrulla")).FullName, "patrulla.yft");
+        File.WriteAllBytes(yft, Recurso(162, 80, 4));
+        var servidor = Biblioteca.Guardar(Biblioteca.VehiculoFiveM([yft], _ => "police5"), "Patrulla");
+        var asi = Path.Combine(fivem.Ruta, "plugins", Plugins.Asi);
+
+        Assert.Equal("Listo: \"Patrulla\" en FiveM. " + Plugins.AbreFiveM, Instalador.Instalar(servidor, fivem, true, null));
+        Assert.True(File.Exists(Path.Combine(fivem.Ruta, "plugins", "tex_overrides", "police5.yft")));
+        var otro = ModCon("Pistola", ("x64e.rpf", Pistola, Recurso(165, 100, 1)));
+        Instalador.Instalar(otro, gta, true, null);
+        Instalador.RestaurarMod(otro);
+        Assert.True(File.Exists(asi), "the plugin left while the server's vehicle is still in");
+
+        Instalador.RestaurarMod(servidor);
+        Assert.False(File.Exists(asi));
+    }
+
+    [Fact]
     public void En_GTA_V_sin_editar_directo_cambia_una_copia_en_mods_y_con_directo_el_juego_vuelve_identico()
     {
         var juego = Archivo("x64e.rpf");

@@ -223,6 +223,21 @@ public class PaginasTests : ConVentana
         Assert.Equal(suya, Rpf.Leer(Rpf.Buscar(Rpf.Abrir(vieja), "w_pi_pistol.ydr")));
     }
 
+    /// A server's vehicle goes file by file to FiveM's plugins\tex_overrides: «Instalado» shows one card for that
+    /// folder, named from the FiveM's folder, and offers «Comprobar» (whether the plugin started).
+    [Fact]
+    public void Instalado_junta_lo_de_tex_overrides_en_una_tarjeta_y_ofrece_Comprobar()
+    {
+        var yft = Escribir("patrulla", ("patrulla.yft", Recurso(162, 80, 4)));
+        Instalador.Instalar(Biblioteca.Guardar(Biblioteca.VehiculoFiveM(yft, _ => "police5"), "Patrulla"), FiveM, true, null, false);
+        V.Ir("instalado");
+
+        var tarjeta = Assert.Single(Cosas<TarjetaFoto>(V));
+        var lineas = (string[])typeof(TarjetaFoto).GetField("lineas", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(tarjeta)!;
+        Assert.Equal(@"plugins\tex_overrides", lineas[1]);
+        Assert.NotNull(Buscar<Button>(V, "Comprobar"));
+    }
+
     // ---------------------------------------------------------------- Mis armas
 
     [Fact]
