@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO.Compression;
 using System.Text;
 using Xunit;
@@ -68,6 +69,45 @@ public class InstaladorTests : ConCarpeta
         Assert.Equal(antes, File.ReadAllBytes(skin));
         Assert.Empty(Datos.Inv.Puestas);
         Assert.Empty(Datos.Inv.Archivos);
+    }
+
+    [Fact]
+    public void Un_mod_en_7z_se_abre_y_se_instala_como_su_zip()
+    {
+        var suelto = Directory.CreateDirectory(Path.Combine(Raiz, "suelto")).FullName;
+        var ydr = Recurso(165, 120, 8);
+        File.WriteAllBytes(Path.Combine(suelto, "w_pi_combatpistol.ydr"), ydr);
+        var siete = Path.Combine(Raiz, "pistola.7z");
+        using (var p = Process.Start(new ProcessStartInfo("bsdtar", $"--format 7zip -cf \"{siete}\" w_pi_combatpistol.ydr") { WorkingDirectory = suelto, UseShellExecute = false })!)
+            p.WaitForExit();
+        var zip = Path.Combine(Raiz, "pistola.zip");
+        ZipFile.CreateFromDirectory(suelto, zip);
+
+        var deZip = Biblioteca.Guardar(Biblioteca.Analizar([zip], null), "Del zip");
+        var de7z = Biblioteca.Guardar(Biblioteca.Analizar([siete], null), "Del 7z");
+
+        Assert.Equal(deZip.Piezas.Select(x => (x.Rpf, x.Interna)), de7z.Piezas.Select(x => (x.Rpf, x.Interna)));
+        Assert.Equal("Listo: \"Del 7z\" en GTA V.", Instalador.Instalar(de7z, gta, true, null));
+        Assert.Equal(ydr, Leer(Archivo("mods", de7z.Piezas.Single().Rpf), de7z.Piezas.Single().Interna));
+    }
+
+    [Fact]
+    public void Un_vehiculo_del_servidor_va_a_tex_overrides_y_su_plugin_se_queda_mientras_este_puesto()
+    {
+        var yft = Path.Combine(Directory.CreateDirectory(Path.Combine(Raiz, "patrulla")).FullName, "patrulla.yft");
+        File.WriteAllBytes(yft, Recurso(162, 80, 4));
+        var servidor = Biblioteca.Guardar(Biblioteca.VehiculoFiveM([yft], _ => "police5"), "Patrulla");
+        var asi = Path.Combine(fivem.Ruta, "plugins", Plugins.Asi);
+
+        Assert.Equal("Listo: \"Patrulla\" en FiveM. " + Plugins.AbreFiveM, Instalador.Instalar(servidor, fivem, true, null));
+        Assert.True(File.Exists(Path.Combine(fivem.Ruta, "plugins", "tex_overrides", "police5.yft")));
+        var otro = ModCon("Pistola", ("x64e.rpf", Pistola, Recurso(165, 100, 1)));
+        Instalador.Instalar(otro, gta, true, null);
+        Instalador.RestaurarMod(otro);
+        Assert.True(File.Exists(asi), "the plugin left while the server's vehicle is still in");
+
+        Instalador.RestaurarMod(servidor);
+        Assert.False(File.Exists(asi));
     }
 
     [Fact]
