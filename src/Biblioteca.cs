@@ -159,7 +159,7 @@ public static class Biblioteca
     private static void DeComprimido(Analisis a, string f, Action<string>? estado)
     {
         estado?.Invoke($"Abriendo {Path.GetFileName(f)}…");
-        var tar = Type.GetType("Mono.Runtime") != null ? "/usr/bin/bsdtar" : Path.Combine(Environment.SystemDirectory, "tar.exe");
+        var tar = Ventana.EnMono ? "/usr/bin/bsdtar" : Path.Combine(Environment.SystemDirectory, "tar.exe");
         if (!File.Exists(tar)) throw new Aviso($"Tu Windows no puede abrir {Path.GetExtension(f)}: sácalo con 7-Zip o WinRAR y arrastra la carpeta.");
         // Carpeta temporal con nombre de GUID.
         var tmp = Path.Combine(a.Tmp, "x" + Guid.NewGuid().ToString("N")[..6]); Directory.CreateDirectory(tmp);

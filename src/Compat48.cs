@@ -91,7 +91,7 @@ namespace NorroVex
         // Declared in NorroVex, so it is found before Polyfill's.
         extension(Environment)
         {
-            public static string ProcessPath => Type.GetType("Mono.Runtime") != null
+            public static string ProcessPath => Ventana.EnMono
                 ? System.Reflection.Assembly.GetEntryAssembly()?.Location
                 : System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName;
         }

@@ -13,9 +13,6 @@ public static class Instalada
 {
     public const string Editor = "NorroVex";
 
-    // Mono has no Windows Shell to make or read .lnk shortcuts with, nor cmd.exe.
-    private static readonly bool EnMono = Type.GetType("Mono.Runtime") != null;
-
     private static string? Env(string n) => Environment.GetEnvironmentVariable(n) is { Length: > 0 } v ? v : null;
 
     /// <summary>The folder where NorroVex lives.</summary>
@@ -182,7 +179,7 @@ public static class Instalada
     /// <summary>Creates a .lnk that opens the <paramref name="destino">destino</paramref> (through COM, .NET has nothing for it).</summary>
     internal static void CrearAcceso(string lnk, string destino, string? descripcion = null)
     {
-        if (EnMono) return;
+        if (Ventana.EnMono) return; // Mono has no Windows Shell to make .lnk shortcuts with
         Directory.CreateDirectory(Path.GetDirectoryName(lnk)!);
         IShellLinkW link = (IShellLinkW)new ShellLink();
         link.SetPath(destino);
@@ -203,7 +200,7 @@ public static class Instalada
     /// </summary>
     public static string? DestinoAcceso(string lnk)
     {
-        if (EnMono) return null;
+        if (Ventana.EnMono) return null;
         try
         {
             IShellLinkW link = (IShellLinkW)new ShellLink();
@@ -298,7 +295,7 @@ public static class Instalada
         }
         // If I'm on the installed copy I can't delete myself on Windows, I finish by waiting for the process to die;
         // Unix doesn't lock a running exe, so under Mono the folder is deleted right away.
-        if (EnMono || !Igual(Path.GetDirectoryName(Environment.ProcessPath), Carpeta))
+        if (Ventana.EnMono || !Igual(Path.GetDirectoryName(Environment.ProcessPath), Carpeta))
         {
             // Up to 10 tries 300 ms apart, about 3 seconds, for files that are briefly locked;
             // after that it falls through to the console cleanup.

@@ -103,7 +103,7 @@ public static class Instancia
     /// Under Mono, whose named mutexes are per process, the mark that the app is open: a file named like the mutex,
     /// whose lock (FileStream.Lock, an fcntl lock) other processes see. Null on Windows.
     /// </summary>
-    public static FileStream? Marca() => Type.GetType("Mono.Runtime") is null ? null
+    public static FileStream? Marca() => !Ventana.EnMono ? null
         : new FileStream(Path.Combine(Path.GetTempPath(), "NorroVex." + Environment.UserName + Prueba), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
 
     /// <summary>Takes the mark's lock, waiting up to <paramref name="ms"/> for the other copy to let it go.</summary>

@@ -283,7 +283,7 @@ public partial class Principal : Ventana
     /// Process.Start would try to run the text as a program file. Mono doesn't hand an address to
     /// the default program: there xdg-open opens it.
     /// </summary>
-    internal static void AbrirEnlace(string url) => System.Diagnostics.Process.Start(Type.GetType("Mono.Runtime") != null
+    internal static void AbrirEnlace(string url) => System.Diagnostics.Process.Start(EnMono
         ? new System.Diagnostics.ProcessStartInfo("xdg-open") { ArgumentList = { url }, UseShellExecute = false }
         : new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
 

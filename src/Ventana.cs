@@ -179,8 +179,8 @@ namespace NorroVex
 
         /// <summary>Al cambiar de monitor se pasa a la escala del nuevo.</summary>
         // Mono 6.8 WinForms has neither DpiChangedEventArgs/OnDpiChanged nor Control.DeviceDpi: an
-        // override naming DpiChangedEventArgs makes the whole type fail to load there.
-        static readonly bool EnMono = Type.GetType("Mono.Runtime") != null;
+        // override naming DpiChangedEventArgs makes the whole type fail to load there. The program's other Mono mends read it too.
+        internal static readonly bool EnMono = Type.GetType("Mono.Runtime") != null;
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         int DpiNet() => DeviceDpi;                      // only JIT-compiled when called, i.e. never under Mono
         int Dpi() => EnMono ? 96 : DpiNet();

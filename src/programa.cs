@@ -24,7 +24,7 @@ public static partial class Program
             var libre = false;
             if (args.Contains("--desinstalar")) Instancia.Mandar("salir");
             if (args.Contains("--actualizada") || args.Contains("--desinstalar"))
-                try { libre = marca is not null ? Instancia.Tomar(marca, args.Contains("--desinstalar") ? 15000 : 30000) : instancia.WaitOne(args.Contains("--desinstalar") ? 15000 : 30000); }
+                try { var ms = args.Contains("--desinstalar") ? 15000 : 30000; libre = marca is not null ? Instancia.Tomar(marca, ms) : instancia.WaitOne(ms); }
                 catch (AbandonedMutexException) { libre = true; } // la otra se cerró sin soltarlo
             // While uninstalling, nothing is forwarded; if the other instance does not close, this
             // one simply exits.
