@@ -247,7 +247,7 @@ public class Lista : ListView
         var r = new Rectangle(e.Bounds.X, e.Bounds.Y, e.Header.Width, e.Bounds.Height);
         using (var b = new SolidBrush(sel ? Tema.RojoFondo : e.Item.BackColor)) e.Graphics.FillRectangle(b, r);
         if (sel && e.ColumnIndex == 0) using (var b = new SolidBrush(Tema.Rojo)) e.Graphics.FillRectangle(b, r.X, r.Y, Tema.Px(3), r.Height);
-        Tema.Texto_(e.Graphics, e.SubItem.Text, Font, new Rectangle(r.X + Tema.Px(12), r.Y, r.Width - Tema.Px(16), r.Height), Tema.Texto);
+        Tema.Texto_(e.Graphics, e.SubItem.Text, Font, new Rectangle(r.X + Tema.Px(12), r.Y, r.Width - Tema.Px(16), r.Height), e.Item.ForeColor);
     }
 }
 

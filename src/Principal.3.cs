@@ -74,7 +74,7 @@ public partial class Principal : Ventana
                 {
                     // Blocks with no installations are left out entirely, titles included.
                     if (de.Count == 0) return;
-                    var bl = new CWForms.FlowLayoutPanel { FlowDirection = CWForms.FlowDirection.TopDown, AutoSize = true, BackColor = Color.Transparent, Margin = new CWForms.Padding(0) };
+                    var bl = new CWForms.FlowLayoutPanel { FlowDirection = CWForms.FlowDirection.TopDown, AutoSize = true, WrapContents = false, BackColor = Color.Transparent, Margin = new CWForms.Padding(0) };
                     bl.Controls.Add(Estilo.Etiqueta(titulo, 12f, color));
                     if (sub != "") bl.Controls.Add(Estilo.Etiqueta(sub, 10f, Tema.Gris, 600));
                     foreach (var i in de)

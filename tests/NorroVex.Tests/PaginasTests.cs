@@ -57,7 +57,13 @@ public class PaginasTests : ConVentana
         var m = Guardado("Pistola dorada", "w_pi_pistol.ydr");
         V.Ir("mods");
 
-        AlAbrirse(f => { Casilla(f, FiveM).Checked = true; Buscar<Button>(f, "Instalar").PerformClick(); });
+        AlAbrirse(f =>
+        {
+            // Every choice lies inside the card: the card grows with its blocks.
+            var tarjeta = Buscar<Tarjeta>(f);
+            Assert.All(Cosas<Casilla>(f), c => Assert.True(tarjeta.ClientRectangle.Contains(tarjeta.RectangleToClient(c.RectangleToScreen(c.ClientRectangle))), ((Instalacion)c.Tag).Nombre));
+            Casilla(f, FiveM).Checked = true; Buscar<Button>(f, "Instalar").PerformClick();
+        });
         Clic("Instalar…");
         Assert.NotNull(EnSkin("w_pi_pistol.ydr"));
         Assert.Equal([m.Id], Datos.Inv.Puestas.Select(x => x.Mod).Distinct());
