@@ -75,7 +75,7 @@ public abstract class ConVentana : ConCarpeta
         Assert.False(V.Ocupado, "the job did not end");
     }
 
-    static IEnumerable<Control> Todos(Control c) => c.Controls.Cast<Control>().SelectMany(x => Todos(x).Prepend(x));
+    protected static IEnumerable<Control> Todos(Control c) => c.Controls.Cast<Control>().SelectMany(x => Todos(x).Prepend(x));
 
     /// <summary>A control of the page on show (or of a form), by type and, for buttons, by its text.</summary>
     protected static T Buscar<T>(Control en, string? texto = null) where T : Control =>

@@ -275,7 +275,6 @@ public class PaginasTests : ConVentana
 
     // ---------------------------------------------------------------- helpers
 
-    static IEnumerable<Control> Todos(Control c) => c.Controls.Cast<Control>().SelectMany(x => Todos(x).Prepend(x));
     static IEnumerable<T> Cosas<T>(Control c) => Todos(c).OfType<T>();
 
     /// <summary>Writes the mod's files in a folder of their own; their paths.</summary>
