@@ -163,7 +163,7 @@ public static class Biblioteca
         if (!File.Exists(tar)) throw new Aviso($"Tu Windows no puede abrir {Path.GetExtension(f)}: sácalo con 7-Zip o WinRAR y arrastra la carpeta.");
         // Carpeta temporal con nombre de GUID.
         var tmp = Path.Combine(a.Tmp, "x" + Guid.NewGuid().ToString("N")[..6]); Directory.CreateDirectory(tmp);
-        var p = Process.Start(new ProcessStartInfo(tar) { ArgumentList = { "-xf", f, "-C", tmp }, CreateNoWindow = true, UseShellExecute = false, RedirectStandardError = true })!;
+        using var p = Process.Start(new ProcessStartInfo(tar) { ArgumentList = { "-xf", f, "-C", tmp }, CreateNoWindow = true, UseShellExecute = false, RedirectStandardError = true })!;
         // Stderr is read to the end before waiting, so a full pipe can't block tar and hang
         // WaitForExit.
         p.StandardError.ReadToEnd();
@@ -224,15 +224,15 @@ public static class Biblioteca
             var x = Path.GetExtension(e.Name).ToLowerInvariant();
             if (x is ".png" or ".jpg" or ".jpeg" or ".bmp") { using var s = e.Open(); var m = new MemoryStream(); s.CopyTo(m); a.Foto ??= m.ToArray(); continue; }
             // These entry types are extracted to their own temporary folder, because DeRpf and
-            // nested DeZip need a real file on disk.
-            if (x == ".rpf" || x == ".zip" || Indice.ExtMod.Contains(x)) // lo que va dentro de un zip hay que sacarlo a disco aparte para revisarlo
+            // nested archives (zip, oiv, rar, 7z) need a real file on disk.
+            if (x is ".rpf" or ".zip" or ".oiv" or ".rar" or ".7z" || Indice.ExtMod.Contains(x)) // lo que va dentro de un zip hay que sacarlo a disco aparte para revisarlo
             {
                 estado?.Invoke($"Abriendo {e.FullName}…");
                 // Temporal propio, que Limpiar borra al final.
                 var tmpd = Path.Combine(a.Tmp, "zip" + Guid.NewGuid().ToString("N")[..6]); Directory.CreateDirectory(tmpd);
                 var p = Path.Combine(tmpd, e.Name); e.ExtractToFile(p);
                 if (x == ".rpf") DeRpf(a, p, e.FullName, estado);
-                else if (x == ".zip") DeZip(a, p, estado);
+                else if (x is ".zip" or ".oiv" or ".rar" or ".7z") Fuente(a, p, e.FullName, estado);
                 else a.Archivos.Add(new Archivo { Origen = p, Nombre = e.Name, Pista = e.FullName });
                 continue;
             }

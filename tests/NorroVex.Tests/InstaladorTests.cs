@@ -82,11 +82,15 @@ public class InstaladorTests : ConCarpeta
             p.WaitForExit();
         var zip = Path.Combine(Raiz, "pistola.zip");
         ZipFile.CreateFromDirectory(suelto, zip);
+        // The same 7z inside a zip, as a download often comes.
+        var envuelto = Path.Combine(Raiz, "envuelto.zip");
+        using (var z = ZipFile.Open(envuelto, ZipArchiveMode.Create)) z.CreateEntryFromFile(siete, "bajado/pistola.7z");
 
         var deZip = Biblioteca.Guardar(Biblioteca.Analizar([zip], null), "Del zip");
         var de7z = Biblioteca.Guardar(Biblioteca.Analizar([siete], null), "Del 7z");
 
         Assert.Equal(deZip.Piezas.Select(x => (x.Rpf, x.Interna)), de7z.Piezas.Select(x => (x.Rpf, x.Interna)));
+        Assert.Equal(deZip.Piezas.Select(x => (x.Rpf, x.Interna)), Biblioteca.Guardar(Biblioteca.Analizar([envuelto], null), "Del 7z en un zip").Piezas.Select(x => (x.Rpf, x.Interna)));
         Assert.Equal("Listo: \"Del 7z\" en GTA V.", Instalador.Instalar(de7z, gta, true, null));
         Assert.Equal(ydr, Leer(Archivo("mods", de7z.Piezas.Single().Rpf), de7z.Piezas.Single().Interna));
     }
