@@ -256,7 +256,8 @@ public static class Instalada
 
         // If the link protocol points at me I take it off, if another app took it I leave it alone.
         Registry.CurrentUser.DeleteSubKeyTree(Clave, false);
-        string? prot = Registry.CurrentUser.OpenSubKey(Protocolo.Clave + @"\shell\open\command")?.GetValue("") as string;
+        string? prot;
+        using (var k = Registry.CurrentUser.OpenSubKey(Protocolo.Clave + @"\shell\open\command")) prot = k?.GetValue("") as string;
         // The protocol is removed only when its open command mentions this Exe, so a registration
         // owned by another app survives.
         if (prot != null && prot.Contains(Exe, StringComparison.OrdinalIgnoreCase))
@@ -367,9 +368,9 @@ public static class Instalada
             {
                 try
                 {
-                    // Both hashes are recomputed on each try; an IOException while reading or
-                    // deleting means the old process still holds the file, and any other exception
-                    // stops at the outer catch.
+                    // Both hashes are recomputed on each try; an IOException or a denied access
+                    // while reading or deleting means the old process still holds the file, and
+                    // any other exception stops at the outer catch.
                     if (Huella(suelta) != Huella(Exe))
                     {
                         return; // It's a different thing: somebody else's, I don't touch it.
@@ -378,7 +379,7 @@ public static class Instalada
                     Datos.Registrar("Saqué la copia suelta de la app (" + suelta + "): ahora está instalada.");
                     return;
                 }
-                catch (IOException)
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
                     Thread.Sleep(250); // the previous one is dying; when it finishes it lets go of the file and I delete it
                 }
