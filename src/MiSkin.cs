@@ -150,9 +150,11 @@ public static class MiSkin
             if (a.Hecho != null) return a.Hecho;
             Progreso.SiCancelo();
             Progreso.Decir($"Cambiando en {inst.Nombre}…", detalle: "Con copia de lo que había.");
-            // If cual is not in the download, null is passed so that Cambiar picks the weapon
-            // itself.
-            var hecho = Cambiar(inst, raiz, a, ArmasDe(a).Contains(cual!) ? cual : null, a.Nombre, estado);
+            // If cual is not in the download, the weapon is picked as Cambiar picks it (raiz if
+            // it came, else the first), so the grip below is that weapon's.
+            var traia = ArmasDe(a);
+            if (!traia.Contains(cual!)) cual = traia.Contains(raiz) ? raiz : traia.FirstOrDefault();
+            var hecho = Cambiar(inst, raiz, a, cual, a.Nombre, estado);
             // Cambiar adds its Cambio last, so the final entry holds the package it just saved;
             // this relies on nothing else adding to Cambios in between.
             var nuevo = Datos.ModPorId(Datos.Inv.Cambios[^1].Nuevo);  // lo que recién metió Cambiar en la biblioteca
