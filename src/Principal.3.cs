@@ -62,7 +62,9 @@ public partial class Principal : Ventana
         void Actualizar()
         {
             // Both lists are cleared together so that indexes in cs keep matching the boxes on
-            // screen, which the arrow-key navigation relies on.
+            // screen, which the arrow-key navigation relies on. The old blocks and buttons are
+            // disposed; the «Va en» line is kept for the new card.
+            foreach (var v in col.Controls.Cast<CWForms.Control>().Where(v => v != va).ToList()) v.Dispose();
             col.Controls.Clear(); cs.Clear();
             if (Datos.Config.Instalaciones.Count == 0) col.Controls.Add(Estilo.Etiqueta($"No tengo dónde instalar. {AyudaCarpetas}", 10f, Tema.Amarillo, 640));
             else
@@ -105,9 +107,8 @@ public partial class Principal : Ventana
                 // The "other" button is offered only while fewer than six installations are
                 // registered.
                 var otro = Datos.Config.Instalaciones.Count < 6 ? new Boton("Otro FiveM o GTA V…", false) { AutoSize = true, Margin = new CWForms.Padding(0, 8, 0, 0) } : null;
-                // After adding, the card is rebuilt only when the installation count differs from
-                // the number of controls.
-                if (otro != null) otro.Click += (_, _) => { AgregarMio("FiveM o tu GTA V"); if (Datos.Config.Instalaciones.Count != col.Controls.Count) Actualizar(); };
+                // After adding, the card is rebuilt only when the installation count changed.
+                if (otro != null) otro.Click += (_, _) => { var antes = Datos.Config.Instalaciones.Count; AgregarMio("FiveM o tu GTA V"); if (Datos.Config.Instalaciones.Count != antes) Actualizar(); };
                 col.Controls.Add(va);
                 if (otro != null) col.Controls.Add(otro);
             }
@@ -270,8 +271,8 @@ public partial class Principal : Ventana
             if (Datos.Config.Instalaciones.Any(i => string.Equals(Path.GetFullPath(i.Ruta).TrimEnd('\\'), raiz, StringComparison.OrdinalIgnoreCase))) f.Close();
         };
         // Clicking the zone passes the app's own path to Usar, which leads to the "not there"
-        // question. The window closes once any GTA V is registered.
-        z.Click += (_, _) => { Usar(CWForms.Application.ExecutablePath, f); if (Datos.Config.Instalaciones.Any(i => !i.EsFiveM)) f.Close(); };
+        // question. The window closes once Usar has found and kept one.
+        z.Click += (_, _) => { if (Usar(CWForms.Application.ExecutablePath, f)) f.Close(); };
         lay.Controls.Add(z);
         var fila = Estilo.Fila();
         var elegir = new Boton("Elegir la carpeta…", true); elegir.Click += (_, _) => { using var d = new CWForms.FolderBrowserDialog(); if (d.ShowDialog(f) == CWForms.DialogResult.OK && Usar(d.SelectedPath, f)) f.Close(); };

@@ -101,6 +101,14 @@ public class RutasCuentaTests : ConVentana
         Datos.Cargar();
         Assert.Equal([otro, FiveM.Ruta], FiveMs().Select(i => i.Ruta));
         Assert.Null(Datos.Config.FiveMAMano);
+
+        // A third, added from the card of step 3 with «Otro FiveM o GTA V…», is offered there at once.
+        Juego.FiveM(Path.Combine(disco, "Games", "FiveM"));
+        (V.Actual, V.RecienGuardado) = (new Analisis(), ModEnGta());
+        V.Ir("instalar");
+        AlAbrirse(f => Buscar<Button>(f, "Buscar automáticamente").PerformClick());
+        Clic("Otro FiveM o GTA V…");
+        Assert.Equal(3, Todos(V).OfType<Casilla>().Count(c => ((Instalacion)c.Tag).EsFiveM));
     }
 
     [Fact]
