@@ -160,10 +160,15 @@ public partial class Principal : Ventana
 			obj.Activo = n == seccion;
 		}
 		// The page is built fresh on every call, so earlier controls and their handlers are
-		// dropped with Clear.
+		// dropped with Clear and disposed.
 		pagina = k;
 		contenido.SuspendLayout();
+		Control[] viejas = contenido.Controls.Cast<Control>().ToArray();
 		contenido.Controls.Clear();
+		foreach (Control v in viejas)
+		{
+			v.Dispose();
+		}
 		Control um;
 		switch (k)
 		{
@@ -275,6 +280,10 @@ public partial class Principal : Ventana
 			});
 		}
 		c.ContextMenuStrip = m;
+		c.Disposed += delegate
+		{
+			m.Dispose();
+		};
 	}
 
 	private static void Agregar(TableLayoutPanel t, Control c, bool llena = false)

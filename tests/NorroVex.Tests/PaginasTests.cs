@@ -15,9 +15,10 @@ public class PaginasTests : ConVentana
     [Fact]
     public void La_ventana_abre_en_el_paso_uno_y_el_menu_lleva_a_cada_pagina()
     {
-        Assert.NotNull(Buscar<ZonaArrastre>(V));
+        var paso1 = Buscar<ZonaArrastre>(V);
         V.Ir("rutas");
         Assert.Equal(FiveM.Ruta, Buscar<Caja>(V).Text);
+        Assert.True(paso1.IsDisposed);   // the page left is let go
     }
 
     // ---------------------------------------------------------------- Instalar un mod
