@@ -234,7 +234,7 @@ public partial class Principal : Ventana
             {
                 // A missing or unreadable photo falls back to the placeholder image instead of
                 // failing the dialog.
-                if (foto != null && File.Exists(foto)) using (var f = File.OpenRead(foto)) pb.Image = Image.FromStream(f);
+                if (foto != null && File.Exists(foto)) pb.Image = Image.FromStream(new MemoryStream(File.ReadAllBytes(foto)));
                 else pb.Image = Fotos.SinFoto();
             }
             catch { pb.Image = Fotos.SinFoto(); }

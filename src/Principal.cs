@@ -326,8 +326,8 @@ public partial class Principal : Ventana
             return null;
         }, () =>
         {
-            // Null means the worker failed before the first step, and the error was already shown.
-            if (cambiados == null) return;
+            // Null means the worker failed before the last step, and the error was already shown.
+            if (ls == null) return;
             if (cambiados.Count == 0 && rotos.Count == 0 && ls.Sum(l => l.Choques.Count) == 0)
             { Pista("Todo en orden: tu juego no cambió, el juego puede cargar todos tus mods y nada choca.", null); return; }
             // When the changed-file questions started a job, the broken-mod and clash results are
