@@ -120,8 +120,8 @@ public static class Manejo
         if (e is null) return;
         var carpeta = Path.Combine(Datos.Copias, "manejo");
         Directory.CreateDirectory(carpeta);
-        // Backups get a timestamp to the second plus the inner file name, so older copies are
-        // kept.
-        File.WriteAllBytes(Path.Combine(carpeta, $"{DateTime.Now:yyyyMMdd_HHmmss}_{x.Interna.Split('\\')[^1]}"), Rpf.Leer(e));
+        // Backups get a timestamp to the second, the installation and the inner file name, so
+        // older copies and those of other installations are kept.
+        File.WriteAllBytes(Path.Combine(carpeta, $"{DateTime.Now:yyyyMMdd_HHmmss}_{x.Inst}_{x.Interna.Split('\\')[^1]}"), Rpf.Leer(e));
     }
 }

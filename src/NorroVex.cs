@@ -35,8 +35,11 @@ public static class Protocolo
     }
 
     /// ¿Sigue apuntando a ESTA app?
-    public static bool Registrado(string exe) =>
-        Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Clave + @"\shell\open\command")?.GetValue("") is string s && s == Comando(exe);
+    public static bool Registrado(string exe)
+    {
+        using var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Clave + @"\shell\open\command");
+        return k?.GetValue("") is string s && s == Comando(exe);
+    }
 
     public static void Quitar() => Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(Clave, throwOnMissingSubKey: false);
 
@@ -179,7 +182,8 @@ public static class Actualizador
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
         var r = http.GetAsync($"{Cuenta.Web}/api/app/version").Result;
         if (!r.IsSuccessStatusCode) return null;
-        var j = JsonDocument.Parse(r.Content.ReadAsStringAsync().Result).RootElement;
+        using var doc = JsonDocument.Parse(r.Content.ReadAsStringAsync().Result);
+        var j = doc.RootElement;
         // A missing "version" throws instead of returning null; only an unreadable value gives
         // null.
         if (!Version.TryParse(j.GetProperty("version").GetString(), out var v)) return null;

@@ -155,7 +155,7 @@ public static class Rutas
     /// A missing key or value, a non-string value, or a denied access all give null.
     /// </summary>
     static string Reg(RegistryKey raiz, string clave, string valor)
-    { try { return raiz.OpenSubKey(clave)?.GetValue(valor) as string; } catch { return null; } }
+    { try { using var k = raiz.OpenSubKey(clave); return k?.GetValue(valor) as string; } catch { return null; } }
 
     public static bool EsLegacy(string d) => File.Exists(Path.Combine(d, "GTA5.exe"));
 

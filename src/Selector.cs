@@ -69,6 +69,7 @@ public class Selector : Ventana
         // Drops the result if the selection changed meanwhile or the window closed during the
         // await.
         if (mio != pedidoFoto || IsDisposed) return;
+        foto.Image?.Dispose();
         try
         {
           foto.Image = f != null && File.Exists(f)
@@ -111,6 +112,7 @@ public class Selector : Ventana
     // Typing restarts a 350 ms timer, so the search runs once after the user pauses, not on every
     // key.
     System.Windows.Forms.Timer reloj = new() { Interval = 350 };
+    Disposed += (_, _) => reloj.Dispose();
     caja.Tb.TextChanged += (_, _) =>
     {
       reloj.Stop();
