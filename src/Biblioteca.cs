@@ -232,7 +232,7 @@ public static class Biblioteca
                 var tmpd = Path.Combine(a.Tmp, "zip" + Guid.NewGuid().ToString("N")[..6]); Directory.CreateDirectory(tmpd);
                 var p = Path.Combine(tmpd, e.Name); e.ExtractToFile(p);
                 if (x == ".rpf") DeRpf(a, p, e.FullName, estado);
-                else if (x is ".zip" or ".oiv" or ".rar" or ".7z") Fuente(a, p, e.FullName, estado);
+                else if (!Indice.ExtMod.Contains(x)) Fuente(a, p, e.FullName, estado);
                 else a.Archivos.Add(new Archivo { Origen = p, Nombre = e.Name, Pista = e.FullName });
                 continue;
             }
