@@ -177,7 +177,7 @@ public class Casilla : CheckBox
         g.Clear(Tema.FondoDe(this));
         g.SmoothingMode = SmoothingMode.AntiAlias;
         int d = Tema.Px(16);
-        // Un px bajo el centro, donde lo pinta Principal.3.cs (8, 9) en 32 px de alto.
+        // Un px bajo el centro, donde lo pinta Principal.Destinos.cs (8, 9) en 32 px de alto.
         using (var b = new SolidBrush(Checked ? Tema.Verde : Tema.Gris)) g.FillEllipse(b, Tema.Px(8), (Height - d) / 2 + 1, d, d);
         Tema.Texto_(g, Text, Font, new Rectangle(Tema.Px(34), 0, Width - Tema.Px(34), Height), Enabled ? Tema.Texto : Tema.GrisOscuro);
     }

@@ -1,4 +1,4 @@
-// Stand-in: game-resource parsers used only by render.cs. It loads no model (Load leaves everything null),
+// Stand-in: game-resource parsers used only by Render.cs. It loads no model (Load leaves everything null),
 // so previews show Fotos.SinFoto. Written from NorroVex's calls; only the resource header is really parsed.
 
 using SharpDX;
@@ -104,7 +104,7 @@ namespace CodeWalker.Utils
 
     public static class DDSIO
     {
-        /// <summary>Stand-in: decodes nothing and returns an empty array (render.cs treats it as no texture).</summary>
+        /// <summary>Stand-in: decodes nothing and returns an empty array (Render.cs treats it as no texture).</summary>
         public static byte[] GetPixels(Texture texture, int mip) => Array.Empty<byte>();
     }
 }

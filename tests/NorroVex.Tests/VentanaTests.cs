@@ -6,7 +6,7 @@ namespace NorroVex.Tests;
 public class VentanaTests
 {
     /// The consent window opens for real (Xvfb under Mono) and «Acepto», the AcceptButton, answers OK,
-    /// the one answer with which programa.cs goes on.
+    /// the one answer with which Program.cs goes on.
     [Fact]
     public void FormPermiso_Acepto_devuelve_OK()
     {
