@@ -16,21 +16,21 @@ namespace NorroVex
 {
     internal static class Compat48
     {
-        // Application.SetHighDpiMode (programa.cs:31). net48 reads DPI awareness from app.config /
+        // Application.SetHighDpiMode. net48 reads DPI awareness from app.config /
         // app.manifest instead; under Mono there is nothing to do.
         extension(Application)
         {
             public static bool SetHighDpiMode(HighDpiMode mode) => false;
         }
 
-        // FolderBrowserDialog.UseDescriptionForTitle (Principal.8.cs:53, 256): the net48 dialog has no
+        // FolderBrowserDialog.UseDescriptionForTitle: the net48 dialog has no
         // title to set; the Description is still shown in the dialog body.
         extension(FolderBrowserDialog d)
         {
             public bool UseDescriptionForTitle { get => false; set { } }
         }
 
-        // TextBox.PlaceholderText (Selector.cs:47): EM_SETCUEBANNER on Windows, no-op elsewhere (Mono).
+        // TextBox.PlaceholderText: EM_SETCUEBANNER on Windows, no-op elsewhere (Mono).
         extension(TextBox tb)
         {
             public string PlaceholderText
@@ -46,30 +46,29 @@ namespace NorroVex
         }
         [DllImport("user32", CharSet = CharSet.Unicode)] static extern IntPtr SendMessage(IntPtr h, int msg, IntPtr w, string l);
 
-        // ControlCollection.AddRange is `params` only since .NET 7 (Principal.6.cs:203, 553).
+        // ControlCollection.AddRange is `params` only since .NET 7.
         public static void AddRange(this Control.ControlCollection c, params Control[] controls) => c.AddRange(controls);
 
-        // TimeSpan.TotalMicroseconds (.NET 7; Cuenta.cs:124).
+        // TimeSpan.TotalMicroseconds (.NET 7).
         extension(TimeSpan t)
         {
             public double TotalMicroseconds => (double)t.Ticks / 10;
         }
 
-        // Array.Fill (.NET Core 2.0; render.cs:178).
+        // Array.Fill (.NET Core 2.0).
         extension(Array)
         {
             public static void Fill<T>(T[] array, T value) { for (int i = 0; i < array.Length; i++) array[i] = value; }
         }
 
-        // PipeOptions.CurrentUserOnly (.NET Core 2.1; NorroVex.cs:138). net48 rejects unknown flags,
+        // PipeOptions.CurrentUserOnly (.NET Core 2.1). net48 rejects unknown flags,
         // so it maps to None: the pipe is no longer limited to the current user.
         extension(PipeOptions)
         {
             public static PipeOptions CurrentUserOnly => PipeOptions.None;
         }
 
-        // StringSplitOptions.TrimEntries (.NET 5; Principal.5.cs:151, Principal.6.cs:599,
-        // Principal.7.cs:52, 59, Rpf.cs:198). net48's Split throws on the flag value 2, and
+        // StringSplitOptions.TrimEntries (.NET 5). net48's Split throws on the flag value 2, and
         // Polyfill's Split(char, options) passes it straight through, so Split(char, options)
         // is redefined here (found before Polyfill's) and does the trimming itself.
         extension(StringSplitOptions)
@@ -87,7 +86,7 @@ namespace NorroVex
         // ── Mono runtime (compiles either way; changes behaviour only under Mono) ──
         // Polyfill's Environment.ProcessPath is Process.MainModule.FileName, which under Mono is the
         // host (/usr/bin/mono-sgen), not NorroVex.exe; the app installs, registers and self-updates
-        // that path (programa.cs:38, Instalada.cs:295, Principal.7.cs:194, Principal.9.cs:266-267).
+        // that path.
         // Declared in NorroVex, so it is found before Polyfill's.
         extension(Environment)
         {

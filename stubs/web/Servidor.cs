@@ -1,5 +1,5 @@
 // Stand-in for the NorroVex web service (the real one can't be had here). It answers, on 127.0.0.1 only, every
-// route the app calls (plan/outside.md PART 2), doing the real work on its own data folder: accounts and their
+// route the app calls, doing the real work on its own data folder: accounts and their
 // cma_ tokens, items built into pack zips through a deterministic download queue (the animation pack is built on the
 // request, for the weapons asked), codes, reports, handling metas and the latest app version. Every account is "not paid" (plan gratis); only a test's own in-process call to
 // PonerPlan changes that.
