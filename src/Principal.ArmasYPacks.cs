@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Web;
 using CodeWalker.GameFiles;
-using WinForms = System.Windows.Forms;
 
 namespace NorroVex;
 
@@ -93,9 +92,9 @@ partial class Principal
                 Estado("En la web, toca «Instalar con la app» en la que quieras: la app te pregunta si cambia tu " + a.Que + ".");
                 break;
             case 1:
-                using (var ofd = new WinForms.OpenFileDialog { Multiselect = true, Title = "Elige el arma nueva",
+                using (var ofd = new OpenFileDialog { Multiselect = true, Title = "Elige el arma nueva",
                     Filter = "Mods (*.zip;*.rpf;*.oiv;*.rar;*.7z;*.ydr;*.ytd)|*.zip;*.rpf;*.oiv;*.rar;*.7z;*.ydr;*.ytd|Todos|*.*" })
-                    if (ofd.ShowDialog(this) == WinForms.DialogResult.OK)
+                    if (ofd.ShowDialog(this) == DialogResult.OK)
                     {
                         Analisis? an = null;
                         var rutas = ofd.FileNames;   // the dialog is disposed before the worker runs
@@ -123,7 +122,7 @@ partial class Principal
                 var lugares = reps.Select(o => new Lugar { Rpf = o.m.Nombre, Interna = o.x + ".ydr" }).ToList();
                 using (var pedir = new Selector("De tu biblioteca", lugares,
                     q => lugares.Where(l => l.Que.Contains(q, StringComparison.OrdinalIgnoreCase) || l.Rpf.Contains(q, StringComparison.OrdinalIgnoreCase)).ToList(), null))
-                    if (pedir.ShowDialog(this) == WinForms.DialogResult.OK)
+                    if (pedir.ShowDialog(this) == DialogResult.OK)
                     {
                         var o = reps[lugares.IndexOf(pedir.Elegido!)];
                         Cambiar(MiSkin.DeBiblioteca(o.m, o.x), o.m.Nombre + " (" + Indice.Amigable(o.x + ".ydr") + ")");
@@ -178,7 +177,7 @@ partial class Principal
                 using (var pedir = new Selector(info.Nombre, ops,
                     q => ops.Where(l => l.Que.Contains(q, StringComparison.OrdinalIgnoreCase) || l.Interna.Contains(q, StringComparison.OrdinalIgnoreCase)).ToList(), FotoDelJuego))
                 {
-                    if (pedir.ShowDialog(this) != WinForms.DialogResult.OK) return true;
+                    if (pedir.ShowDialog(this) != DialogResult.OK) return true;
                     // The chosen slot keeps only the file name without extension, so
                     // "w_pi_combatpistol.ydr" becomes the destination root; the original root is
                     // still passed along separately.
@@ -256,7 +255,7 @@ partial class Principal
     }
 
     /// <summary>Si el resto del pack <paramref name="p"/> ya está puesto en algún juego y <paramref name="m"/> no, pregunta si lo instala también ahí.</summary>
-    private void InstalarSiPuesto(WinForms.IWin32Window w, Pack p, Mod m)
+    private void InstalarSiPuesto(IWin32Window w, Pack p, Mod m)
     {
         // Finds the installations where any other mod of the pack is installed; missing
         // installations are dropped and each one appears only once.

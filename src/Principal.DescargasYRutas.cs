@@ -1,5 +1,4 @@
 #if WINDOWS
-using sd = System.Drawing;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -13,7 +12,6 @@ using System.Numerics;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using CodeWalker.GameFiles;
-using sw = System.Windows.Forms;
 
 namespace NorroVex;
 

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Drawing;
 using System.Text.RegularExpressions;
-using CWForms = System.Windows.Forms;
 
 namespace NorroVex;
 
@@ -49,14 +48,14 @@ public partial class Principal : Ventana
     {
         var tarjeta = new Tarjeta
         {
-            AutoSize = true, AutoSizeMode = CWForms.AutoSizeMode.GrowAndShrink,
-            Margin = new CWForms.Padding(0, 4, 0, 10), MinimumSize = new Size(680, 0), Padding = new CWForms.Padding(24, 18, 24, 14)
+            AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
+            Margin = new Padding(0, 4, 0, 10), MinimumSize = new Size(680, 0), Padding = new Padding(24, 18, 24, 14)
         };
-        var col = new CWForms.FlowLayoutPanel
-        { FlowDirection = CWForms.FlowDirection.TopDown, AutoSize = true, WrapContents = false, BackColor = Color.Transparent, Dock = CWForms.DockStyle.Fill };
+        var col = new FlowLayoutPanel
+        { FlowDirection = FlowDirection.TopDown, AutoSize = true, WrapContents = false, BackColor = Color.Transparent, Dock = DockStyle.Fill };
         var cs = new List<Casilla>();
         var va = Estilo.Etiqueta("", 11.5f, Tema.Texto, 640, true);
-        va.Margin = new CWForms.Padding(0, 10, 0, 0);
+        va.Margin = new Padding(0, 10, 0, 0);
         // Rebuilds the whole card from Datos.Config. It runs again after another installation is
         // added.
         void Actualizar()
@@ -64,7 +63,7 @@ public partial class Principal : Ventana
             // Both lists are cleared together so that indexes in cs keep matching the boxes on
             // screen, which the arrow-key navigation relies on. The old blocks and buttons are
             // disposed; the «Va en» line is kept for the new card.
-            foreach (var v in col.Controls.Cast<CWForms.Control>().Where(v => v != va).ToList()) v.Dispose();
+            foreach (var v in col.Controls.Cast<Control>().Where(v => v != va).ToList()) v.Dispose();
             col.Controls.Clear(); cs.Clear();
             if (Datos.Config.Instalaciones.Count == 0) col.Controls.Add(Estilo.Etiqueta($"No tengo dónde instalar. {AyudaCarpetas}", 10f, Tema.Amarillo, 640));
             else
@@ -76,18 +75,18 @@ public partial class Principal : Ventana
                 {
                     // Blocks with no installations are left out entirely, titles included.
                     if (de.Count == 0) return;
-                    var bl = new CWForms.FlowLayoutPanel { FlowDirection = CWForms.FlowDirection.TopDown, AutoSize = true, WrapContents = false, BackColor = Color.Transparent, Margin = new CWForms.Padding(0) };
+                    var bl = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, WrapContents = false, BackColor = Color.Transparent, Margin = new Padding(0) };
                     bl.Controls.Add(Estilo.Etiqueta(titulo, 12f, color));
                     if (sub != "") bl.Controls.Add(Estilo.Etiqueta(sub, 10f, Tema.Gris, 600));
                     foreach (var i in de)
                     {
                         // A box starts checked only for the installation already stored as the
                         // mod's destination.
-                        var cb = new Casilla { AutoSize = false, Width = 560, Height = 32, Checked = Datos.Inv.Puestas.Any(x => x.Mod == m.Id && x.Inst == i.Id), Tag = i, Margin = new CWForms.Padding(0, 4, 0, 0) };
+                        var cb = new Casilla { AutoSize = false, Width = 560, Height = 32, Checked = Datos.Inv.Puestas.Any(x => x.Mod == m.Id && x.Inst == i.Id), Tag = i, Margin = new Padding(0, 4, 0, 0) };
                         // Arrow keys move focus to the previous or next enabled box across all
                         // blocks, skipping disabled ones. The key is consumed even when there is
                         // nowhere to move.
-                        cb.KeyDown += (_, ev) => { if (ev.KeyCode is CWForms.Keys.Left or CWForms.Keys.Up) { for (var j = cs.IndexOf(cb) - 1; j >= 0; j--) if (cs[j].Enabled) { cs[j].Focus(); break; } ev.Handled = true; } else if (ev.KeyCode is CWForms.Keys.Right or CWForms.Keys.Down) { for (var j = cs.IndexOf(cb) + 1; j < cs.Count; j++) if (cs[j].Enabled) { cs[j].Focus(); break; } ev.Handled = true; } };
+                        cb.KeyDown += (_, ev) => { if (ev.KeyCode is Keys.Left or Keys.Up) { for (var j = cs.IndexOf(cb) - 1; j >= 0; j--) if (cs[j].Enabled) { cs[j].Focus(); break; } ev.Handled = true; } else if (ev.KeyCode is Keys.Right or Keys.Down) { for (var j = cs.IndexOf(cb) + 1; j < cs.Count; j++) if (cs[j].Enabled) { cs[j].Focus(); break; } ev.Handled = true; } };
                         cb.Paint += (_, pe) => { using var br = new SolidBrush(cb.Checked ? Tema.Verde : Tema.Gris); pe.Graphics.FillEllipse(br, 8, 9, 16, 16); pe.Graphics.DrawString(i.Nombre, Tema.Letra(10.5f), new SolidBrush(Tema.Texto), 34, 10); };
                         // Behaves like a radio group: checking one unchecks the rest. Those
                         // uncheck events return at the first test, so the summary is rewritten
@@ -106,7 +105,7 @@ public partial class Principal : Ventana
                 if (col.Controls.Count == 0) col.Controls.Add(Estilo.Etiqueta("Elige dónde: tu FiveM o tu GTA V.", 10.5f, Tema.Gris));
                 // The "other" button is offered only while fewer than six installations are
                 // registered.
-                var otro = Datos.Config.Instalaciones.Count < 6 ? new Boton("Otro FiveM o GTA V…", false) { AutoSize = true, Margin = new CWForms.Padding(0, 8, 0, 0) } : null;
+                var otro = Datos.Config.Instalaciones.Count < 6 ? new Boton("Otro FiveM o GTA V…", false) { AutoSize = true, Margin = new Padding(0, 8, 0, 0) } : null;
                 // After adding, the card is rebuilt only when the installation count changed.
                 if (otro != null) otro.Click += (_, _) => { var antes = Datos.Config.Instalaciones.Count; AgregarMio("FiveM o tu GTA V"); if (Datos.Config.Instalaciones.Count != antes) Actualizar(); };
                 col.Controls.Add(va);
@@ -211,7 +210,7 @@ public partial class Principal : Ventana
         return null;
     }
     /// <summary>Devuelve true si terminó bien. Acepta la carpeta, un acceso directo o el .exe mismo (FiveM.exe, GTA5.exe, GTA5_Enhanced.exe).</summary>
-    internal bool Usar(string elegido, CWForms.IWin32Window? duenio = null)
+    internal bool Usar(string elegido, IWin32Window? duenio = null)
     {
         duenio ??= this;
         var (tipo, raiz) = Reconocer(elegido);
@@ -221,7 +220,7 @@ public partial class Principal : Ventana
                 "Elegir otra carpeta…", "Buscar automáticamente", "Cancelar");
             // Opens the folder picker and validates the choice by calling Usar again, so a second
             // wrong folder shows this same question.
-            if (q == 0) { using var d = new CWForms.FolderBrowserDialog(); return d.ShowDialog(duenio) == CWForms.DialogResult.OK && Usar(d.SelectedPath, duenio); }
+            if (q == 0) { using var d = new FolderBrowserDialog(); return d.ShowDialog(duenio) == DialogResult.OK && Usar(d.SelectedPath, duenio); }
             return q == 1 && BuscarSolo();
         }
         // si lo que pasó es el acceso directo, cuenta la carpeta de su destino; si es el propio .exe, su misma carpeta
@@ -253,14 +252,14 @@ public partial class Principal : Ventana
     /// <summary>Agregar FiveM o GTA V sin tocar nada de lo que ya está.</summary>
     internal void AgregarMio(string que)
     {
-        using var f = new Ventana("Agregar mi " + que, false, 40) { StartPosition = CWForms.FormStartPosition.CenterParent, Size = new Size(760, 540) };
-        var lay = new CWForms.TableLayoutPanel { Dock = CWForms.DockStyle.Fill, ColumnCount = 1, Padding = new CWForms.Padding(30, 22, 30, 18), BackColor = Tema.Fondo };
-        lay.ColumnStyles.Add(new CWForms.ColumnStyle(CWForms.SizeType.Percent, 100));
-        lay.RowStyles.Add(new CWForms.RowStyle(CWForms.SizeType.AutoSize)); lay.RowStyles.Add(new CWForms.RowStyle(CWForms.SizeType.AutoSize));
-        lay.RowStyles.Add(new CWForms.RowStyle(CWForms.SizeType.Percent, 100)); lay.RowStyles.Add(new CWForms.RowStyle(CWForms.SizeType.AutoSize));
+        using var f = new Ventana("Agregar mi " + que, false, 40) { StartPosition = FormStartPosition.CenterParent, Size = new Size(760, 540) };
+        var lay = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, Padding = new Padding(30, 22, 30, 18), BackColor = Tema.Fondo };
+        lay.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        lay.RowStyles.Add(new RowStyle(SizeType.AutoSize)); lay.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        lay.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); lay.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         lay.Controls.Add(new Titulo("Agregar mi", que, 20) { Width = 680 });
         lay.Controls.Add(Estilo.Etiqueta("Arrastra aquí la carpeta, el .exe o su acceso directo. Sirve cualquier carpeta de adentro (en FiveM: mods, citizen, data; en el GTA V: update, x64, mods): la app encuentra sola la correcta.", 11f, Tema.Gris, 680));
-        var z = new ZonaArrastre { Dock = CWForms.DockStyle.Fill, Margin = new CWForms.Padding(0, 6, 0, 8), Titulo = "ARRASTRA AQUÍ TU " + que.ToUpperInvariant(), Sub = "la carpeta, el .exe o su acceso directo      —      o toca aquí para elegir la carpeta" };
+        var z = new ZonaArrastre { Dock = DockStyle.Fill, Margin = new Padding(0, 6, 0, 8), Titulo = "ARRASTRA AQUÍ TU " + que.ToUpperInvariant(), Sub = "la carpeta, el .exe o su acceso directo      —      o toca aquí para elegir la carpeta" };
         z.Soltado += r =>
         {
             var (tipo, raiz) = r.Length > 0 ? Reconocer(r[0]) : (null, null);
@@ -272,15 +271,15 @@ public partial class Principal : Ventana
         };
         // Clicking the zone passes the app's own path to Usar, which leads to the "not there"
         // question. The window closes once Usar has found and kept one.
-        z.Click += (_, _) => { if (Usar(CWForms.Application.ExecutablePath, f)) f.Close(); };
+        z.Click += (_, _) => { if (Usar(Application.ExecutablePath, f)) f.Close(); };
         lay.Controls.Add(z);
         var fila = Estilo.Fila();
-        var elegir = new Boton("Elegir la carpeta…", true); elegir.Click += (_, _) => { using var d = new CWForms.FolderBrowserDialog(); if (d.ShowDialog(f) == CWForms.DialogResult.OK && Usar(d.SelectedPath, f)) f.Close(); };
+        var elegir = new Boton("Elegir la carpeta…", true); elegir.Click += (_, _) => { using var d = new FolderBrowserDialog(); if (d.ShowDialog(f) == DialogResult.OK && Usar(d.SelectedPath, f)) f.Close(); };
         var buscar = new Boton("Buscar automáticamente", false) { Height = 46 };
         buscar.Click += (_, _) => { if (BuscarSolo()) f.Close(); };
         var cerrar = new Boton("Cerrar", false) { Height = 46 };
         cerrar.Click += (_, _) => f.Close();
-        fila.Controls.AddRange(new CWForms.Control[] { elegir, buscar, cerrar });
+        fila.Controls.AddRange(new Control[] { elegir, buscar, cerrar });
         lay.Controls.Add(fila);
         f.Cuerpo.Controls.Add(lay);
         f.AllowDrop = true;
@@ -338,21 +337,21 @@ public partial class Principal : Ventana
         if (ReferenceEquals(Actual, a)) Ir("instalar");
     }
 
-    internal void Pista(string texto, CWForms.IWin32Window? duenio = null)
+    internal void Pista(string texto, IWin32Window? duenio = null)
     {
         Estado(texto);
-        var c = duenio as CWForms.Control ?? this;
+        var c = duenio as Control ?? this;
         // The tooltip is shown only on a visible control with a handle. The status text is always
         // updated.
         if (c.IsHandleCreated && c.Visible)
         {
-            var p = c.PointToClient(CWForms.Cursor.Position);
+            var p = c.PointToClient(Cursor.Position);
             // Shown slightly below and to the right of the pointer for 4 seconds.
             pista.Show(texto, c, p.X + 14, p.Y + 18, 4000);
         }
     }
 
-    internal void Problema(string texto, Action? reintentar = null, CWForms.IWin32Window? duenio = null, string titulo = "No se pudo")
+    internal void Problema(string texto, Action? reintentar = null, IWin32Window? duenio = null, string titulo = "No se pudo")
     {
         Estado(texto.Split('\n')[0]);   // el resumen va en la ventana; aquí queda un mensaje corto de estado
         // «No encontramos tu GTA V…» o «No encontramos tu FiveM…» → ventana propia
