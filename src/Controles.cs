@@ -37,7 +37,7 @@ public class Boton : Button
         if (!rojo) using (var p = new Pen(Enabled ? Tema.BordeFuerte : Tema.Borde)) g.DrawRectangle(p, 0, 0, Width - 1, Height - 1);
         if (Focused && ShowFocusCues)
             using (var p = new Pen(rojo ? Tema.Texto : Tema.RojoClaro)) g.DrawRectangle(p, Tema.Px(2), Tema.Px(2), Width - 1 - Tema.Px(4), Height - 1 - Tema.Px(4));
-        Tema.Texto_(g, Text.ToUpperInvariant(), Font, ClientRectangle, rojo ? Color.White : Enabled ? Tema.Texto : Tema.GrisOscuro, TextFormatFlags.HorizontalCenter);
+        Tema.PintarTexto(g, Text.ToUpperInvariant(), Font, ClientRectangle, rojo ? Color.White : Enabled ? Tema.Texto : Tema.GrisOscuro, TextFormatFlags.HorizontalCenter);
     }
 }
 
@@ -179,7 +179,7 @@ public class Casilla : CheckBox
         int d = Tema.Px(16);
         // Un px bajo el centro, donde lo pinta Principal.Destinos.cs (8, 9) en 32 px de alto.
         using (var b = new SolidBrush(Checked ? Tema.Verde : Tema.Gris)) g.FillEllipse(b, Tema.Px(8), (Height - d) / 2 + 1, d, d);
-        Tema.Texto_(g, Text, Font, new Rectangle(Tema.Px(34), 0, Width - Tema.Px(34), Height), Enabled ? Tema.Texto : Tema.GrisOscuro);
+        Tema.PintarTexto(g, Text, Font, new Rectangle(Tema.Px(34), 0, Width - Tema.Px(34), Height), Enabled ? Tema.Texto : Tema.GrisOscuro);
     }
 }
 
@@ -234,7 +234,7 @@ public class Lista : ListView
         using (var b = new SolidBrush(Tema.Panel)) e.Graphics.FillRectangle(b, e.Bounds);
         using var f = Tema.Cond(10.5f, false);
         var r = e.Bounds;
-        Tema.Texto_(e.Graphics, e.Header.Text.ToUpperInvariant(), f, new Rectangle(r.X + Tema.Px(12), r.Y, r.Width - Tema.Px(12), r.Height), Tema.Gris);
+        Tema.PintarTexto(e.Graphics, e.Header.Text.ToUpperInvariant(), f, new Rectangle(r.X + Tema.Px(12), r.Y, r.Width - Tema.Px(12), r.Height), Tema.Gris);
     }
 
     // Las celdas se pintan en OnDrawSubItem.
@@ -247,7 +247,7 @@ public class Lista : ListView
         var r = new Rectangle(e.Bounds.X, e.Bounds.Y, e.Header.Width, e.Bounds.Height);
         using (var b = new SolidBrush(sel ? Tema.RojoFondo : e.Item.BackColor)) e.Graphics.FillRectangle(b, r);
         if (sel && e.ColumnIndex == 0) using (var b = new SolidBrush(Tema.Rojo)) e.Graphics.FillRectangle(b, r.X, r.Y, Tema.Px(3), r.Height);
-        Tema.Texto_(e.Graphics, e.SubItem.Text, Font, new Rectangle(r.X + Tema.Px(12), r.Y, r.Width - Tema.Px(16), r.Height), e.Item.ForeColor);
+        Tema.PintarTexto(e.Graphics, e.SubItem.Text, Font, new Rectangle(r.X + Tema.Px(12), r.Y, r.Width - Tema.Px(16), r.Height), e.Item.ForeColor);
     }
 }
 
@@ -283,10 +283,10 @@ public class Pasos : Control
             Color marca = n == actual ? Tema.Rojo : n < actual ? Tema.RojoFondo : Tema.Borde;
             Color letra = n == actual ? Tema.Texto : n < actual ? Tema.RojoClaro : Tema.GrisOscuro;
             Tema.Rombo(g, x + r, cy, r, marca);
-            Tema.Texto_(g, n.ToString(), Font, new Rectangle(x, 0, 2 * r, Height), n == actual ? Color.White : letra, TextFormatFlags.HorizontalCenter);
+            Tema.PintarTexto(g, n.ToString(), Font, new Rectangle(x, 0, 2 * r, Height), n == actual ? Color.White : letra, TextFormatFlags.HorizontalCenter);
             string t = nombres[i].ToUpperInvariant();
             int tx = x + 2 * r + Tema.Px(10);
-            Tema.Texto_(g, t, Font, new Rectangle(tx, 0, tramo - 2 * r - Tema.Px(10), Height), letra);
+            Tema.PintarTexto(g, t, Font, new Rectangle(tx, 0, tramo - 2 * r - Tema.Px(10), Height), letra);
             if (n == nombres.Length) continue;
             // La raya hasta el paso siguiente.
             int desde = tx + TextRenderer.MeasureText(g, t, Font).Width + Tema.Px(10), hasta = x + tramo - Tema.Px(10);
@@ -342,8 +342,8 @@ public class ZonaArrastre : Control
             g.DrawRectangle(p, Tema.Px(1), Tema.Px(1), Width - Tema.Px(2) - 1, Height - Tema.Px(2) - 1);
         int cy = Height / 2;
         Tema.Rombo(g, Width / 2f, cy - Tema.Px(46), Tema.Px(12), encima ? Tema.Rojo : Tema.BordeFuerte);
-        Tema.Texto_(g, titulo, Font, new Rectangle(0, cy - Tema.Px(26), Width, Tema.Px(40)), Tema.Texto, TextFormatFlags.HorizontalCenter);
+        Tema.PintarTexto(g, titulo, Font, new Rectangle(0, cy - Tema.Px(26), Width, Tema.Px(40)), Tema.Texto, TextFormatFlags.HorizontalCenter);
         using var f = Tema.Letra(11f);
-        Tema.Texto_(g, sub, f, new Rectangle(0, cy + Tema.Px(18), Width, Tema.Px(24)), Tema.Gris, TextFormatFlags.HorizontalCenter);
+        Tema.PintarTexto(g, sub, f, new Rectangle(0, cy + Tema.Px(18), Width, Tema.Px(24)), Tema.Gris, TextFormatFlags.HorizontalCenter);
     }
 }

@@ -147,12 +147,12 @@ public class TarjetaFoto : Control
             var m = TextRenderer.MeasureText(g, t, fe, Size.Empty, TextFormatFlags.NoPadding);
             var r = new Rectangle(Tema.Px(10), Tema.Px(10), m.Width + Tema.Px(14), m.Height + Tema.Px(6));
             using (var b = new SolidBrush(roja ? Tema.RojoFondo : Tema.Panel)) g.FillRectangle(b, r);
-            Tema.Texto_(g, t, fe, r, roja ? Tema.RojoClaro : Tema.Gris, TextFormatFlags.HorizontalCenter);
+            Tema.PintarTexto(g, t, fe, r, roja ? Tema.RojoClaro : Tema.Gris, TextFormatFlags.HorizontalCenter);
         }
-        Tema.Texto_(g, titulo.ToUpperInvariant(), Font, new Rectangle(x, alto + Tema.Px(10), ancho, Tema.Px(26)), Tema.Texto);
+        Tema.PintarTexto(g, titulo.ToUpperInvariant(), Font, new Rectangle(x, alto + Tema.Px(10), ancho, Tema.Px(26)), Tema.Texto);
         using (var fl = Tema.Letra(10f))
             for (int i = 0; i < lineas.Length; i++)
-                Tema.Texto_(g, lineas[i], fl, new Rectangle(x, alto + Tema.Px(38) + i * Tema.Px(20), ancho, Tema.Px(20)), i == 0 ? Tema.Gris : Tema.GrisOscuro);
+                Tema.PintarTexto(g, lineas[i], fl, new Rectangle(x, alto + Tema.Px(38) + i * Tema.Px(20), ancho, Tema.Px(20)), i == 0 ? Tema.Gris : Tema.GrisOscuro);
         using var p = new Pen(marcada ? Tema.Rojo : Tema.Borde);
         g.DrawRectangle(p, 0, 0, Width - 1, Height - 1);
         if (marcada) g.DrawRectangle(p, 1, 1, Width - 3, Height - 3);

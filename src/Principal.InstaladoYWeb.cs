@@ -48,23 +48,23 @@ public partial class Principal : Ventana
         var tex = Datos.Inv.Puestas.Any(x => Plugins.EnTexOverrides(x.Ruta));
         var man = Manejo.Hay();
         var b = new Botones(this, tex, man);
-        Instalar = gal;
+        galeriaInstalado = gal;
         var botones = Estilo.Fila();
         var quitar = new Boton("Quitar del juego", lleno: true);
         quitar.Click += (_, _) => QuitarPuesta(gal);
         var quitarInst = new Boton("Quitar todo de esa instalación", lleno: false) { Height = 46 };
-        quitarInst.Click += b.Inicio;
+        quitarInst.Click += b.QuitarTodoDeEsa;
         var dejar = new Boton("Dejar el juego como estaba", lleno: false) { Height = 46 };
-        dejar.Click += b.TodosInicio;
+        dejar.Click += b.DejarComoEstaba;
         var revisar = new Boton("Revisar mi juego", lleno: false) { Height = 46 };
-        revisar.Click += b.Rehacer;
+        revisar.Click += b.Revisar;
 
         botones.Controls.AddRange(quitar, quitarInst, dejar, revisar);
         // The check button appears only when a texture-override file or a handling entry exists.
         if (tex || man)
         {
             var comprobar = new Boton("Comprobar", lleno: false) { Height = 46 };
-            comprobar.Click += b.OtrasInicio;
+            comprobar.Click += b.Comprobar;
             botones.Controls.Add(comprobar);
         }
         // lo que el juego no trajo y la app se llevó para que no chocara: de un clic vuelve

@@ -30,7 +30,7 @@ public partial class Principal
     /// <summary>Para las pruebas: contesta el nombre del vehículo del servidor en vez de preguntarlo.</summary>
     internal Func<string, string?>? SimularNombre;
     /// <summary>La galería de la página Instalado.</summary>
-    Galeria? Instalar;
+    Galeria? galeriaInstalado;
 
     internal const string AyudaCarpetas = "Necesito saber dónde están tu FiveM o tu GTA V. «Buscar automáticamente» los busca en tus discos; si no aparecen, toca «Elegir la carpeta…» y elige la carpeta FiveM.app (suele estar en %LocalAppData%\\FiveM) o la que tiene GTA5.exe.";
     internal const string SinFiveM = "No encontramos tu FiveM. Toca «Elegir carpeta…» y elige la carpeta FiveM.app (suele estar en %LocalAppData%\\FiveM).";
@@ -103,7 +103,7 @@ public partial class Principal
             if (Text == "") { g.Clear(activo ? Tema.Rojo : Tema.Fondo); return; }
             g.Clear(activo ? Tema.RojoFondo : Tema.Panel);
             if (activo) using (var b = new SolidBrush(Tema.Rojo)) g.FillRectangle(b, 0, 0, Tema.Px(4), Height);
-            Tema.Texto_(g, Text.ToUpperInvariant(), Font, new Rectangle(Tema.Px(22), 0, Width - Tema.Px(22), Height), activo ? Tema.Texto : Tema.Gris);
+            Tema.PintarTexto(g, Text.ToUpperInvariant(), Font, new Rectangle(Tema.Px(22), 0, Width - Tema.Px(22), Height), activo ? Tema.Texto : Tema.Gris);
         }
     }
 
@@ -167,10 +167,10 @@ public partial class Principal
 
     private sealed partial class Botones
     {
-        readonly Principal bbh;
+        readonly Principal ventana;
         /// <summary>Hay ropa de servidor puesta (plugins\tex_overrides) y mods con manejo.</summary>
         readonly bool tex, man;
 
-        public Botones(Principal bbh, bool tex, bool man) { this.bbh = bbh; this.tex = tex; this.man = man; }
+        public Botones(Principal ventana, bool tex, bool man) { this.ventana = ventana; this.tex = tex; this.man = man; }
     }
 }

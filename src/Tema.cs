@@ -102,7 +102,7 @@ namespace NorroVex
         public static Icon Icono => icono ??= new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("icono.ico"));
 
         /// <summary>Texto con GDI — más nítido que GDI+ sobre fondos pintados a mano.</summary>
-        public static void Texto_(Graphics g, string t, Font f, Rectangle r, Color c, TextFormatFlags extra = 0) =>
+        public static void PintarTexto(Graphics g, string t, Font f, Rectangle r, Color c, TextFormatFlags extra = 0) =>
             TextRenderer.DrawText(g, t, f, r, c, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis | extra);
 
         [DllImport("uxtheme", CharSet = CharSet.Unicode)] public static extern int SetWindowTheme(IntPtr h, string app, string id);

@@ -209,7 +209,7 @@ namespace NorroVex
             int lado = alto - Tema.Px(18);
             g.DrawImage(Tema.Logo, Tema.Px(14), (alto - lado) / 2, lado, lado);
             using var f = Tema.Cond(10.5f, false);
-            Tema.Texto_(g, Text.ToUpperInvariant(), f, new Rectangle(Tema.Px(22) + lado, 0, Barra.Width - Tema.Px(200), alto), Tema.Gris);
+            Tema.PintarTexto(g, Text.ToUpperInvariant(), f, new Rectangle(Tema.Px(22) + lado, 0, Barra.Width - Tema.Px(200), alto), Tema.Gris);
         }
 
         /// <summary>Sombra de ventana, menú de sistema y botón de minimizar en la barra de tareas;
