@@ -42,7 +42,7 @@ namespace NorroVex
         /// Letra is the font size in pixels at scale 1; 0 means the font follows its parent and is
         /// not set here.
         /// </summary>
-        sealed class Hecho { public float Letra; public float E = 1f; }
+        sealed class Hecho { public float Letra; public float Escala = 1f; }
 
         public static void Aplicar(Control raiz)
         {
@@ -68,12 +68,12 @@ namespace NorroVex
 
             c.SuspendLayout();
             suspendidos.Add(c);
-            if (h.E != Tema.Escala)
+            if (h.Escala != Tema.Escala)
             {
                 // Scales by the ratio between the new and the old scale: going from 1.25 to 1.5
                 // multiplies sizes by 1.2.
-                Medidas(c, Tema.Escala / h.E);
-                h.E = Tema.Escala;
+                Medidas(c, Tema.Escala / h.Escala);
+                h.Escala = Tema.Escala;
             }
             if (h.Letra > 0 && Math.Abs(c.Font.Size - h.Letra * Tema.Escala) > 0.01f)
                 c.Font = new Font(c.Font.FontFamily, h.Letra * Tema.Escala, c.Font.Style, GraphicsUnit.Pixel);

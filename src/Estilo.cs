@@ -18,8 +18,7 @@ public static class Estilo
       bool media = false
   )
   {
-    Label l =
-        new()
+    return new Label
         {
           Text = t,
           AutoSize = true,
@@ -29,13 +28,11 @@ public static class Estilo
           MaximumSize = new Size(ancho, 0),
           BackColor = Color.Transparent,
         };
-    return l;
   }
 
   public static Label Rotulo(string t, Color? c = null)
   {
-    Label l =
-        new()
+    return new Label
         {
           Text = t.ToUpperInvariant(),
           AutoSize = true,
@@ -45,7 +42,6 @@ public static class Estilo
           Padding = new Padding(0, 4, 0, 0),
           BackColor = Color.Transparent,
         };
-    return l;
   }
 
   public static FlowLayoutPanel Fila() =>

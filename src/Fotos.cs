@@ -54,8 +54,8 @@ public static class Fotos
         // The cache key covers the paths in lower case plus the RPF size and write time, so a
         // changed archive gives a new file name and the old PNG is no longer used. The "v6" prefix
         // is part of the key, so changing it invalidates every cached game picture.
-        string hip = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes($"v6|{rpf.ToLowerInvariant()}|{interna.ToLowerInvariant()}|{fi.Length}|{fi.LastWriteTimeUtc.Ticks}"))).Substring(0, 16);
-        string png = Path.Combine(Carpeta, "juego_" + hip + ".png");
+        string huella = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes($"v6|{rpf.ToLowerInvariant()}|{interna.ToLowerInvariant()}|{fi.Length}|{fi.LastWriteTimeUtc.Ticks}"))).Substring(0, 16);
+        string png = Path.Combine(Carpeta, "juego_" + huella + ".png");
         if (File.Exists(png)) return png;
         return Guardar(png, () =>
         {
@@ -105,12 +105,12 @@ public static class Fotos
     public static void Elegir(Mod m, string imagen)
     {
         using (Image src = Image.FromFile(imagen))
-        using (Bitmap out2 = Recorte(src))
+        using (Bitmap foto = Recorte(src))
         {
-            out2.Save(Propia(m), ImageFormat.Png);
+            foto.Save(Propia(m), ImageFormat.Png);
             // Se borra la foto dibujada que había en caché.
-            string id = Path.Combine(Carpeta, "mod2_" + m.Id + ".png");
-            if (File.Exists(id)) File.Delete(id);
+            string png = Path.Combine(Carpeta, "mod2_" + m.Id + ".png");
+            if (File.Exists(png)) File.Delete(png);
             Datos.Registrar("Cambiaste la foto de \"" + m.Nombre + "\".");
         }
     }

@@ -106,7 +106,7 @@ public static class Render
         }
 
         // Triangulos en espacio mundo con UV desenrolladas del vertex buffer real
-        var tris = new List<(Vector3 A, Vector3 B, Vector3 C, Vector2 A2, Vector2 B2, Vector2 C2, Tex? T, bool neg)>();
+        var tris = new List<(Vector3 A, Vector3 B, Vector3 C, Vector2 A2, Vector2 B2, Vector2 C2, Tex? T, bool recorteAlfa)>();
         // HighDetail primero; cae a medium/low (props).
         var modelos = dr.DrawableModels?.High ?? dr.DrawableModels?.Med ?? dr.DrawableModels?.Low ?? Array.Empty<DrawableModel>();
         foreach (DrawableModel dm in modelos)
@@ -128,24 +128,24 @@ public static class Render
                 if (vd?.Info == null || idx == null) continue;
                 // conUv is set only after the null check above, and U reads it only later inside
                 // the triangle loop.
-                conUv = (vd.Info.Flags >> 6 & 1u) != 0;
+                conUv = (vd.Info.Flags >> UsoUv & 1u) != 0;
                 var t = TexDe(g.Shader);
-                bool neg = g.Shader?.RenderBucket != 0;
+                bool recorteAlfa = g.Shader?.RenderBucket != 0;
                 // Indices are read in groups of three. A trailing partial triangle is dropped, and
                 // any triangle with an index past VertexCount is skipped.
                 for (int i = 0; i + 2 < idx.Length; i += 3)
                 {
                     int a = idx[i], b = idx[i + 1], c = idx[i + 2];
                     if (a < vd.VertexCount && b < vd.VertexCount && c < vd.VertexCount)
-                        tris.Add((P(a), P(b), P(c), U(a), U(b), U(c), t, neg));
+                        tris.Add((P(a), P(b), P(c), U(a), U(b), U(c), t, recorteAlfa));
                 }
             }
         }
         if (tris.Count == 0) return null;
 
-        bool esCabello = nombre.EndsWith(".ydd"), enPie = nombre.StartsWith("w_"); // armas: de frente
+        bool esCabello = nombre.EndsWith(".ydd"), esArma = nombre.StartsWith("w_"); // armas: de frente
         Vector3 dir = Vector3.Normalize(esCabello ? new Vector3(0.55f, 1.0f, 0.12f)
-                                        : enPie ? new Vector3(0.12f, -1.0f, 0.18f)
+                                        : esArma ? new Vector3(0.12f, -1.0f, 0.18f)
                                         : new Vector3(1.0f, 0.32f, 0.22f));
         var luz = -dir;
         // Crossing with UnitZ keeps the image's up roughly along world Z. This assumes dir is
@@ -185,7 +185,7 @@ public static class Render
                 // The ambient base is 0.32. The fill term uses Abs, so faces pointing away are lit
                 // the same as faces toward the light. Peak brightness is 0.32+0.62+0.16=1.10, so
                 // channels are clamped to 255 when the pixel is written.
-                float ther = 0.32f + 0.62f * Math.Abs(Vector3.Dot(n, luz2)) + 0.16f * Math.Max(0f, Vector3.Dot(n, luz3));
+                float brillo = 0.32f + 0.62f * Math.Abs(Vector3.Dot(n, luz2)) + 0.16f * Math.Max(0f, Vector3.Dot(n, luz3));
                 var (ax, ay, adp) = V(t.A); var (bx, by, bdp) = V(t.B); var (cxx, cyy, cdp) = V(t.C);
                 float den = (bx - ax) * (cyy - ay) - (cxx - ax) * (by - ay);
                 if (Math.Abs(den) < 1e-6f) continue;
@@ -220,12 +220,12 @@ public static class Render
                             // Only shaders whose RenderBucket is not zero get alpha cutout. Texels
                             // with alpha under 64 are skipped before the depth write, so the
                             // geometry behind them stays visible.
-                            if (t.neg && tx.Px[ti + 3] < 64) continue;
+                            if (t.recorteAlfa && tx.Px[ti + 3] < 64) continue;
                             r = tx.Px[ti]; gg = tx.Px[ti + 1]; b2 = tx.Px[ti + 2];
                         }
                         prof[pi] = dp;
                         minX = Math.Min(minX, x); maxX = Math.Max(maxX, x); minY = Math.Min(minY, y); maxY = Math.Max(maxY, y);
-                        px[pi] = unchecked((int)0xFF000000) | (Math.Min(255, (int)(r * ther)) << 16) | (Math.Min(255, (int)(gg * ther)) << 8) | Math.Min(255, (int)(b2 * ther));
+                        px[pi] = unchecked((int)0xFF000000) | (Math.Min(255, (int)(r * brillo)) << 16) | (Math.Min(255, (int)(gg * brillo)) << 8) | Math.Min(255, (int)(b2 * brillo));
                     }
             }
             // An empty rectangle means no pixel was covered. The caller then keeps the first pass
@@ -260,9 +260,9 @@ public static class Render
         // be drawn into the 480x320 result.
         Marshal.Copy(px0, 0, bd.Scan0, px0.Length);
         capa.UnlockBits(bd);
-        var res = new Bitmap(480, 320);
+        var res = new Bitmap(Fotos.Ancho, Fotos.Alto);
         using (Graphics g = Graphics.FromImage(res))
-        { g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic; g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality; g.DrawImage(capa, 0, 0, 480, 320); }
+        { g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic; g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality; g.DrawImage(capa, 0, 0, Fotos.Ancho, Fotos.Alto); }
         return res;
     }
 

@@ -67,13 +67,12 @@ public static class Rutas
         // Candidates are filtered, then made absolute and stripped of the trailing backslash
         // before Distinct, so "D:\X\" and "d:\x" count as one. Enhanced-only folders are kept only
         // when enhanced is true, and Legacy folders (the ones with GTA5.exe) always come first.
-        var resultado = cand.Where(p => !string.IsNullOrEmpty(p)).Where(EsGta)
+        return cand.Where(p => !string.IsNullOrEmpty(p)).Where(EsGta)
             .Select(p => Path.GetFullPath(p).TrimEnd('\\'))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .Where(p => enhanced || EsLegacy(p))
             .OrderBy(p => EsLegacy(p) ? 0 : 1)
             .ToList();
-        return resultado;
     }
 
     /// <summary>
@@ -95,8 +94,8 @@ public static class Rutas
             if (p != null) { s.Add(p); s.Add(Path.GetDirectoryName(p.TrimEnd('\\'))); }
         }
         // Epic: su lista de manifiestos y su lista de instalados.
-        var pd = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-        var manifiestos = Path.Combine(pd, @"Epic\EpicGamesLauncher\Data\Manifests");
+        var comunes = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+        var manifiestos = Path.Combine(comunes, @"Epic\EpicGamesLauncher\Data\Manifests");
         if (Directory.Exists(manifiestos))
             foreach (var m in Directory.GetFiles(manifiestos, "*.item"))
             {
@@ -112,12 +111,12 @@ public static class Rutas
             }
         try
         {
-            var lancha = Path.Combine(pd, @"Epic\UnrealEngineLauncher\LauncherInstalled.dat");
-            if (File.Exists(lancha))
+            var instalados = Path.Combine(comunes, @"Epic\UnrealEngineLauncher\LauncherInstalled.dat");
+            if (File.Exists(instalados))
             {
                 // Every Epic installation is added, not only GTA V. BuscarGta drops the ones
                 // without a GTA executable.
-                foreach (var en in JsonDocument.Parse(File.ReadAllText(lancha)).RootElement.GetProperty("InstallationList").EnumerateArray())
+                foreach (var en in JsonDocument.Parse(File.ReadAllText(instalados)).RootElement.GetProperty("InstallationList").EnumerateArray())
                     if (en.TryGetProperty("InstallLocation", out var lugar)) s.Add(lugar.GetString());
             }
         }
@@ -129,9 +128,9 @@ public static class Rutas
             foreach (var raiz in new[] { Registry.CurrentUser, Registry.LocalMachine })
             using (var clave = raiz.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall"))
                 foreach (var sub in clave?.GetSubKeyNames() ?? Array.Empty<string>())
-                using (var ee = clave.OpenSubKey(sub))
-                    if ((ee?.GetValue("DisplayName") as string)?.Contains("Grand Theft Auto V", StringComparison.OrdinalIgnoreCase) ?? false)
-                        s.Add(ee.GetValue("InstallLocation") as string);
+                using (var entrada = clave.OpenSubKey(sub))
+                    if ((entrada?.GetValue("DisplayName") as string)?.Contains("Grand Theft Auto V", StringComparison.OrdinalIgnoreCase) ?? false)
+                        s.Add(entrada.GetValue("InstallLocation") as string);
             // Y los accesos directos (mirando el destino real del acceso).
             foreach (var lnk in Accesos("Grand Theft Auto").Concat(Accesos("GTA")))
                 s.Add(RaizGta(lnk));

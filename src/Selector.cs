@@ -89,23 +89,23 @@ public class Selector : Ventana
       // The list can ask to draw with index -1 when empty; there is nothing to paint then.
       if (e.Index < 0) return;
       Lugar p = (Lugar)lista.Items[e.Index];
-      bool sobre = (e.State & DrawItemState.Selected) != 0;
-      using Font a = Tema.Letra(11.5f, true), chica = Tema.Letra(9.5f);
+      bool elegida = (e.State & DrawItemState.Selected) != 0;
+      using Font grande = Tema.Letra(11.5f, true), chica = Tema.Letra(9.5f);
       // Alternating rows use two background colors; the selected row uses the red fill and a 3 px
       // left bar.
-      using (SolidBrush b = new(sobre ? Tema.RojoFondo : e.Index % 2 == 0 ? Tema.Tarjeta : Tema.Panel))
+      using (SolidBrush b = new(elegida ? Tema.RojoFondo : e.Index % 2 == 0 ? Tema.Tarjeta : Tema.Panel))
         e.Graphics.FillRectangle(b, e.Bounds);
-      if (sobre) using (SolidBrush b = new(Tema.Rojo))
+      if (elegida) using (SolidBrush b = new(Tema.Rojo))
           e.Graphics.FillRectangle(b, e.Bounds.X, e.Bounds.Y, Tema.Px(3), e.Bounds.Height);
       Rectangle r = e.Bounds;
       r.X += Tema.Px(16);
       r.Width -= Tema.Px(20);
-      TextRenderer.DrawText(e.Graphics, p.Que, a,
+      TextRenderer.DrawText(e.Graphics, p.Que, grande,
           new Rectangle(r.X, r.Y + Tema.Px(5), r.Width, Tema.Px(22)), Tema.Texto,
           TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
       TextRenderer.DrawText(e.Graphics, p.Donde, chica,
           new Rectangle(r.X, r.Y + Tema.Px(27), r.Width, Tema.Px(18)),
-          sobre ? Tema.RojoClaro : Tema.GrisOscuro,
+          elegida ? Tema.RojoClaro : Tema.GrisOscuro,
           TextFormatFlags.NoPrefix | TextFormatFlags.PathEllipsis);
     };
     Mostrar(opciones);

@@ -133,7 +133,7 @@ namespace NorroVex
         {
             // It only acts as a dialog, with the overlay and without min or max, when the owner is
             // visible and not minimized.
-            if (Owner is { Visible: true, WindowState: not FormWindowState.Minimized } du)
+            if (Owner is { Visible: true, WindowState: not FormWindowState.Minimized } duenio)
             {
                 // Under Mono, changing it once the handle exists recreates the window and leaves the first one behind.
                 if (!EnMono) ShowInTaskbar = false; // el diálogo no aparece en la barra de tareas
@@ -145,11 +145,11 @@ namespace NorroVex
                 {
                     FormBorderStyle = FormBorderStyle.None, BackColor = Color.Black, Text = "",
                     Opacity = 0.6, ShowInTaskbar = false,
-                    StartPosition = FormStartPosition.Manual, Bounds = du.Bounds
+                    StartPosition = FormStartPosition.Manual, Bounds = duenio.Bounds
                 };
                 // The overlay is owned by the owner form, so it stays above the owner and below
                 // this dialog.
-                velo.Show(du);
+                velo.Show(duenio);
                 velo.Click += (_, _) => Activate(); // un clic en el velo devuelve el foco al diálogo
             }
             Escalado.Aplicar(this);
@@ -254,8 +254,8 @@ namespace NorroVex
             // LParam holds signed 16-bit screen coordinates, so monitors to the left of or above
             // the primary one give negative values.
             var p = PointToClient(new Point(unchecked((short)m.LParam.ToInt64()), unchecked((short)(m.LParam.ToInt64() >> 16))));
-            int m6 = Tema.Px(7);
-            bool izq = p.X < m6, der = p.X >= ClientSize.Width - m6, arr = p.Y < m6, aba = p.Y >= ClientSize.Height - m6;
+            int borde = Tema.Px(7);
+            bool izq = p.X < borde, der = p.X >= ClientSize.Width - borde, arr = p.Y < borde, aba = p.Y >= ClientSize.Height - borde;
             // Standard hit-test codes: corners are checked before single edges, so a corner wins
             // where two edges overlap.
             int r = arr & izq ? 13 : arr & der ? 14 : aba & izq ? 16 : aba & der ? 17 : izq ? 10 : der ? 11 : arr ? 12 : aba ? 15 : 0;
