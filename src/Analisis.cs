@@ -9,7 +9,7 @@ namespace NorroVex
 {
 public class Analisis
 {
-	int n;
+	int contador;
 
 	public string Nombre { get; set; }
 	public bool Premium { get; set; }
@@ -36,7 +36,7 @@ public class Analisis
 		string limpio = string.Concat(nombre.Split(Path.GetInvalidFileNameChars()));
 		// The running counter prefix keeps two files with the same cleaned name from overwriting
 		// each other, e.g. 0000_a.ytd and 0001_a.ytd.
-		string ruta = Path.Combine(Tmp, $"{n++:0000}_{limpio}");
+		string ruta = Path.Combine(Tmp, $"{contador++:0000}_{limpio}");
 		File.WriteAllBytes(ruta, datos);
 		return ruta;
 	}

@@ -82,7 +82,7 @@ public static class Biblioteca
                 {
                     var n = Path.GetFileName(f).ToLowerInvariant();
                     a.Archivos.Add(new Archivo { Origen = a.Copiar(n, File.ReadAllBytes(f)), Nombre = n, Pista = n,
-                        Destino = new Pieza { Rpf = "@skin", Interna = "content\\skin.rpf\\x64\\skin_final.rpf\\" + n, Que = Indice.Amigable(n) + " (FiveM)" } });
+                        Destino = new Pieza { Rpf = "@skin", Interna = Rpf.SkinFinal + "\\" + n, Que = Indice.Amigable(n) + " (FiveM)" } });
                 }
                 continue;
             }
@@ -90,19 +90,19 @@ public static class Biblioteca
             // An empty answer cancels everything: the temporary files are removed and null is
             // returned.
             if (string.IsNullOrEmpty(nuevo)) { Limpiar(a); return null!; }
-            if (!Regex.IsMatch(nuevo, "^[a-z0-9_]+$")) { Limpiar(a); throw new Aviso($"«{nuevo}» no sirve como nombre de vehículo: solo letras, números y _ (por ejemplo " + "scoutpd" + "). No se tocó nada."); }
+            if (!Regex.IsMatch(nuevo, "^[a-z0-9_]+$")) { Limpiar(a); throw new Aviso($"«{nuevo}» no sirve como nombre de vehículo: solo letras, números y _ (por ejemplo scoutpd). No se tocó nada."); }
             servidor = true;
             // Files are renamed to the server's model name. The original path stays as the source
             // of each file.
-            var lista = g.Select(f => { var n = Path.GetFileName(f); return (Grupos.Renombrar(n, g.Key, nuevo).ToLowerInvariant(), f); }).ToList();
+            var lista = g.Select(f => { var n = Path.GetFileName(f); return (Nombre: Grupos.Renombrar(n, g.Key, nuevo).ToLowerInvariant(), Ruta: f); }).ToList();
             // Si falta la versión de alta definición, se usa la normal con ese nombre.
             foreach (var (normal, hd) in new[] { (nuevo + ".yft", nuevo + "_hi.yft"), (nuevo + ".ytd", nuevo + "+hi.ytd") })
-                if (lista.All(x => x.Item1 != hd))
+                if (lista.All(x => x.Nombre != hd))
                 {
-                    var baja = lista.FirstOrDefault(x => x.Item1 == normal);
+                    var baja = lista.FirstOrDefault(x => x.Nombre == normal);
                     // The hi slot is filled only when the normal file exists. Both entries then
                     // read the same source file.
-                    if (baja.Item2 != null) lista.Add((hd, baja.Item2));
+                    if (baja.Ruta != null) lista.Add((hd, baja.Ruta));
                 }
             foreach (var (n, f) in lista)
                 a.Archivos.Add(new Archivo { Origen = a.Copiar(n, File.ReadAllBytes(f)), Nombre = n, Pista = n,
@@ -196,10 +196,10 @@ public static class Biblioteca
         // Un .oiv: un assembly.xml y los archivos dentro de content/.
         if (z.GetEntry("assembly.xml") != null && z.Entries.Any(e => e.FullName.StartsWith("content/", StringComparison.OrdinalIgnoreCase)))
         { Paquete(a, Path.GetFileName(f), z.Entries.Where(e => e.Name != "").Select(e => { using var s = e.Open(); var m = new MemoryStream(); s.CopyTo(m); return (e.FullName, m.ToArray()); }).ToList()); return; }
-        var rv = z.Entries.FirstOrDefault(e => e.Name.Equals("LEEME.txt", StringComparison.OrdinalIgnoreCase));
+        var leeme = z.Entries.FirstOrDefault(e => e.Name.Equals("LEEME.txt", StringComparison.OrdinalIgnoreCase));
         // Without a manifest, the origin depends only on the readme starting with the app's name;
         // any BOM is stripped first.
-        if (rv != null && new StreamReader(rv.Open()).ReadToEnd().TrimStart('\uFEFF').StartsWith("NorroVex")) a.Origen = "daltavo";
+        if (leeme != null && new StreamReader(leeme.Open()).ReadToEnd().TrimStart('\uFEFF').StartsWith("NorroVex")) a.Origen = "daltavo";
         if (z.GetEntry("daltavo.json") is { } mf)
         {
             var d = JsonDocument.Parse(new StreamReader(mf.Open()).ReadToEnd()).RootElement;
@@ -212,8 +212,8 @@ public static class Biblioteca
             if (d.TryGetProperty("agarre", out var ag) && ag.ValueKind == JsonValueKind.Array)
                 try { a.Agarre = ag.EnumerateArray().Select(x => new AgarreArma { Modelo = x.GetProperty("modelo").GetString(), Desvio = x.GetProperty("desvio").EnumerateArray().Select(v => v.GetDouble()).ToArray() }).Where(x => x.Modelo != null && x.Desvio.Length == 3).ToList(); }
                 catch (Exception e) when (e is KeyNotFoundException or InvalidOperationException or FormatException) { a.Agarre = null; }
-            if (d.TryGetProperty("manejo", out var mjf) && mjf.ValueKind == JsonValueKind.Array)
-                a.Manejo = mjf.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.Object && x.TryGetProperty("item", out var it) && it.ValueKind == JsonValueKind.String && x.TryGetProperty("modelo", out var mo) && mo.ValueKind == JsonValueKind.String && Regex.IsMatch(mo.GetString()!, "^[a-z0-9_]+$"))
+            if (d.TryGetProperty("manejo", out var manejo) && manejo.ValueKind == JsonValueKind.Array)
+                a.Manejo = manejo.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.Object && x.TryGetProperty("item", out var it) && it.ValueKind == JsonValueKind.String && x.TryGetProperty("modelo", out var mo) && mo.ValueKind == JsonValueKind.String && Regex.IsMatch(mo.GetString()!, "^[a-z0-9_]+$"))
                     .Select(x => new ManejoVeh { Item = x.GetProperty("item").GetString(), Modelo = x.GetProperty("modelo").GetString() }).ToList() is { Count: > 0 } l ? l : null;
             // A file list in the manifest replaces the per-entry scan below, and the method
             // returns.
@@ -350,12 +350,12 @@ public static class Biblioteca
         if (juego != null && !string.IsNullOrEmpty(gta) && File.Exists(Path.Combine(gta, juego)))
         {
             var orig = Rpf.Archivos(Rpf.Abrir(Path.Combine(gta, juego)));
-            int por = 0;
+            int vistos = 0;
             foreach (var (q, e) in archivos)
             {
                 // Progress is reported once every 200 entries, not for each file, so the status
                 // text isn't flooded on large archives.
-                if (++por % 200 == 0) estado?.Invoke($"Comparando con tu juego: {por} de {archivos.Count}…");
+                if (++vistos % 200 == 0) estado?.Invoke($"Comparando con tu juego: {vistos} de {archivos.Count}…");
                 var datos = Rpf.Leer(e);
                 // A file is kept when the original lacks it, its size differs or its bytes differ.
                 // The size check comes first, so most changed files are caught without reading the
@@ -378,30 +378,30 @@ public static class Biblioteca
     /// </summary>
     public static string CambiarEnMod(Mod m, string raiz, string nueva)
     {
-        var fs = m.Piezas.Where(p => Grupos.Raiz(p.Nombre) == raiz).Select(p => (Pic: p, Archivo: new Archivo { Nombre = p.Nombre, Destino = p })).ToList();
+        var fs = m.Piezas.Where(p => Grupos.Raiz(p.Nombre) == raiz).Select(p => (Pieza: p, Archivo: new Archivo { Nombre = p.Nombre, Destino = p })).ToList();
         if (fs.Count == 0) throw new Aviso("Eso ya no está en el mod.");
         // The index is needed only when some piece targets the game itself; skin pieces don't use
         // it.
-        if (fs.Any(y => y.Pic.Rpf != "@skin")) Indice.Asegurar(null);
+        if (fs.Any(y => y.Pieza.Rpf != "@skin")) Indice.Asegurar(null);
         // Grupos.Cambiar returns how many files found no place. If any failed, the exception is
         // thrown before anything is restored or saved.
         if (Grupos.Cambiar(fs.Select(y => y.Archivo), nueva) is int mal && mal > 0)
             throw new Aviso($"{mal} archivo(s) no tienen lugar en tu juego con ese nombre: no cambié nada.");
-        var archivos = fs.Select(t => t.Pic.Archivo).ToList();
+        var archivos = fs.Select(t => t.Pieza.Archivo).ToList();
         // Si estaba instalado: primero se restaura y luego se instala con el destino nuevo.
-        var pues = Datos.Inv.Puestas.Where(x => x.Mod == m.Id && archivos.Contains(x.Archivo)).Select(x => Datos.Inst(x.Inst)).Where(i => i != null)
+        var insts = Datos.Inv.Puestas.Where(x => x.Mod == m.Id && archivos.Contains(x.Archivo)).Select(x => Datos.Inst(x.Inst)).Where(i => i != null)
             .Select(i => i!).Distinct().ToList();
         // Restoring must come before the destination fields change. Otherwise the restore would
         // use the new paths and leave the old replaced files in the game.
-        if (pues.Count > 0) Instalador.RestaurarPiezas(m, archivos);
+        if (insts.Count > 0) Instalador.RestaurarPiezas(m, archivos);
         foreach (var (p, a) in fs) { p.Rpf = a.Destino.Rpf; p.Interna = a.Destino.Interna; p.Que = a.Destino.Que; }
         Datos.GuardarMod(m);
         // The reinstall uses a temporary Mod that holds only the changed pieces, so the rest of
         // the mod is not installed again.
-        foreach (var i in pues) Instalador.Instalar(new Mod { Id = m.Id, Nombre = m.Nombre, Origen = m.Origen, Premium = m.Premium, Piezas = fs.Select(t => t.Pic).ToList() }, i, true, null);
+        foreach (var i in insts) Instalador.Instalar(new Mod { Id = m.Id, Nombre = m.Nombre, Origen = m.Origen, Premium = m.Premium, Piezas = fs.Select(t => t.Pieza).ToList() }, i, true, null);
         var que = Grupos.Que(fs.Select(t => t.Archivo));
-        Datos.Registrar($"\"{m.Nombre}\": ahora reemplaza {que} ({fs.Count} archivos){(pues.Count > 0 ? ", cambiado también en " + string.Join(", ", pues.Select(i => i.Nombre)) + "." : ".")}");
-        return pues.Count > 0 ? $"Listo: cambié 1 arma en {string.Join(", ", pues.Select(i => i.Nombre))} ({que}). Lo demás quedó igual." : $"Listo: ahora reemplaza {que}.";
+        Datos.Registrar($"\"{m.Nombre}\": ahora reemplaza {que} ({fs.Count} archivos){(insts.Count > 0 ? ", cambiado también en " + string.Join(", ", insts.Select(i => i.Nombre)) + "." : ".")}");
+        return insts.Count > 0 ? $"Listo: cambié 1 arma en {string.Join(", ", insts.Select(i => i.Nombre))} ({que}). Lo demás quedó igual." : $"Listo: ahora reemplaza {que}.";
     }
 
     /// <summary>Saca del mod lo que reemplaza una pieza. Si estaba instalado, lo restaura del respaldo.</summary>
@@ -470,12 +470,12 @@ public static class Biblioteca
             {
                 var m = propios[k];
                 var copia = new Mod { Nombre = m.Nombre, Fecha = m.Fecha };
-                foreach (var p2 in m.Piezas)
+                foreach (var pieza in m.Piezas)
                 {
                     // Entries are prefixed with the mod's index, so files with the same name from
                     // different mods don't clash.
-                    z.CreateEntryFromFile(Path.Combine(Datos.CarpetaMod(m), p2.Archivo), $"{k}/{p2.Archivo}");
-                    copia.Piezas.Add(new Pieza { Archivo = $"{k}/{p2.Archivo}", Rpf = p2.Rpf, Interna = p2.Interna, Que = p2.Que, Tipo = p2.Tipo });
+                    z.CreateEntryFromFile(Path.Combine(Datos.CarpetaMod(m), pieza.Archivo), $"{k}/{pieza.Archivo}");
+                    copia.Piezas.Add(new Pieza { Archivo = $"{k}/{pieza.Archivo}", Rpf = pieza.Rpf, Interna = pieza.Interna, Que = pieza.Que, Tipo = pieza.Tipo });
                 }
                 kit.Add(copia);
             }

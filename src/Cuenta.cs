@@ -123,8 +123,7 @@ public class Cuenta
                 // deadline.
                 if (quedan <= TimeSpan.Zero || !escucha.Server.Poll((int)Math.Min(quedan.TotalMicroseconds, int.MaxValue), SelectMode.SelectRead))
                     throw new Aviso("No llegó la respuesta de la web. Vuelve a tocar \"Entrar con Discord\".");
-                var c = escucha.AcceptTcpClient();
-                using (c)
+                using (var c = escucha.AcceptTcpClient())
                 {
                     // This stops a client that connects but never sends from blocking the loop. A
                     // read timeout surfaces as IOException and that connection is skipped.
@@ -282,12 +281,12 @@ public class Cuenta
 
     public Yo LeerYo() => Yo = Leer<Yo>(HttpMethod.Get, "/api/app/yo");
 
-    private static string Q(Protocolo.Pedido p) => "u=" + Uri.EscapeDataString(p.U)
+    private static string Consulta(Protocolo.Pedido p) => "u=" + Uri.EscapeDataString(p.U)
         + (p.N is null ? "" : "&n=" + Uri.EscapeDataString(p.N))
         + (p.F is null ? "" : "&f=" + Uri.EscapeDataString(p.F));
 
     /// <summary>Lo disponible de un vehículo, según la web.</summary>
-    public InfoPack Info(Protocolo.Pedido p) => Leer<InfoPack>(HttpMethod.Get, "/api/app/info?" + Q(p));
+    public InfoPack Info(Protocolo.Pedido p) => Leer<InfoPack>(HttpMethod.Get, "/api/app/info?" + Consulta(p));
 
     /// <summary>Tus animaciones; <paramref name="armas"/> va en la consulta solo si no está vacío.</summary>
     public TusAnimaciones Animaciones(string? armas) => Leer<TusAnimaciones>(HttpMethod.Get,
@@ -349,7 +348,7 @@ public class Cuenta
         if (!Conectada) return null;
         // This call still goes through Pedir, so an expired session signs the user out and throws.
         // Only a non-success status returns null quietly.
-        using var r = Pedir(HttpMethod.Get, "/api/app/foto?" + Q(p), null);
+        using var r = Pedir(HttpMethod.Get, "/api/app/foto?" + Consulta(p), null);
         return r.IsSuccessStatusCode ? r.Content.ReadAsByteArrayAsync().Result : null;
     }
 
@@ -379,7 +378,7 @@ public class Cuenta
         var piezas = anim ?? Ordenar.PackAnimaciones(null);
         // X-Cola asks the server to queue the request. It answers 202, or 200 with JSON, while
         // waiting, and a 200 with any other type is the file itself.
-        var pedida = Pedir(HttpMethod.Get, "/api/app/pack?" + Q(p) + (piezas is null ? "" : "&anim=" + Uri.EscapeDataString(piezas)), null, cola: true);
+        var pedida = Pedir(HttpMethod.Get, "/api/app/pack?" + Consulta(p) + (piezas is null ? "" : "&anim=" + Uri.EscapeDataString(piezas)), null, cola: true);
         var limite = DateTime.UtcNow + EsperaMaxima;
         string? id = null;
 

@@ -502,7 +502,7 @@ public static partial class Instalador
     }
 
     /// <summary>Vuelve el archivo de la app con tus mods; el que pusiste a mano queda guardado aparte.</summary>
-    public static string VolverAlDeLaApp(ArchivoTocado at, Action<string> e)
+    public static string VolverAlDeLaApp(ArchivoTocado at, Action<string> estado)
     {
         var inst = Datos.Inst(at.Inst)!;
         Ordenar.Apartar(inst, at.Ruta, "", Path.GetFileName(at.Ruta) + " que pusiste a mano", "volviste al de la app", null);
@@ -510,19 +510,19 @@ public static partial class Instalador
         else Rpf.Copiar(at.Copia!, at.Ruta);
         Refrescar(at);
         Datos.Guardar();
-        var n = DeNuevo(at, inst, e);
+        var n = DeNuevo(at, inst, estado);
         var texto = $"Volvió el {Path.GetFileName(at.Ruta)} de la app en {inst.Nombre}, con tus mods ({n} archivos).";
         Datos.Registrar(texto);
         return texto;
     }
 
     /// <summary>Vuelve a poner cada mod que estaba en el archivo (conservan sus originales).</summary>
-    static int DeNuevo(ArchivoTocado at, Instalacion inst, Action<string>? e)
+    static int DeNuevo(ArchivoTocado at, Instalacion inst, Action<string>? estado)
     {
         var ps = Datos.Inv.Puestas.Where(x => Mismo(x.Ruta, at.Ruta)).ToList();
         foreach (var g in ps.GroupBy(x => x.Mod))
             if (Datos.ModPorId(g.Key) is { } m)
-                Instalar(new Mod { Id = m.Id, Nombre = m.Nombre, Origen = m.Origen, Premium = m.Premium, Piezas = m.Piezas.Where(p => g.Any(x => x.Archivo == p.Archivo)).ToList() }, inst, true, e, false);
+                Instalar(new Mod { Id = m.Id, Nombre = m.Nombre, Origen = m.Origen, Premium = m.Premium, Piezas = m.Piezas.Where(p => g.Any(x => x.Archivo == p.Archivo)).ToList() }, inst, true, estado, false);
         return ps.Count;
     }
 

@@ -84,8 +84,8 @@ public static class Manejo
                         var inst = Datos.Inst(g.Key.Inst);
                         // When the archive has other pending changes, Reaplicar puts back all of
                         // them. Otherwise only this vehicle's pieces are installed.
-                        var a = Instalador.RevisarCambios().FirstOrDefault(a => a.Ruta.Equals(g.First().Ruta, StringComparison.OrdinalIgnoreCase));    // el mismo archivo con otros cambios suyos: el instalador pone el del mod y el resto encima
-                        if (a != null) Instalador.Reaplicar(a, estado);
+                        var cambiado = Instalador.RevisarCambios().FirstOrDefault(a => a.Ruta.Equals(g.First().Ruta, StringComparison.OrdinalIgnoreCase));    // el mismo archivo con otros cambios suyos: el instalador pone el del mod y el resto encima
+                        if (cambiado != null) Instalador.Reaplicar(cambiado, estado);
                         else Instalador.Instalar(new Mod { Id = m.Id, Nombre = m.Nombre, Origen = m.Origen, Premium = m.Premium,
                             Piezas = piezas.Where(p => g.Any(x => x.Archivo == p.Archivo)).ToList() }, inst, true, estado, false);
                     }

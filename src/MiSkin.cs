@@ -20,7 +20,7 @@ public static class MiSkin
     ///  y, entre esos, el más reciente. La lista sale ordenada por nombre.</summary>
     public static List<Arma> Armas(Instalacion inst)
     {
-        var armas = Ordenar.Leer(inst).Cosas
+        return Ordenar.Leer(inst).Cosas
             .Where(c => c.Raiz.StartsWith("w_"))
             .GroupBy(c => c.Raiz)
             .Select(g =>
@@ -40,8 +40,7 @@ public static class MiSkin
             })
             .Where(a => a != null)
             .OrderBy(a => a!.Que)
-            .ToList();
-        return armas!;
+            .ToList()!;
     }
 
     /// <summary>Analiza lo que se trajo para cambiarlo en Mi Skin.</summary>
@@ -84,7 +83,7 @@ public static class MiSkin
             x.Nombre = n;
             // Pieces with a Tipo go straight into content\skin.rpf; the rest go into the nested
             // skin_final.rpf.
-            x.Destino = new Pieza { Rpf = "@skin", Interna = x.Destino?.Tipo != null ? $@"content\skin.rpf\{n}" : $@"content\skin.rpf\x64\skin_final.rpf\{n}", Que = Indice.Amigable(n), Tipo = x.Destino?.Tipo };
+            x.Destino = new Pieza { Rpf = "@skin", Interna = x.Destino?.Tipo != null ? $@"content\skin.rpf\{n}" : $@"{Rpf.SkinFinal}\{n}", Que = Indice.Amigable(n), Tipo = x.Destino?.Tipo };
         }
         // The files are renamed from cual to raiz so they take the slot of the weapon being
         // replaced.

@@ -28,7 +28,7 @@ public static class Protocolo
             k.SetValue("", "URL:NorroVex");
             // An empty "URL Protocol" value is what makes Windows treat this key as a link type.
             k.SetValue("URL Protocol", "");
-            using (var i0 = k.CreateSubKey(@"DefaultIcon")) i0.SetValue("", $"\"{exe}\",0");
+            using (var icono = k.CreateSubKey(@"DefaultIcon")) icono.SetValue("", $"\"{exe}\",0");
             using var c = k.CreateSubKey(@"shell\open\command");
             c.SetValue("", Comando(exe));
         }
@@ -59,9 +59,9 @@ public static class Protocolo
             || !Rutas.Contains(ruta.Split('?')[0]) && !Regex.IsMatch(ruta.Split('?')[0], "^/(original|subidos)/[^/]+$")) return null;
         // Control characters and angle brackets are removed and the name is cut to 80 characters;
         // an empty result becomes null.
-        var nicks = Regex.Replace(q["n"] ?? "", @"[\x00-\x1f<>]", "").Trim();
+        var nombre = Regex.Replace(q["n"] ?? "", @"[\x00-\x1f<>]", "").Trim();
         var foto = q["f"];
-        return new Pedido(ruta, nicks.Length > 0 ? nicks[..Math.Min(80, nicks.Length)] : null,
+        return new Pedido(ruta, nombre.Length > 0 ? nombre[..Math.Min(80, nombre.Length)] : null,
             foto is not null && Regex.IsMatch(foto, @"^miniaturas/[\w./-]+\.webp$") && !foto.Contains("..") ? foto : null);
     }
 

@@ -66,7 +66,7 @@ public static class Reporte
             foreach (var p in g)
             {
                 long? bytes = null; string? h = null; bool? igual = null;
-                string? estea = err;
+                string? problema = err;
                 try
                 {
                     mods.TryGetValue(p.Mod, out var m);
@@ -85,7 +85,7 @@ public static class Reporte
                     else if (rpf != null)
                     {
                         var f = Rpf.Buscar(rpf, p.Interna);
-                        if (f == null) estea = "no está dentro del .rpf";
+                        if (f == null) problema = "no está dentro del .rpf";
                         else
                         {
                             var b = Rpf.Leer(f);
@@ -96,9 +96,9 @@ public static class Reporte
                         }
                     }
                 }
-                catch (Exception e) { estea = e.Message; }
+                catch (Exception e) { problema = e.Message; }
                 archivos.Add(new { inst = NombreInst(p.Inst), ruta = Sin(p.Ruta), interna = p.Interna, mod = p.ModNombre,
-                    fecha = p.Fecha.ToString("yyyy-MM-dd HH:mm"), tamanos = bytes, sha = h, igual, estado = Sin(estea) });
+                    fecha = p.Fecha.ToString("yyyy-MM-dd HH:mm"), tamanos = bytes, sha = h, igual, estado = Sin(problema) });
             }
         }
 
@@ -130,9 +130,9 @@ public static class Reporte
                     otros.Add(new { fivem = fv.Nombre, rpf = Sin(cosa.Rpf), interna = cosa.Interna, tamanos = bytes, sha = h });
                 }
                 otros.AddRange(lectura.Paquetes.Where(p => p.Puesta == null)
-                    .Select(p => (object)new { fivem = fv.Nombre, rpf = Sin(p.Rpf), interna = "", que = p.Que }));
-                otros.AddRange(lectura.Otros.Select(o => (object)new { fivem = fv.Nombre, rpf = Sin(o), interna = "" }));
-                choques.AddRange(lectura.Choques.Select(ch => (object)new
+                    .Select(p => new { fivem = fv.Nombre, rpf = Sin(p.Rpf), interna = "", que = p.Que }));
+                otros.AddRange(lectura.Otros.Select(o => new { fivem = fv.Nombre, rpf = Sin(o), interna = "" }));
+                choques.AddRange(lectura.Choques.Select(ch => new
                 {
                     fivem = fv.Nombre, que = ch.Que, porque = Sin(ch.Porque), queda = ch.Queda,
                     sobran = ch.Sobran.Select(s => Sin(s.Item1) + (s.Item2 == "" ? "" : " | " + s.Item2)).ToList()
@@ -166,7 +166,7 @@ public static class Reporte
                     .GroupBy(x => x.Interna, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
                 // Only archives that hold content\skin.rpf\ paths, or are named skin.rpf or
                 // norrovex.rpf, get per-file rows. Every archive still feeds the weapon sightings.
-                var deElla = dentro.Keys.Any(k => k.StartsWith(@"content\skin.rpf\", StringComparison.OrdinalIgnoreCase))
+                var esSkin = dentro.Keys.Any(k => k.StartsWith(@"content\skin.rpf\", StringComparison.OrdinalIgnoreCase))
                     || Path.GetFileName(ruta).ToLowerInvariant() is "skin.rpf" or "norrovex.rpf";
                 // Las armas que pone la app en este .rpf, para ver si otro archivo las repite o las nombra.
                 var propios = dentro.Keys.Where(k => suyas.ContainsKey(k) || entero != null)
@@ -178,13 +178,13 @@ public static class Reporte
                     // An entry on this exact inner path takes priority. Otherwise a record for the
                     // whole .rpf (Interna empty) claims every file inside it.
                     var p = suyas.GetValueOrDefault(k) ?? entero;   // quién lo puso
-                    var pa = ArmaDe(n);
-                    var po = p?.ModNombre ?? "no lo puso la app";
+                    var arma = ArmaDe(n);
+                    var quien = p?.ModNombre ?? "no lo puso la app";
                     // Files that Grupos.AgarreDe already maps are left out of the sightings, so
                     // only files that fall back to ArmaBase are compared across places.
-                    if (pa != null && Grupos.AgarreDe(n) == null)
-                        vistas.Add((fv.Nombre, pa, Path.GetFileName(ruta), k.Contains('\\') ? k[..k.LastIndexOf('\\')] : "(raíz)", po, n));
-                    if (deElla)
+                    if (arma != null && Grupos.AgarreDe(n) == null)
+                        vistas.Add((fv.Nombre, arma, Path.GetFileName(ruta), k.Contains('\\') ? k[..k.LastIndexOf('\\')] : "(raíz)", quien, n));
+                    if (esSkin)
                     {
                         long tam = -1; string? sh = null; string? texto = null;
                         try
@@ -201,19 +201,19 @@ public static class Reporte
                         // the same .rpf is marked as a duplicate. Otherwise, a .meta or .xml under
                         // 2,000,000 bytes is searched for those weapon names, leaving out the
                         // files in Fijo that ship with the mod.
-                        if (p == null && pa != null && propios.Contains(pa)) po += " · duplicado de " + pa;
+                        if (p == null && arma != null && propios.Contains(arma)) quien += " · duplicado de " + arma;
                         else if (texto != null && !Fijo(k))
                         {
                             // The lookahead keeps a name from matching as the start of a longer
                             // one, so an "x" in "xyz" does not count.
                             var nombradas = propios.Where(a => Regex.IsMatch(texto, Regex.Escape(a) + "(?![a-z0-9])", RegexOptions.IgnoreCase)).ToList();
-                            if (nombradas.Count > 0) po += " · nombra a " + string.Join(", ", nombradas);
+                            if (nombradas.Count > 0) quien += " · nombra a " + string.Join(", ", nombradas);
                         }
-                        filas.Add((k, tam, sh, po, p != null));
-                        if (p == null && !Fijo(k)) noApp.Add($"{fv.Nombre} › {Path.GetFileName(ruta)} | {k} | {tam} | {sh} | {po}");
+                        filas.Add((k, tam, sh, quien, p != null));
+                        if (p == null && !Fijo(k)) noApp.Add($"{fv.Nombre} › {Path.GetFileName(ruta)} | {k} | {tam} | {sh} | {quien}");
                     }
                 }
-                if (deElla) skins.Add((fv.Nombre, ruta, filas));
+                if (esSkin) skins.Add((fv.Nombre, ruta, filas));
             }
 
         // La misma arma en más de un lugar del mismo FiveM.
@@ -228,16 +228,16 @@ public static class Reporte
             }).ToList();
 
         // El reporte puede ser enorme (cientos de archivos): se resume hasta que entre en el tope de 300 KB.
-        var salida = Cmv(0);
+        var salida = EnJson(0);
         // The report is serialized at most three times: level 0 in full, then 1 and 2 only while
         // the UTF-8 byte count stays above 300,000. Level 2 can still come out bigger than the
         // cap; nothing cuts it after that.
         for (int nivel = 1; nivel <= 2 && Encoding.UTF8.GetByteCount(salida) > 300_000; nivel++)
-            salida = Cmv(nivel);
+            salida = EnJson(nivel);
         return salida;
 
         // Todo en JSON, más resumido cuanto más alto el nivel.
-        string Cmv(int nivel)
+        string EnJson(int nivel)
         {
             // Levels 0 and 1 keep up to 700 entries per list and 60 log lines; level 2 keeps 150
             // entries and 20 lines. The "mas..." fields carry how many were dropped, for example

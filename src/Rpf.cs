@@ -40,9 +40,9 @@ public static class Rpf
             if (!File.Exists(ruta) || !Path.GetFileName(ruta).Equals("Skin.rpf", StringComparison.OrdinalIgnoreCase)) return;
             // Skin.rpf is marked read-only only while it holds a handling_daltavo_*.meta file.
             // Otherwise it is unlocked again.
-            bool mod = Archivos(Abrir(ruta)).Keys.Any(k => { var x = k.Split('\\', '/'); var n = x[^1]; return n.StartsWith("handling_daltavo_", StringComparison.Ordinal) && n.EndsWith(".meta", StringComparison.Ordinal); });
+            bool conManejo = Archivos(Abrir(ruta)).Keys.Any(k => { var x = k.Split('\\', '/'); var n = x[^1]; return n.StartsWith("handling_daltavo_", StringComparison.Ordinal) && n.EndsWith(".meta", StringComparison.Ordinal); });
             var a = File.GetAttributes(ruta);
-            if (mod) File.SetAttributes(ruta, a | FileAttributes.ReadOnly);
+            if (conManejo) File.SetAttributes(ruta, a | FileAttributes.ReadOnly);
             else Libre(ruta);
         }
         catch (Exception) { }
@@ -73,7 +73,7 @@ public static class Rpf
     /// <summary>
     /// Entries that are themselves nested archives are excluded.
     /// </summary>
-    static bool EsArchivo(RpfFileEntry e) => ((RpfEntry)e).File.FindChildArchive(e) == null;
+    static bool EsArchivo(RpfFileEntry e) => e.File.FindChildArchive(e) == null;
 
     /// <summary>
     /// If two entries map to the same relative path, the first one found is kept.
@@ -105,18 +105,18 @@ public static class Rpf
     public static RpfDirectoryEntry Carpeta(RpfFile raiz, string interna, bool crear)
     {
         // The last segment is the file name, so the loop only walks the folders above it.
-        var midas = interna.Split('\\');
+        var partes = interna.Split('\\');
         var d = raiz.Root;
-        for (int i = 0; i < midas.Length - 1; i++)
+        for (int i = 0; i < partes.Length - 1; i++)
         {
-            var p = midas[i].ToLowerInvariant();
+            var p = partes[i].ToLowerInvariant();
             if (d.Directories.FirstOrDefault(x => x.NameLower == p) is { } sub) { d = sub; continue; }
             // A segment naming a nested .rpf is entered through that archive's root.
-            if (d.Files.FirstOrDefault(x => x.NameLower == p) is { } mete && mete.File.FindChildArchive(mete) is { } niño) { d = niño.Root; continue; }
+            if (d.Files.FirstOrDefault(x => x.NameLower == p) is { } entrada && entrada.File.FindChildArchive(entrada) is { } niño) { d = niño.Root; continue; }
             if (!crear) return null;
             // Nested archives are never created here, only plain folders.
-            if (p.EndsWith(".rpf")) throw new Aviso("Este mod va dentro de \"" + midas[i] + "\", que tu .rpf no tiene.");
-            d = RpfFile.CreateDirectory(d, midas[i]);
+            if (p.EndsWith(".rpf")) throw new Aviso("Este mod va dentro de \"" + partes[i] + "\", que tu .rpf no tiene.");
+            d = RpfFile.CreateDirectory(d, partes[i]);
         }
         return d;
     }
@@ -252,12 +252,12 @@ public static class Rpf
         // Only a package still on the template device is renamed. Packages that already have their
         // own device are left alone.
         var cfg = Buscar(skin, @"content\skin.rpf\content.xml"); if (cfg == null || Dispositivo(skin) != "mod_template") return false;
-        var rd = DispositivoNuevo();
+        var nuevo = DispositivoNuevo();
         // Both files get the same new device. Only the "mod_template:/" prefixes in content.xml
         // change.
-        var setup = Regex.Replace(Uno(m), @"<deviceName>\s*mod_template\s*</deviceName>", "<deviceName>" + rd + "</deviceName>");
-        var con = Uno(cfg).Replace("mod_template:/", rd + ":/");
-        string Uno(RpfFileEntry f) => Encoding.UTF8.GetString(Leer(f));
+        var setup = Regex.Replace(Texto(m), @"<deviceName>\s*mod_template\s*</deviceName>", "<deviceName>" + nuevo + "</deviceName>");
+        var con = Texto(cfg).Replace("mod_template:/", nuevo + ":/");
+        string Texto(RpfFileEntry f) => Encoding.UTF8.GetString(Leer(f));
         Poner(skin, @"content\skin.rpf\setup2.xml", Encoding.UTF8.GetBytes(setup));
         Poner(skin, @"content\skin.rpf\content.xml", Encoding.UTF8.GetBytes(con));
         return true;
