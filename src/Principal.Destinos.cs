@@ -69,8 +69,6 @@ public partial class Principal : Ventana
             else
             {
                 var algunaEsFiveM = Datos.Config.Instalaciones.Any(i => i.EsFiveM);
-                // "Legacy" here means any GTA V installation that Rutas.EsLegacy accepts.
-                var algunaEsLegacy = Datos.Config.Instalaciones.Any(i => !i.EsFiveM && Rutas.EsLegacy(i.Ruta));
                 void Bloque(string titulo, string sub, List<Instalacion> de, Color color)
                 {
                     // Blocks with no installations are left out entirely, titles included.
@@ -125,11 +123,11 @@ public partial class Principal : Ventana
     internal bool BuscarSolo()
     {
         // Folders that are already registered are dropped before anything is offered.
-        var enc = Rutas.BuscarFiveMs(4000).Select(f => ("FiveM", f)).Concat(Rutas.BuscarGta(false).Select(g => ("GTA V", g))).Where(x => !EstaEnLista(x.Item2)).ToList();
+        var enc = Rutas.BuscarFiveMs(4000).Select(f => (tipo: "FiveM", raiz: f)).Concat(Rutas.BuscarGta(false).Select(g => (tipo: "GTA V", raiz: g))).Where(x => !EstaEnLista(x.raiz)).ToList();
         // When the only finding is GTA V Enhanced and no GTA V is registered, the player gets the
         // Enhanced warning instead of an automatic add.
         if (enc.Count == 0 && !Datos.Config.Instalaciones.Any(i => !i.EsFiveM) && Rutas.BuscarGta(true).Count > 0)
-            return NoEncontramos(false, "Encontramos GTA V Enhanced. Los mods se instalan en el GTA V Legacy; si quieres usar el Enhanced, elígelo a mano.") || Datos.Config.Instalaciones.Count > 0;
+            return NoEncontramos(false, Rutas.SoloEnhanced) || Datos.Config.Instalaciones.Count > 0;
         if (enc.Count == 0)
         {
             Pista("No encontré FiveM ni GTA V solos: toca «Elegir la carpeta…» y busca la carpeta donde está FiveM.exe (o GTA5.exe).", null);
@@ -144,8 +142,8 @@ public partial class Principal : Ventana
             // nothing. For example, 6 findings produce 6 buttons: all, four single ones and
             // Cancel.
             var cortos = enc.Take(4).ToList();
-            var opcs = cortos.Select(x => $"{x.Item1} · {Path.GetPathRoot(x.Item2)}…{Path.GetFileName(x.Item2)}").Prepend("Agregar todos (recomendado)").Append("Cancelar").ToArray();
-            int q = Estilo.Preguntar(this, "Encontramos esto", "Estos son los que encontré en tu PC:\n\n" + string.Join("\n", enc.Select(x => $"• {x.Item1} en {x.Item2}")) + "\n\n¿Cuáles agrego?", opcs);
+            var opcs = cortos.Select(x => $"{x.tipo} · {Path.GetPathRoot(x.raiz)}…{Path.GetFileName(x.raiz)}").Prepend("Agregar todos (recomendado)").Append("Cancelar").ToArray();
+            int q = Estilo.Preguntar(this, "Encontramos esto", "Estos son los que encontré en tu PC:\n\n" + string.Join("\n", enc.Select(x => $"• {x.tipo} en {x.raiz}")) + "\n\n¿Cuáles agrego?", opcs);
             if (q == 0) usar = enc;
             else if (q >= 1 && q <= cortos.Count) usar = [cortos[q - 1]];
             else return Datos.Config.Instalaciones.Count > 0;
@@ -154,7 +152,7 @@ public partial class Principal : Ventana
         // Agregar returns the existing entry for a known folder, so repeated findings do not
         // duplicate.
         foreach (var (tipo, raiz) in usar) Agregar(tipo, raiz);
-        Estado("Encontrado: " + string.Join(" y ", usar.Select(x => $"{x.Item1} en {x.Item2}")) + ".");
+        Estado("Encontrado: " + string.Join(" y ", usar.Select(x => $"{x.tipo} en {x.raiz}")) + ".");
         return true;
     }
 

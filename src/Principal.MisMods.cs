@@ -32,7 +32,7 @@ public partial class Principal : Ventana
         var fila = Estilo.Fila();
         // With no mods, the button goes to the import page. Otherwise it uses the selected card,
         // falling back to the first mod.
-        var instalar = new Boton("Instalar…", true); instalar.Click += (_, _) => { var m = Datos.Mods(); if (m.Count == 0) Ir("instalar"); else DialogoInstalar(gal.Elegida?.Dato as Mod ?? m[0]); };
+        var instalar = new Boton("Instalar…", true); instalar.Click += (_, _) => { var mods = Datos.Mods(); if (mods.Count == 0) Ir("instalar"); else DialogoInstalar(gal.Elegida?.Dato as Mod ?? mods[0]); };
         var quitar = new Boton("Quitarlo del juego", false) { Height = 46 }; quitar.Click += (_, _) => { if ((gal.Elegida?.Dato as Mod ?? Datos.Mods().FirstOrDefault()) is {} m) QuitarMod(m); };
         var pack = new Boton("Agregar a un pack…", false) { Height = 46 }; pack.Click += (_, _) => { if ((gal.Elegida?.Dato as Mod ?? Datos.Mods().FirstOrDefault()) is {} m) AgregarAPack(m); };
         // Context menus are attached after the gallery is filled. Only photo cards get one, never
@@ -53,10 +53,10 @@ public partial class Principal : Ventana
 
     void DialogoInstalar(Mod m)
     {
-        var ok = ElegirDestinos("¿Dónde instalo \"" + m.Nombre + "\"?", m);
+        var destinos = ElegirDestinos("¿Dónde instalo \"" + m.Nombre + "\"?", m);
         // Nothing is installed if the destination dialog was cancelled. After installing, the page
         // is rebuilt so the "Instalado en" lines update.
-        if (ok != null) InstalarEn(m, ok, () => Ir("mods"));
+        if (destinos != null) InstalarEn(m, destinos, () => Ir("mods"));
     }
 
     internal Eleccion? ElegirDestinos(string titulo, Mod m)
@@ -81,12 +81,12 @@ public partial class Principal : Ventana
     {
         var packs = Datos.Config.Packs;
         var opciones = packs.Select(p => p.Nombre).Append("Pack nuevo…").Append("Cancelar").ToArray();
-        var pregunta = Estilo.Preguntar(this, "Agregar a un pack", "¿A qué pack agrego \"" + m.Nombre + "\"?", opciones);
+        var eleccion = Estilo.Preguntar(this, "Agregar a un pack", "¿A qué pack agrego \"" + m.Nombre + "\"?", opciones);
         // The options are every pack name, then "Pack nuevo…", then "Cancelar". With 2 packs, 0
         // and 1 pick a pack, 2 creates a new one and 3 cancels. A negative answer means the dialog
         // was closed without choosing. Anything above packs.Count is therefore a cancel.
-        if (pregunta < 0 || pregunta > packs.Count) return;
-        var pack = pregunta < packs.Count ? packs[pregunta] : NuevoPack();
+        if (eleccion < 0 || eleccion > packs.Count) return;
+        var pack = eleccion < packs.Count ? packs[eleccion] : NuevoPack();
         if (pack == null) return;
         // A mod is only added once, so adding it to the same pack again leaves the list unchanged.
         // The config is still saved.
@@ -198,7 +198,7 @@ public partial class Principal : Ventana
         using var ventana = new Ventana("Reportar un fallo", false, 40) { StartPosition = FormStartPosition.CenterParent, Width = 900 };
         var col = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, Dock = DockStyle.Top, Padding = new Padding(30, 22, 30, 12), BackColor = Tema.Fondo };
         col.Controls.Add(new Titulo("Esto es lo que", "se manda") { Width = 820 });
-        col.Controls.Add(Estilo.Etiqueta("Con tu reporte se manda solo lo de abajo: la versión de la app, dónde están tu FiveM y tu GTA V (sin tu nombre de usuario de Windows), los mods que instaló la app y sus archivos (nombre, tamaño y una huella corta), lo demás que hay en tus Skin.rpf de FiveM, los choques y las últimas líneas del Registro de la app. No se manda ningún archivo ni nada más de tu PC. Si tocas Cancelar, no se manda nada.", 11.5f, Tema.Texto, 830, false));
+        col.Controls.Add(Estilo.Etiqueta(Reporte.Aviso, 11.5f, Tema.Texto, 830, false));
         col.Controls.Add(Estilo.Etiqueta(texto == null ? "Se suma a tu reporte de la web." : "Lo que escribiste: " + texto.Trim(), 11f, Tema.Gris, 830, false));
         col.Controls.Add(new TextBox
         {

@@ -23,7 +23,7 @@ public partial class Principal : Ventana
 		// Both checks run off the UI thread and only touch controls through BeginInvoke; each
 		// check has its own try so a failure in the FiveM clash scan still lets the broken-mod
 		// scan run, and any error in either is dropped silently.
-		Task.Run((Action)delegate
+		Task.Run(delegate
 		{
 			try
 			{
@@ -137,27 +137,25 @@ public partial class Principal : Ventana
 	public void Ir(string k)
 	{
 		// Las pestañas que comparten página.
-		string seccion ;
-		string text ;
+		string seccion;
 		// "packs" lights the Mods menu entry, and "web" and "registro" light Cuenta, while the
 		// page built below still follows the key passed in.
 		switch (k)
 		{
 			case "packs":
-				text = "mods";
+				seccion = "mods";
 				break;
 			case "web":
 			case "registro":
-				text = "cuenta";
+				seccion = "cuenta";
 				break;
 			default:
-				text = k;
+				seccion = k;
 				break;
 		}
-		seccion = text;
-		foreach (var (n, obj) in menu)
+		foreach (var (n, entrada) in menu)
 		{
-			obj.Activo = n == seccion;
+			entrada.Activo = n == seccion;
 		}
 		// The page is built fresh on every call, so earlier controls and their handlers are
 		// dropped with Clear and disposed.
@@ -169,52 +167,50 @@ public partial class Principal : Ventana
 		{
 			v.Dispose();
 		}
-		Control um;
+		Control nueva;
 		switch (k)
 		{
 		case "instalar":
 			// The install page shows the step that matches the state: nothing analysed yet is step
 			// one, a mod just saved is step three, anything else is step two.
-			um = ((Actual == null) ? PasoUno() : ((RecienGuardado != null) ? PasoTres() : PasoDos()));
+			nueva = ((Actual == null) ? PasoUno() : ((RecienGuardado != null) ? PasoTres() : PasoDos()));
 			break;
 		case "mods":
-			um = MisMods();
+			nueva = MisMods();
 			break;
 		case "packs":
-			um = MisPacks();
+			nueva = MisPacks();
 			break;
 		case "instalado":
-			um = Instalado();
+			nueva = Instalado();
 			break;
 		case "registro":
-			um = Registro();
+			nueva = Registro();
 			break;
 		case "web":
-			um = MisDescargasWeb();
+			nueva = MisDescargasWeb();
 			break;
 		case "cuenta":
-			um = MiCuenta();
+			nueva = MiCuenta();
 			break;
 		case "miskin":
-			um = MiSkinPagina();
+			nueva = MiSkinPagina();
 			break;
 		default:
-			um = PaginaRutas();
+			nueva = PaginaRutas();
 			break;
 		}
-		Control c = um;
-		c.Dock = DockStyle.Fill;
-		contenido.Controls.Add(c);
+		nueva.Dock = DockStyle.Fill;
+		contenido.Controls.Add(nueva);
 		contenido.ResumeLayout();
 	}
 
 	private static TableLayoutPanel Pagina(string blanco, string rojo, string ayuda)
 	{
-		TableLayoutPanel tabla = new TableLayoutPanel();
-		tabla.ColumnCount = 1;
-		tabla.BackColor = Tema.Fondo;
-		tabla.Padding = new Padding(0);
-		TableLayoutPanel t = tabla;
+		TableLayoutPanel t = new TableLayoutPanel();
+		t.ColumnCount = 1;
+		t.BackColor = Tema.Fondo;
+		t.Padding = new Padding(0);
 		t.AutoScroll = true;
 		t.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
 		t.Controls.Add(new Titulo(blanco, rojo, 26f));
@@ -270,19 +266,18 @@ public partial class Principal : Ventana
 		k.ForeColor = Tema.Texto;
 		k.ShowImageMargin = false;
 		k.Font = Tema.Letra(10.5f);
-		ContextMenuStrip m = k;
 		for (int i = 0; i < ops.Length; i++)
 		{
 			var (nombre, accion) = ops[i];
-			m.Items.Add(nombre, (Image)null, delegate
+			k.Items.Add(nombre, null, delegate
 			{
 				accion();
 			});
 		}
-		c.ContextMenuStrip = m;
+		c.ContextMenuStrip = k;
 		c.Disposed += delegate
 		{
-			m.Dispose();
+			k.Dispose();
 		};
 	}
 

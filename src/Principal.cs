@@ -309,11 +309,11 @@ public partial class Principal : Ventana
     internal void RevisarJuego()
     {
         // Si no hay instalaciones o falta la carpeta de algún FiveM, primero se pide encontrarlas.
-        var fivems0 = Datos.Config.Instalaciones.Where(i => i.EsFiveM).ToList();
+        var fivems = Datos.Config.Instalaciones.Where(i => i.EsFiveM).ToList();
         // Asks for the folders first when there is no FiveM and no existing GTA V folder, or when
         // any known FiveM folder is gone; cancelling stops the check.
-        if ((fivems0.Count == 0 && !Datos.Config.Instalaciones.Any(i => !i.EsFiveM && Directory.Exists(i.Ruta)))
-            || fivems0.Any(i => !Directory.Exists(i.Ruta)))
+        if ((fivems.Count == 0 && !Datos.Config.Instalaciones.Any(i => !i.EsFiveM && Directory.Exists(i.Ruta)))
+            || fivems.Any(i => !Directory.Exists(i.Ruta)))
             if (!NoEncontramos(true, null)) return;
         List<ArchivoTocado> cambiados = null;
         List<Instalador.Roto> rotos = null;
@@ -388,10 +388,10 @@ public partial class Principal : Ventana
             (l.Choques.Count > 0 ? "\n\nChocan:\n" + string.Join("\n", l.Choques.Take(8).Select(c => $"• {c.Que}: {c.Porque}. Queda el de {c.Queda}.")) : "")));
         // Ordenar is offered only when some clash has a surplus copy to move away.
         bool puedeOrdenar = ls.Any(l => l.Choques.Any(c => c.Sobran.Count > 0));
-        string algoEn = ls.SelectMany(l => l.Choques).FirstOrDefault(c => c.Web != null)?.Web;
+        string animWeb = ls.SelectMany(l => l.Choques).FirstOrDefault(c => c.Web != null)?.Web;
         var opciones = new List<string>();
         if (puedeOrdenar) opciones.Add("Ordenar");
-        if (algoEn != null) opciones.Add("Bajar las animaciones correctas");
+        if (animWeb != null) opciones.Add("Bajar las animaciones correctas");
         opciones.Add("Ver todo lo que tengo");
         opciones.Add("Ahora no");
         int eleccion = Estilo.Preguntar(this, "Tu FiveM tiene cosas que chocan",
