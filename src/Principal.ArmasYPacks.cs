@@ -26,9 +26,8 @@ partial class Principal
         if (fivems.Count > 1)
         {
             var fila = Estilo.Fila();
-            foreach (var i0 in fivems)
+            foreach (var i in fivems)
             {
-                var i = i0;
                 var b = new Boton(i.Nombre, i == inst) { Height = 42 };
                 // Choosing another FiveM saves it as the remembered one and rebuilds this page, so
                 // the gallery is read again from that Skin.rpf.
@@ -43,9 +42,8 @@ partial class Principal
         // bar instead of closing the page.
         try { armas = MiSkin.Armas(inst); }
         catch (Exception ex) { armas = []; Estado("No pude leer tu Skin.rpf: " + ex.Message); }
-        foreach (var a0 in armas)
+        foreach (var a in armas)
         {
-            var a = a0;
             gal.Agregar(new TarjetaFoto(a, a.Que, a.DeDaltavo ? "NorroVex" : "Otro mod", a.Foto,
                 [a.Mod is { Adoptado: null } ? a.Mod.Nombre : Path.GetFileName(a.Rpf),
                  MiSkin.Ultimo(inst, a.Raiz) != null ? "Puedes volver a la anterior" : ""]));
@@ -231,25 +229,25 @@ partial class Principal
         var ed = new Boton("Editar…") { Height = 46 };
         ed.Click += (_, _) => EditarPackElegido(gal);
         gal.Abrir += AbrirPack;
-        var descargar = new Boton("Instalar el pack…") { Height = 46 };
-        descargar.Click += (_, _) => PonerPack(gal);
+        var instalar = new Boton("Instalar el pack…") { Height = 46 };
+        instalar.Click += (_, _) => PonerPack(gal);
         var quitar = new Boton("Quitar el pack del juego") { Height = 46 };
         quitar.Click += (_, _) => QuitarPack(gal);
         var ren = new Boton("Renombrar…") { Height = 46 };
         ren.Click += (_, _) => RenombrarPack(gal);
         var bo = new Boton("Borrar el pack…") { Height = 46 };
         bo.Click += (_, _) => BorrarPack(gal);
-        var ex = new Boton("Exportar a .zip…") { Height = 46 };
-        ex.Click += (_, _) => ExportarPack(gal);
+        var exportar = new Boton("Exportar a .zip…") { Height = 46 };
+        exportar.Click += (_, _) => ExportarPack(gal);
         // The context menus just press the page buttons, so each action keeps a single code path
         // with the same checks.
         foreach (var t in gal.Controls.OfType<TarjetaFoto>())
             ClicDerecho(t,
                 ("Editar…", () => ed.PerformClick()),
                 ("Renombrar…", () => ren.PerformClick()),
-                ("Exportar a .zip…", () => ex.PerformClick()),
+                ("Exportar a .zip…", () => exportar.PerformClick()),
                 ("Borrar el pack…", () => bo.PerformClick()));
-        fila.Controls.AddRange([nuevo, ed, descargar, quitar]);
+        fila.Controls.AddRange([nuevo, ed, instalar, quitar]);
         Agregar(pg, fila, false);
         return pg;
     }
@@ -305,9 +303,9 @@ partial class Principal
         t.SizeChanged += (_, _) => AjustarAyuda(aviso, t);
         var lista = new Lista(("Qué es", 330), ("Reemplaza", 300), ("Del mod", 250));
         LlenarLista(lista, p);
-        var big = EnTarjeta(lista);
-        big.Dock = DockStyle.Fill;
-        t.Controls.Add(big);
+        var tarjeta = EnTarjeta(lista);
+        tarjeta.Dock = DockStyle.Fill;
+        t.Controls.Add(tarjeta);
         var fila = Estilo.Fila();
         var agregar = new Boton("Agregar…", true);
         agregar.Click += (_, _) => AgregarAlPack(p, lista, f);
@@ -315,20 +313,20 @@ partial class Principal
         cambiar.Click += (_, _) => CambiarEnMod(p, lista, f);
         var quitarDelPack = new Boton("Quitar esta arma") { Height = 46 };
         quitarDelPack.Click += (_, _) => QuitarDelMod(p, lista, f);
-        var solta = new Boton("Sacar el mod del pack") { Height = 46 };
-        solta.Click += (_, _) => SacarDelPack(p, lista, f);
+        var sacar = new Boton("Sacar el mod del pack") { Height = 46 };
+        sacar.Click += (_, _) => SacarDelPack(p, lista, f);
         var moverA = new Boton("Mover a otro pack…") { Height = 46 };
         moverA.Click += (_, _) => MoverMod(p, lista, f);
-        var otras = new Boton("Agregar desde archivos…") { Height = 46 };
-        otras.Click += (_, _) => ImportarAlPack(p, lista, f);
+        var importar = new Boton("Agregar desde archivos…") { Height = 46 };
+        importar.Click += (_, _) => ImportarAlPack(p, lista, f);
         var listo = new Boton("Listo") { Height = 46 };
         listo.Click += (_, _) => f.DialogResult = DialogResult.OK;
         ClicDerecho(lista,
             ("Cambiar qué reemplaza…", () => cambiar.PerformClick()),
             ("Quitar esta arma", () => quitarDelPack.PerformClick()),
-            ("Sacar el mod del pack", () => solta.PerformClick()),
+            ("Sacar el mod del pack", () => sacar.PerformClick()),
             ("Mover a otro pack…", () => moverA.PerformClick()));
-        fila.Controls.AddRange([agregar, otras, cambiar, quitarDelPack, solta, listo]);
+        fila.Controls.AddRange([agregar, importar, cambiar, quitarDelPack, sacar, listo]);
         t.Controls.Add(fila);
         // Doble clic: igual que «Cambiar qué reemplaza…», con el mod de esa fila.
         lista.DoubleClick += (_, _) => CambiarEnMod(p, lista, f);

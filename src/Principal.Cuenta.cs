@@ -56,11 +56,9 @@ public partial class Principal : Ventana
 		pie.Controls.Add(Estilo.Etiqueta(i.Regalo ? "Un regalo canjeado no es premium: se queda aunque no tengas premium." : i.Premium ? "Si tu premium vence, la app lo retira y vuelve el original." : "Lo puedes quitar cuando quieras desde \"Instalado\".", 10, GrisOscuro, 430));
 		zona.Controls.Add(pie);
 		c.Controls.Add(zona);
-		var sustOr = (i.Reemplaza ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-			.Select(x => x.StartsWith("w_") ? Regex.Replace(Indice.Amigable(Path.GetFileNameWithoutExtension(x) + ".ydr"), " \\(.*\\)$", "") : x).Distinct().ToList();
 		// The destination panel is titled with up to three replaced names, or with the mod name
 		// when nothing is replaced. With five names it shows three and " y 2 más".
-		var d = Destinos(Parecido(i), sustOr.Count == 0 ? i.Nombre : string.Join(", ", sustOr.Take(3)) + (sustOr.Count > 3 ? $" y {sustOr.Count - 3} más" : ""));
+		var d = Destinos(Parecido(i), sustituyen.Count == 0 ? i.Nombre : string.Join(", ", sustituyen.Take(3)) + (sustituyen.Count > 3 ? $" y {sustituyen.Count - 3} más" : ""));
 		c.Controls.Add(d.Panel);
 		if (i.Tipo == "animacion")
 		{

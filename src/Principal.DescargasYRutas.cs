@@ -67,25 +67,25 @@ public partial class Principal : Ventana
     static bool UsaElAgarre(Mod m, HashSet<string> ids, AgarreArma a)
         => ids.Contains(m.Id) && m.Anim != "sin" && m.Agarre != null && m.Agarre.Any(x => x.Modelo == a.Modelo);
 
-    void AgregarGtaAMano(List<Instalacion> fms)
+    void AgregarFiveMAMano(List<Instalacion> fms)
     {
         if (fms.Count == 0 ? ElegirAMano(true, null, null) : ElegirAMano(true, null, AgregarFiveM))
             Ir("rutas");
     }
 
-    void DetectarGta()
+    void DetectarFiveM()
     {
         string? c = DetectarSola(true);
         if (c != null) NoEncontramos(true, c);
         Ir("rutas");
     }
 
-    void AgregarFiveMAMano()
+    void AgregarGtaAMano()
     {
         if (ElegirAMano(false, null, null)) Ir("rutas");
     }
 
-    void DetectarFiveM()
+    void DetectarGta()
     {
         string? c = DetectarSola(false);
         if (c != null) NoEncontramos(false, c);
@@ -182,20 +182,20 @@ public partial class Principal : Ventana
                 }
                 bool obligatoria = Actualizador.Obligatoria(n);
                 if (AvisoVersion(n) != 0) { if (obligatoria) Application.Exit(); return; }
-                string? foto = null;
-                Trabajar("Bajando la versión nueva…", e => { foto = Actualizador.Bajar(n, Path.Combine(Datos.Carpeta, "actualizacion"), e); return null; }, () =>
+                string? nuevo = null;
+                Trabajar("Bajando la versión nueva…", e => { nuevo = Actualizador.Bajar(n, Path.Combine(Datos.Carpeta, "actualizacion"), e); return null; }, () =>
                 {
-                    if (foto == null) return;
+                    if (nuevo == null) return;
                     try
                     {
-                        Actualizador.Reemplazar(Environment.ProcessPath!, foto);
+                        Actualizador.Reemplazar(Environment.ProcessPath!, nuevo);
                         Process.Start(new ProcessStartInfo(Environment.ProcessPath!, "--actualizada") { UseShellExecute = false });
                         Application.Exit();
                     }
                     catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                     {
-                        if (Estilo.Preguntar(this, "No pude actualizarla sola", $"No pude cambiar la app en su carpeta ({ex.Message}). La versión nueva quedó en {foto}: cierra esta y abre esa.", "Abrir esa carpeta", "Cerrar") == 0)
-                            try { Process.Start("explorer.exe", $"/select,\"{foto}\""); } catch { }
+                        if (Estilo.Preguntar(this, "No pude actualizarla sola", $"No pude cambiar la app en su carpeta ({ex.Message}). La versión nueva quedó en {nuevo}: cierra esta y abre esa.", "Abrir esa carpeta", "Cerrar") == 0)
+                            try { Process.Start("explorer.exe", $"/select,\"{nuevo}\""); } catch { }
                     }
                 });
             }));

@@ -286,9 +286,9 @@ public partial class Principal : Ventana
                 BackColor = Color.Transparent, Cursor = Cursors.Hand,
                 Margin = new(0, 6, 0, 0)   // despega la opción del detalle de arriba
             });
-            var det2 = Estilo.Etiqueta(det, 10f, Tema.GrisOscuro, 540);
-            det2.Margin = new(20, 0, 0, 0);
-            lista.Controls.Add(det2);
+            var detalle = Estilo.Etiqueta(det, 10f, Tema.GrisOscuro, 540);
+            detalle.Margin = new(20, 0, 0, 0);
+            lista.Controls.Add(detalle);
         }
         cont.Controls.Add(lista);
         var pie = Estilo.Fila();
@@ -323,10 +323,10 @@ public partial class Principal : Ventana
             string pack;
             try
             {
-                packElegido.TryGetValue(inst.Id, out var che);
+                packElegido.TryGetValue(inst.Id, out var elegido);
                 // "sin" counts as no choice, so the pending pack is computed as if nothing were
                 // chosen.
-                pack = Instalador.PackPendiente(inst, che is null or "sin" ? null : che);
+                pack = Instalador.PackPendiente(inst, elegido is null or "sin" ? null : elegido);
             }
             catch { continue; }
             // Installs whose lookup throws, or that have nothing pending, are skipped.

@@ -126,14 +126,14 @@ namespace NorroVex
 
             // A pack counts as installed when any one of its mods appears in Inv.Puestas, even if
             // the others never were.
-            bool encaja = ModsDelPack(p).Any(m => Datos.Inv.Puestas.Any(x => x.Mod == m.Id));
+            bool instalado = ModsDelPack(p).Any(m => Datos.Inv.Puestas.Any(x => x.Mod == m.Id));
             // Answer indices depend on which button list is shown: with an installed pack, 0 =
             // delete and remove from game, 1 = delete only, 2 = cancel; otherwise 0 = delete, 1 =
             // cancel. A negative index is treated as cancel.
-            int esta = Estilo.Preguntar(this, "Borrar el pack", "¿Borro el pack \"" + p.Nombre + "\"? Sus mods siguen en Mis mods." + (encaja ? " También está instalado: ¿lo quito del juego?" : ""), encaja ? new[] { "Borrar y quitarlo del juego", "Borrar solo el pack", "Cancelar" } : new[] { "Borrar", "Cancelar" });
+            int esta = Estilo.Preguntar(this, "Borrar el pack", "¿Borro el pack \"" + p.Nombre + "\"? Sus mods siguen en Mis mods." + (instalado ? " También está instalado: ¿lo quito del juego?" : ""), instalado ? new[] { "Borrar y quitarlo del juego", "Borrar solo el pack", "Cancelar" } : new[] { "Borrar", "Cancelar" });
             // The cancel index moves with the number of buttons, so this check has to follow the
-            // same encaja test that built the list.
-            if (esta < 0 || esta == (encaja ? 2 : 1)) return;
+            // same instalado test that built the list.
+            if (esta < 0 || esta == (instalado ? 2 : 1)) return;
 
             // The pack is removed and saved before anything is taken off the game, so the pack is
             // gone even if the removal job later reports problems.
@@ -141,7 +141,7 @@ namespace NorroVex
             Datos.Guardar();
             // ModsDelPack(p) is still read after the pack left Config.Packs; it works from the removed
             // object p, not from the saved list.
-            if (encaja && esta == 0)
+            if (instalado && esta == 0)
                 Trabajar("Quitando el pack del juego…", _ => string.Join("\n", ModsDelPack(p).Select(m => Instalador.RestaurarMod(m))), () => Ir("packs"));
             else
                 Ir("packs");

@@ -19,10 +19,9 @@ public partial class Principal : Ventana
         // own choice and no longer loses to an older hand-picked folder.
         if (fivem) c.FiveMAMano = null; else c.GtaAMano = null;
         var raiz = (fivem ? Rutas.BuscarFiveMs(4000).FirstOrDefault() : Rutas.BuscarGta().FirstOrDefault());
-        // The manual choice is saved as cleared even when nothing is found. The Enhanced text must
-        // stay the same as the one in NoEncontramos, because that method tells the two cases apart
-        // by comparing the whole string.
-        if (raiz is null) { Datos.Guardar(); return fivem ? SinFiveM : Rutas.BuscarGta(true).Count > 0 ? "Encontramos GTA V Enhanced. Los mods se instalan en el GTA V Legacy; si quieres usar el Enhanced, elígelo a mano." : "No encontramos tu GTA V. Toca «Elegir carpeta…» y elige la carpeta que tiene GTA5.exe (la app lee de ahí la clave del juego, como OpenIV)."; }
+        // The manual choice is saved as cleared even when nothing is found. NoEncontramos tells the
+        // Enhanced case apart by comparing the whole string.
+        if (raiz is null) { Datos.Guardar(); return fivem ? SinFiveM : Rutas.BuscarGta(true).Count > 0 ? Rutas.SoloEnhanced : Rutas.SinGta; }
         if (!fivem) c.RutaGta = raiz;
         HacerPrincipal(fivem, raiz);
         return null;
@@ -58,11 +57,11 @@ public partial class Principal : Ventana
         {
             // The poner function returns null when the folder was accepted, or the error text to
             // show. Any other function passed in has to follow the same rule.
-            var eco = (poner ?? (x => PonerAMano(fivem, x)))(dlg.SelectedPath);
-            if (eco is null) { Estado("Listo: guardé tu " + (fivem ? "FiveM" : "GTA V") + "."); return true; }
+            var error = (poner ?? (x => PonerAMano(fivem, x)))(dlg.SelectedPath);
+            if (error is null) { Estado("Listo: guardé tu " + (fivem ? "FiveM" : "GTA V") + "."); return true; }
             // Button 0 is «Elegir otra carpeta…»: the loop opens the dialog again. Cancelling the
             // dialog or this question ends with false.
-            if (Estilo.Preguntar(this, "Esa carpeta no sirve", eco, "Elegir otra carpeta…", "Cancelar") != 0) return false;
+            if (Estilo.Preguntar(this, "Esa carpeta no sirve", error, "Elegir otra carpeta…", "Cancelar") != 0) return false;
         }
         return false;
     }
@@ -70,22 +69,21 @@ public partial class Principal : Ventana
     // No la encontramos: eligela a mano, detecta otra vez o cancela. Devuelve true si salió bien.
     internal bool NoEncontramos(bool fivem, string texto = null)
     {
-        texto ??= fivem ? SinFiveM : "No encontramos tu GTA V. Toca «Elegir carpeta…» y elige la carpeta que tiene GTA5.exe (la app lee de ahí la clave del juego, como OpenIV).";
-        // The Enhanced case is found by exact text. Changing the message in DetectarSola without
-        // changing it here would turn it back into the plain "not found" case.
-        var ed = texto == "Encontramos GTA V Enhanced. Los mods se instalan en el GTA V Legacy; si quieres usar el Enhanced, elígelo a mano.";
-        var botones = new List<string> { ed ? "Elegir el Enhanced…" : "Elegir carpeta…" };
+        texto ??= fivem ? SinFiveM : Rutas.SinGta;
+        // The Enhanced case is found by exact text.
+        var soloEnhanced = texto == Rutas.SoloEnhanced;
+        var botones = new List<string> { soloEnhanced ? "Elegir el Enhanced…" : "Elegir carpeta…" };
         // Without «Detectar sola», «Cancelar» becomes button 1, which is why the r == 1 check
-        // below also needs !ed.
-        if (!ed) botones.Add("Detectar sola");    // con el Enhanced pondría el mismo
+        // below also needs !soloEnhanced.
+        if (!soloEnhanced) botones.Add("Detectar sola");    // con el Enhanced pondría el mismo
         botones.Add("Cancelar");
-        var r = Estilo.Preguntar(this, ed ? "Encontramos GTA V Enhanced" : "No encontramos tu " + (fivem ? "FiveM" : "GTA V"), texto, botones.ToArray());
+        var r = Estilo.Preguntar(this, soloEnhanced ? "Encontramos GTA V Enhanced" : "No encontramos tu " + (fivem ? "FiveM" : "GTA V"), texto, botones.ToArray());
         // For Enhanced the dialog opens on the first Enhanced folder found, so the user only has
         // to confirm it.
-        if (r == 0) return ElegirAMano(fivem, ed ? Rutas.BuscarGta(true).FirstOrDefault() : null);
+        if (r == 0) return ElegirAMano(fivem, soloEnhanced ? Rutas.BuscarGta(true).FirstOrDefault() : null);
         // If detecting fails again, it asks again with the new reason. This repeats until a folder
         // is found or the user cancels.
-        if (r == 1 && !ed) { var y = DetectarSola(fivem); return y is null || NoEncontramos(fivem, y); }
+        if (r == 1 && !soloEnhanced) { var y = DetectarSola(fivem); return y is null || NoEncontramos(fivem, y); }
         return false;
     }
 
@@ -170,37 +168,37 @@ public partial class Principal : Ventana
 
     private System.Windows.Forms.Control PaginaRutas()
     {
-        var pagina = Pagina("Dónde está", "tu juego", "Si la app no encontró bien tu juego, toca «Elegir carpeta…» y elígelo tú. Lo que eliges tú gana sobre lo que la app encuentra sola.");
+        var pag = Pagina("Dónde está", "tu juego", "Si la app no encontró bien tu juego, toca «Elegir carpeta…» y elígelo tú. Lo que eliges tú gana sobre lo que la app encuentra sola.");
 
         var cfg = Datos.Config;
         var fms = cfg.Instalaciones.Where(i => i.EsFiveM).ToList();
-        Agregar(pagina, Estilo.Rotulo("Tus FiveM"));
-        if (fms.Count == 0) Agregar(pagina, Estilo.Etiqueta(SinFiveM, 10.5f, Tema.RojoClaro, 860));
+        Agregar(pag, Estilo.Rotulo("Tus FiveM"));
+        if (fms.Count == 0) Agregar(pag, Estilo.Etiqueta(SinFiveM, 10.5f, Tema.RojoClaro, 860));
         foreach (var (i, en) in fms.Select((i, k) => (i, k)))
         {
             var existe = Directory.Exists(i.Ruta);
             // The first FiveM in the list is the main one: its «Elegir» button is highlighted and
             // «Hacer principal» is turned off.
-            var una = en == 0;                  // de entrada es el de arriba: ahí se instala si no se elige otro
+            var esPrincipal = en == 0;                  // de entrada es el de arriba: ahí se instala si no se elige otro
             var fila = Estilo.Fila(); fila.Padding = new Padding(0);
             var caja = new Caja(i.Ruta, 560) { Tb = { ReadOnly = true } };
             if (!existe) caja.Tb.ForeColor = Tema.RojoClaro;
-            var elegir = new Boton("Elegir carpeta…", una) { Height = 42 };
+            var elegir = new Boton("Elegir carpeta…", esPrincipal) { Height = 42 };
             elegir.Click += (_, _) => {
                 if (ElegirAMano(true, i.Ruta, x => CambiarFiveM(i, x)))
                     Trabajar("Acomodándolo…", _ => "__VOLVER__");
             };
-            var principal = new Boton(una ? "✓ Principal" : "Hacer principal", false) { Enabled = !una };
+            var principal = new Boton(esPrincipal ? "✓ Principal" : "Hacer principal", false) { Enabled = !esPrincipal };
             principal.Click += (_, _) => Trabajar("Acomodando…", _ => { FiveMPrincipal(i); return "__VOLVER__"; });
             var quitar = new Boton("Quitar", false);
             quitar.Click += (_, _) => QuitarDeLista(i);
             fila.Controls.AddRange([caja, elegir, principal, quitar]);
-            Agregar(pagina, fila);
-            Agregar(pagina, Estilo.Etiqueta(existe
-                ? i.Nombre + (una ? " (principal: ahí se instala si no eliges otro)" : "") + "   ·   Tus mods van en: " + Path.Combine(i.Ruta, "mods")
+            Agregar(pag, fila);
+            Agregar(pag, Estilo.Etiqueta(existe
+                ? i.Nombre + (esPrincipal ? " (principal: ahí se instala si no eliges otro)" : "") + "   ·   Tus mods van en: " + Path.Combine(i.Ruta, "mods")
                 : i.Nombre + ": no encontramos esa carpeta. Toca «Elegir carpeta…» y elige dónde está ahora la carpeta FiveM.app.", 10.5f, existe ? Tema.Gris : Tema.RojoClaro, 860));
         }
-        var boton_fila = Estilo.Fila(); boton_fila.Padding = new Padding(0, 0, 0, 6);
+        var botonesFiveM = Estilo.Fila(); botonesFiveM.Padding = new Padding(0, 0, 0, 6);
         var agregar = new Boton(fms.Count == 0 ? "Elegir carpeta…" : "Agregar otro FiveM", fms.Count == 0) { Height = 42 };
         agregar.Click += (_, _) => {
             if (!ElegirAMano(true, poner: AgregarFiveM)) return;
@@ -208,15 +206,14 @@ public partial class Principal : Ventana
         };
         var otroFm = new Boton("Detectar sola", false);
         otroFm.Click += (_, _) => Trabajar("Buscando tu FiveM…", _ => DetectarSola(true) ?? "__VOLVER__");
-        boton_fila.Controls.AddRange([agregar, otroFm]);
-        Agregar(pagina, boton_fila);
+        botonesFiveM.Controls.AddRange([agregar, otroFm]);
+        Agregar(pag, botonesFiveM);
 
-        var cfg2 = Datos.Config;
-        var rutaGta = cfg2.RutaGta;
+        var rutaGta = cfg.RutaGta;
         // A saved path whose folder has gone is shown as not found.
         var aqui = rutaGta is not null && Directory.Exists(rutaGta);       // y sigue en su sitio
-        var aMano = cfg2.GtaAMano is not null;
-        Agregar(pagina, Estilo.Rotulo("Carpeta de GTA V"));
+        var aMano = cfg.GtaAMano is not null;
+        Agregar(pag, Estilo.Rotulo("Carpeta de GTA V"));
         var gta = Estilo.Fila(); gta.Padding = new Padding(0);
         var cajaGta = new Caja(aqui ? rutaGta : "No la encontramos", 560) { Tb = { ReadOnly = true } };
         if (!aqui) cajaGta.Tb.ForeColor = Tema.RojoClaro;
@@ -228,20 +225,20 @@ public partial class Principal : Ventana
         var otroGta = new Boton("Detectar sola", false);
         otroGta.Click += (_, _) => Trabajar("Buscando tu GTA V…", _ => DetectarSola(false) ?? "__VOLVER__");
         gta.Controls.AddRange([cajaGta, elegirGta, otroGta]);
-        Agregar(pagina, gta);
-        Agregar(pagina, Estilo.Etiqueta(aqui
+        Agregar(pag, gta);
+        Agregar(pag, Estilo.Etiqueta(aqui
             ? "Solo hace falta para la ropa «En el GTA» y el modo historia. " + (Rutas.EsLegacy(rutaGta) ? "Es el GTA V Legacy (el que usa FiveM)." : "Es el GTA V Enhanced.")
               + " " + (aMano ? "La elegiste tú." : "La encontró la app sola.")
-            : "No encontramos tu GTA V. Toca «Elegir carpeta…» y elige la carpeta que tiene GTA5.exe (la app lee de ahí la clave del juego, como OpenIV).", 10.5f, aqui ? Tema.Gris : Tema.RojoClaro, 860));
+            : Rutas.SinGta, 10.5f, aqui ? Tema.Gris : Tema.RojoClaro, 860));
         // The warning turns red only when a GTA was found and it is not Legacy.
-        Agregar(pagina, Estilo.Etiqueta("Los mods de NorroVex se instalan en el GTA V Legacy. En el Enhanced pueden no funcionar igual.",
+        Agregar(pag, Estilo.Etiqueta(Rutas.AvisoEnhanced,
             10.5f, aqui && !Rutas.EsLegacy(rutaGta) ? Tema.RojoClaro : Tema.GrisOscuro, 860));
-        Agregar(pagina, Estilo.Rotulo("Todos tus juegos"));
+        Agregar(pag, Estilo.Rotulo("Todos tus juegos"));
         var lista = new Lista(("Nombre", 220), ("Tipo", 90), ("Carpeta", 500));
         // Tag holds the entry so the buttons below can get it back through InstalacionElegida.
         foreach (var i in Datos.Config.Instalaciones)
             lista.Items.Add(new ListViewItem([i.Nombre, i.EsFiveM ? "FiveM" : i.Directo ? "GTA V (cambia el juego)" : "GTA V", i.Ruta]) { Tag = i });
-        Agregar(pagina, EnTarjeta(lista), true);
+        Agregar(pag, EnTarjeta(lista), true);
         lista.Llenar();
         var fila2 = Estilo.Fila();
         var cambiarArchivos = new Boton("Cambiar los archivos del juego (avanzado)", false) { Height = 46 };
@@ -255,9 +252,9 @@ public partial class Principal : Ventana
         var quitarFila = new Boton("Quitar de la lista", false) { Height = 46 };
         quitarFila.Click += (_, _) => QuitarInstalacion(lista);
         fila2.Controls.AddRange([otra, cambiarArchivos, elegirDe, cambiarNombre, quitarFila]);
-        Agregar(pagina, fila2);
+        Agregar(pag, fila2);
 
-        return pagina;
+        return pag;
     }
 
     // Los pasos de cada mod.
