@@ -149,18 +149,18 @@ public partial class Principal
     void QuitarMod(Mod m) => Trabajar("Quitando…", _ => Instalador.RestaurarMod(m), () => Ir("mods"));
 
     /// <summary>Lo que tiene cada FiveM en su carpeta mods.</summary>
-    string MarcoDeFiveM(List<Ordenar.Lectura> ls) => string.Join("\n\n", ls.Select(l => l.Inst.Nombre + ":" +
+    string ResumenDeFiveM(List<Ordenar.Lectura> ls) => string.Join("\n\n", ls.Select(l => l.Inst.Nombre + ":" +
         $"\n• Skin.rpf: {l.Cosas.Count} archivo(s), {l.Cosas.Count(c => c.Puesta != null)} puestos con la app" +
         string.Concat(l.Paquetes.Select(p => "\n• " + p.Que + (p.Puesta != null ? " (lo puso la app)" : ""))) +
         string.Concat(l.Otros.Select(o => "\n• " + Path.GetFileName(o) + " (no se pudo leer)")) +
         (l.Choques.Count > 0 ? $"\n• {l.Choques.Count} cosa(s) que chocan" : "")));
 
     /// <summary>Pasa a la app las armas puestas a mano en cada FiveM.</summary>
-    string Reordenar(Action<string> e) => string.Join("\n", Datos.Config.Instalaciones
+    string PasarArmasALaApp(Action<string> e) => string.Join("\n", Datos.Config.Instalaciones
         .Where(i => i.EsFiveM && Ordenar.Leer(i).Skin != Estilo.VanillaUid).ToList().Select(i => Ordenar.Adoptar(i, e)));
 
     /// <summary>Las animaciones de NorroVex que van con tus armas, desde la web.</summary>
-    void TusAnimacionesVentana() => InstalarDeLaWeb(new Protocolo.Pedido("/descargas/anim"));
+    void InstalarTusAnimaciones() => InstalarDeLaWeb(new Protocolo.Pedido("/descargas/anim"));
 
     /// <summary>Un mod para elegir en la lista de agregar al pack.</summary>
     static Casilla Elegible(Mod m) => new() { Text = m.Nombre, Tag = m, Margin = new Padding(0, 4, 0, 0) };

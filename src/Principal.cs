@@ -373,7 +373,7 @@ public partial class Principal : Ventana
                     "En " + string.Join(", ", conSkin.Select(l => l.Inst.Nombre)) + " tienes armas puestas a mano. " +
                     "¿Las paso a la app para poder cambiarlas y deshacerlas? Siguen igual en el juego, y lo tuyo queda guardado con copia.",
                     new[] { "Pasarlas a la app (recomendado)", "Ahora no" }) == 0)
-            { Trabajar("Pasando tus armas a la app…", Reordenar, () => VerFiveM(decirSiNada)); return; }
+            { Trabajar("Pasando tus armas a la app…", PasarArmasALaApp, () => VerFiveM(decirSiNada)); return; }
             foreach (var cs in conSkin) cs.Inst.NoOrdenar = true;
             Datos.Guardar();
         }
@@ -381,7 +381,7 @@ public partial class Principal : Ventana
         if (choques == 0)
         {
             if (Estilo.Preguntar(this, "Tu FiveM", "Todo en orden: nada choca.", new[] { "Perfecto", "Ver todo lo que tengo" }) == 1)
-                Estilo.Preguntar(this, "Lo que tienes en tu FiveM", MarcoDeFiveM(ls), new[] { "Cerrar" });
+                Estilo.Preguntar(this, "Lo que tienes en tu FiveM", ResumenDeFiveM(ls), new[] { "Cerrar" });
             return;
         }
         string detalle = string.Join("\n\n", ls.Where(l => l.Choques.Count > 0).Select(l => l.Inst.Nombre + ":" +
@@ -401,11 +401,11 @@ public partial class Principal : Ventana
         string accion = eleccion >= 0 && eleccion < opciones.Count ? opciones[eleccion] : "Ahora no";
         if (accion == "Ver todo lo que tengo")
         {
-            Estilo.Preguntar(this, "Lo que tienes en tu FiveM", MarcoDeFiveM(ls), new[] { "Cerrar" });
+            Estilo.Preguntar(this, "Lo que tienes en tu FiveM", ResumenDeFiveM(ls), new[] { "Cerrar" });
             // otra vez la pregunta, por si quería ordenar también
             BeginInvoke(new Action(() => VerFiveM(decirSiNada)));
         }
-        else if (accion == "Bajar las animaciones correctas") BeginInvoke(new Action(TusAnimacionesVentana));
+        else if (accion == "Bajar las animaciones correctas") BeginInvoke(new Action(InstalarTusAnimaciones));
         else if (accion == "Ordenar")
             Trabajar("Ordenando…", Ordenar.TerminarTodo, () => VerFiveM(decirSiNada));
     }

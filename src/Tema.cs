@@ -49,17 +49,17 @@ namespace NorroVex
                 }
             // Each list is tried in order; the first family found among the bundled fonts or the
             // installed ones wins.
-            cond = F(new[] { "Barlow Condensed", "Bahnschrift SemiBold Condensed", "Bahnschrift Condensed", "Segoe UI Semibold" });
-            condFina = F(new[] { "Barlow Condensed SemiBold", "Barlow Condensed Medium", "Bahnschrift SemiBold Condensed", "Segoe UI Semibold" });
-            letra = F(new[] { "Barlow", "Segoe UI" });
-            letraMedia = F(new[] { "Barlow Medium", "Segoe UI Semibold" });
+            cond = Familia(new[] { "Barlow Condensed", "Bahnschrift SemiBold Condensed", "Bahnschrift Condensed", "Segoe UI Semibold" });
+            condFina = Familia(new[] { "Barlow Condensed SemiBold", "Barlow Condensed Medium", "Bahnschrift SemiBold Condensed", "Segoe UI Semibold" });
+            letra = Familia(new[] { "Barlow", "Segoe UI" });
+            letraMedia = Familia(new[] { "Barlow Medium", "Segoe UI Semibold" });
         }
 
         /// <summary>
         /// Bundled fonts take priority over installed ones with the same name. If no name matches,
         /// it falls back to the generic sans serif family.
         /// </summary>
-        static FontFamily F(string[] nombres)
+        static FontFamily Familia(string[] nombres)
         {
             foreach (var n in nombres)
                 if (propias.Families.FirstOrDefault(x => x.Name == n) is FontFamily p) return p;
