@@ -164,8 +164,8 @@ public static class Render
         // tighter axis. The 1e-4 floor keeps a flat or single-point model from dividing by zero.
         float sc = Math.Min(W * 0.84f / Math.Max(1e-4f, mxD - mnD), H * 0.8f / Math.Max(1e-4f, mxV - mnV));
         float cxD = (mnD + mxD) / 2, cyV = (mnV + mxV) / 2;
-        var luz2 = Vector3.Normalize(dir * 0.8f + arriba * 0.9f - der * 0.5f); // fill light estilizada
-        var luz3 = Vector3.Normalize(-der + arriba * 0.2f);                    // rim light
+        var luzRelleno = Vector3.Normalize(dir * 0.8f + arriba * 0.9f - der * 0.5f); // fill light estilizada
+        var contraluz = Vector3.Normalize(-der + arriba * 0.2f);                    // rim light
         using var capa = Fotos.Fondo(W, H);
         BitmapData bd = capa.LockBits(new Rectangle(0, 0, W, H), ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
         int[] basePx = new int[W * H];
@@ -185,7 +185,7 @@ public static class Render
                 // The ambient base is 0.32. The fill term uses Abs, so faces pointing away are lit
                 // the same as faces toward the light. Peak brightness is 0.32+0.62+0.16=1.10, so
                 // channels are clamped to 255 when the pixel is written.
-                float brillo = 0.32f + 0.62f * Math.Abs(Vector3.Dot(n, luz2)) + 0.16f * Math.Max(0f, Vector3.Dot(n, luz3));
+                float brillo = 0.32f + 0.62f * Math.Abs(Vector3.Dot(n, luzRelleno)) + 0.16f * Math.Max(0f, Vector3.Dot(n, contraluz));
                 var (ax, ay, adp) = V(t.A); var (bx, by, bdp) = V(t.B); var (cxx, cyy, cdp) = V(t.C);
                 float den = (bx - ax) * (cyy - ay) - (cxx - ax) * (by - ay);
                 if (Math.Abs(den) < 1e-6f) continue;
