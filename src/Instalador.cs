@@ -453,6 +453,8 @@ public static partial class Instalador
     public static string RestaurarInstalacion(Instalacion i)
     {
         JuegoCerrado("dejar el juego como estaba");
+        // Its animation pack goes with the rest, cleared before any hand-off: a task run as administrator saves only its own settings.
+        i.PackJugador = null;
         if (Elevar(Datos.Inv.Archivos.Where(a => a.Inst == i.Id).Select(a => a.Ruta), new Trabajo(Datos.Carpeta, "instalacion", null, i.Id, null)) is { } hecho) return hecho;
         var fallos = new List<string>();
         var textos = new List<string>();

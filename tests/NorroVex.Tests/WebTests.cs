@@ -162,6 +162,10 @@ public class WebTests : ConCarpeta
         var skin = Rpf.Abrir(Path.Combine(fivem.Ruta, "mods", "Skin.rpf"));
         Assert.NotNull(Rpf.Buscar(skin, Rpf.SkinFinal + @"\anim@w_pi_pistol.ycd"));
         Assert.Contains(":/weaponanimations.meta</filename>", Encoding.UTF8.GetString(Rpf.Leer(Rpf.Buscar(skin, @"content\skin.rpf\content.xml")!)));
+        // Left as it was and the pistol put back from the library: its pack is owed again.
+        Instalador.RestaurarInstalacion(fivem);
+        Instalador.Instalar(Datos.Mods().Single(m => m.Nombre == "Pistola Roja"), fivem, true, null, false);
+        Assert.Equal("juego", Instalador.PackPendiente(fivem, null));
         // Changed again in Mi Skin from the web, with no weapon asked: the one that comes keeps its grip.
         MiSkin.DeLaWeb(c, Item("pistola_roja"), fivem, "w_pi_pistol", null, _ => { });
         Assert.Equal("w_pi_pistol", Assert.Single(Datos.ModPorId(Datos.Inv.Cambios[^1].Nuevo)!.Agarre!).Modelo);
